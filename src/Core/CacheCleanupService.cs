@@ -309,9 +309,7 @@ namespace Captain_EPM_Addin.Core
         /// </summary>
         private static string AppDataPath(params string[] sub)
         {
-            var parts = new List<string> { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptainEPM" };
-            parts.AddRange(sub);
-            return Path.Combine(parts.ToArray());
+            return AppPathManager.AppDataPath(sub);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Captain_EPM_Addin.Core
             _provider = provider;
             _modelName = modelName;
 
-            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             _sessionDirectory = Path.Combine(appData, "CaptainEPM");
             Directory.CreateDirectory(_sessionDirectory);
 

@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using Captain_EPM_Addin.Core.Models;
-using Captain_EPM_Addin.Panels.Views;
 using Newtonsoft.Json;
 
 namespace Captain_EPM_Addin.Core
@@ -243,7 +242,7 @@ namespace Captain_EPM_Addin.Core
                             // SortMembers orders the period columns; the HashSet itself keeps no
                             // reliable order.
                             List<string> sortedPeriods = timePeriods.ToList();
-                            SortMembers(timeField, sortedPeriods);
+                            SortMembers(timeField, sortedPeriods, null);
 
                             // Dimension names come first in the order they were first seen across
                             // all items, then one column per period. A row missing a dimension

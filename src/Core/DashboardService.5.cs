@@ -22,7 +22,7 @@ namespace Captain_EPM_Addin.Core
                 if (!response.IsSuccessStatusCode) return null;
 
                 var json = await response.Content.ReadAsStringAsync();
-                var dto = JsonConvert.DeserializeObject<Captain_EPM_Addin.DashboardDto>(json);
+                var dto = JsonConvert.DeserializeObject<DashboardDto>(json);
 
                 // GridData is deserialized as a loosely typed value, normally a JObject, so it is
                 // converted here before use.
@@ -91,13 +91,13 @@ namespace Captain_EPM_Addin.Core
              }
         }
 
-        public async Task ImportDatasetToExcelAsync(Captain_EPM_Addin.DashboardDto dataset)
+        public async Task ImportDatasetToExcelAsync(DashboardDto dataset)
         {
             // Only StorageType "grid", ignoring case, takes the grid path; null and any other
             // value are imported as dashboards.
             if (string.Equals(dataset.StorageType, "grid", StringComparison.OrdinalIgnoreCase))
             {
-                await ImportGridDatasetAsync(dataset);
+                await DownloadFile_Tabular_Async(dataset);
             }
             else
             {
@@ -358,7 +358,7 @@ namespace Captain_EPM_Addin.Core
              // Prefix Type into Description
              var finalDesc = $"[Type:{dataType}] {description}";
 
-             var request = new Captain_EPM_Addin.UploadRequest
+             var request = new UploadRequest
              {
                  DatasetId = datasetId,
                  DatasetName = name,
@@ -759,7 +759,7 @@ namespace Captain_EPM_Addin.Core
             public List<List<object>> Rows { get; set; } = new List<List<object>>();
         }
 
-        public async Task UpdateDatasetStatusAsync(Captain_EPM_Addin.DashboardDto latestVersion, string newStatus, string user)
+        public async Task UpdateDatasetStatusAsync(DashboardDto latestVersion, string newStatus, string user)
         {
              var grid = await FetchDashboardGridAsync(latestVersion, null);
 
@@ -809,7 +809,7 @@ namespace Captain_EPM_Addin.Core
                 flatData.Add(dp);
             }
 
-            var req = new Captain_EPM_Addin.UploadRequest {
+            var req = new UploadRequest {
                  DatasetName = name,
                  Description = description,
                  CreatorEmail = ownerEmail,

@@ -13,16 +13,13 @@ using System.ComponentModel;
 using System.Speech.Synthesis;
 using System.Runtime.InteropServices;
 using System.DirectoryServices.AccountManagement;
-using Captain_EPM_Addin.Forms;
 using System.Net; 
 using System.Security.Principal;
-using Captain_EPM_Addin.UI.Tour;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;  
 using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;                                  
-using Captain_EPM_Addin.UI.Helpers;           
 
 
 namespace Captain_EPM_Addin.Core

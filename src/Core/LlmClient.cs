@@ -24,11 +24,25 @@ namespace Captain_EPM_Addin.Core
 
         public LlmClient()
         {
-            _client = new HttpClient();
+            _client = new HttpClient(new LlmUrlHandler { InnerHandler = new HttpClientHandler() });
             // Once this limit is passed, HttpClient raises TaskCanceledException, which the send
             // methods turn into the "Request timed out" message. For streams, the limit covers
             // reaching the response headers, not reading the body.
             _client.Timeout = TimeSpan.FromMinutes(3);
+        }
+
+        /// <summary>
+        /// When CAPTAIN_LLM_URL is set, every provider call goes to that base URL instead, keeping
+        /// the provider's path and query (for example {base}/v1/messages for Claude).
+        /// </summary>
+        private class LlmUrlHandler : DelegatingHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            {
+                string baseUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
+                if (!string.IsNullOrEmpty(baseUrl)) request.RequestUri = new Uri(baseUrl.TrimEnd('/') + request.RequestUri.PathAndQuery);
+                return base.SendAsync(request, cancellationToken);
+            }
         }
 
         public async Task<string> SendMessageAsync(string provider, string modelName, string userMessage, string systemContext = null)
@@ -1061,7 +1075,7 @@ namespace Captain_EPM_Addin.Core
         
         private static string GetModelCachePath()
         {
-            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaptainEPM");
+            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptainEPM");
             // CreateDirectory does nothing if the folder already exists, so calling it on every
             // lookup is harmless.
             System.IO.Directory.CreateDirectory(appData);

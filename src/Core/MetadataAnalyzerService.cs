@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Captain_EPM_Addin.Forms;
 using Captain_EPM_Addin.Properties;
 
 namespace Captain_EPM_Addin.Core

@@ -39,7 +39,7 @@ namespace Captain_EPM_Addin.Core
         /// With a null client no job service is created, so only cache reads and the snapshot path
         /// can work; the job path will throw and fall back to the snapshot.
         /// </summary>
-        public MetadataService(EpmClient client)
+        public MetadataService(EpmClient client = null)
         {
             _client = client;
             if (client != null)

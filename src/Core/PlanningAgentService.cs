@@ -1,6 +1,5 @@
 using Captain_EPM_Addin.Core.Intelligence;
 using Captain_EPM_Addin.Core.Models;
-using Captain_EPM_Addin.Core.Services;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -659,7 +659,7 @@ namespace Captain_EPM_Addin.Core
 
         public async Task<List<GroupCreationRequest>> GetGroupListAsync()
         {
-            JArray rawGroups = await _client.GetGroupListAsync(sortByGroup: true);
+            JArray rawGroups = await _client.GetGroupListAsync(includeMembers: true);
             List<GroupCreationRequest> list = new List<GroupCreationRequest>();
 
             if (rawGroups != null)

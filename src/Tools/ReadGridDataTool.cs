@@ -9,6 +9,17 @@ using Captain_EPM_Addin.Core;
 namespace Captain_EPM_Addin.Tools
 {
     /// <summary>
+    /// Arguments for reading grid data.
+    /// </summary>
+    public class Arguments
+    {
+        /// <summary>
+        /// A1-style range, optionally with a sheet name ("Sheet1!A1:D10").
+        /// </summary>
+        public string address { get; set; }
+    }
+
+    /// <summary>
     /// Tool for reading data from the Excel grid.
     /// </summary>
     public class ReadGridDataTool : IToolExecutor

@@ -18,6 +18,8 @@ namespace Captain_EPM_Addin.Core.Models
         public string JobName { get; set; }
         public string Status { get; set; } // Complete, Processing, Failed
         public string JobId { get; set; }
+        public string Details { get; set; }
+        public string DescriptiveStatus { get; set; }
     }
 
     // --- Health ---

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using Microsoft.Office.Interop.Excel;
 using Captain_EPM_Addin.Core; 
-using Captain_EPM_Addin.Utils;
 using System.Collections.Concurrent;
 
 namespace Captain_EPM_Addin.UI.Forms

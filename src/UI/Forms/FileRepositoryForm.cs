@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
-using Captain_EPM_Addin.Helpers;
 using Captain_EPM_Addin.UI.Controls;
 using Newtonsoft.Json.Linq;
 

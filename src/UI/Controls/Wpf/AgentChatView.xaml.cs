@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using Captain_EPM_Addin.UI.ViewModels;
 
 namespace Captain_EPM_Addin.UI.Controls.Wpf
 {
