@@ -34,6 +34,7 @@ namespace Servers
         {
             switch (name)
             {
+                case "llm": return new LlmServer();
                 default: return null;
             }
         }
