@@ -24,11 +24,25 @@ namespace Captain_EPM_Addin.Core
 
         public LlmClient()
         {
-            _client = new HttpClient();
+            _client = new HttpClient(new BaseUrlHandler());
             // Once this limit is passed, HttpClient raises TaskCanceledException, which the send
             // methods turn into the "Request timed out" message. For streams, the limit covers
             // reaching the response headers, not reading the body.
             _client.Timeout = TimeSpan.FromMinutes(3);
+        }
+
+        /// <summary>
+        /// When CAPTAIN_LLM_URL is set (for example a stand-in on this machine), every provider request goes
+        /// to that scheme and host instead, keeping its path and query.
+        /// </summary>
+        private class BaseUrlHandler : HttpClientHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            {
+                string baseUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
+                if (!string.IsNullOrEmpty(baseUrl)) request.RequestUri = new Uri(baseUrl.TrimEnd('/') + request.RequestUri.PathAndQuery);
+                return base.SendAsync(request, cancellationToken);
+            }
         }
 
         public async Task<string> SendMessageAsync(string provider, string modelName, string userMessage, string systemContext = null)

@@ -333,10 +333,12 @@ namespace Servers
         private static readonly HashSet<string> Stop = new HashSet<string>("the a an and or of to in on for with from into by at is are be this that these those it its as use used using when user users if you your my me i we can please what which how does do show give get set make run new excel value values specific current all any each only not".Split(' '));
 
         private static List<string> Words(string s) => Regex.Matches((s ?? "").ToLowerInvariant(), "[a-z][a-z0-9]*").Cast<Match>().Select(m => Stem(m.Value)).Where(w => w.Length > 2 && !Stop.Contains(w)).ToList();
+        private static bool Like(string a, string b) => a == b || a.Length >= 3 && b.Length >= 3 && (a.StartsWith(b) || b.StartsWith(a));
         private static string Stem(string w) => w.Length > 4 && w.EndsWith("ing") ? w.Substring(0, w.Length - 3) : w.Length > 3 && w.EndsWith("es") && !w.EndsWith("ses") ? w.Substring(0, w.Length - 2) : w.Length > 3 && w.EndsWith("s") && !w.EndsWith("ss") ? w.Substring(0, w.Length - 1) : w;
 
         // A tool named in the text wins outright (all named ones are called, in the order named); otherwise
-        // the words of the text are weighed against each tool's name (3), enum values (2), description (1),
+        // the words of the text are weighed against each tool's name (3, or 2 when shared), its enum values and
+        // description (2 for a word no other tool has, else 1; 2 more for a two-word enum value all there),
         // and phrases its description quotes ('analyze this', 'add borders'); the best tool scoring 2 or more.
         private static List<Tool> Pick(List<Tool> tools, string ask)
         {
@@ -348,20 +350,23 @@ namespace Servers
             var scored = tools.Select(t =>
             {
                 var weight = new Dictionary<string, int>();
-                Action<IEnumerable<string>, int> add = (src, v) => { foreach (var w in src) weight[w] = Math.Max(weight.TryGetValue(w, out int o) ? o : 0, v); };
-                add(Words(t.Description), 1);
-                add(Words(Enums(t.Schema)), 2);
-                add(Words(t.Name.Replace('_', ' ')), 3);
+                Action<IEnumerable<string>, Func<string, int>> add = (src, v) => { foreach (var w in src) weight[w] = Math.Max(weight.TryGetValue(w, out int o) ? o : 0, v(w)); };
+                Func<string, int> rare = w => tools.Count(o => Words(o.Name.Replace('_', ' ') + " " + o.Description + " " + Enums(o.Schema)).Contains(w)) > 1 ? 1 : 2;
+                add(Words(t.Description), rare);
+                add(Words(Enums(t.Schema)), rare);
+                add(Words(t.Name.Replace('_', ' ')), w => tools.Count(o => Words(o.Name.Replace('_', ' ')).Contains(w)) > 1 ? 2 : 3);
                 int score = ws.Sum(w => weight.TryGetValue(w, out int v) ? v : 0);
-                score += Regex.Matches(t.Description, @"'([^']{4,})'").Cast<Match>().Count(m => low.Contains(m.Groups[1].Value.ToLowerInvariant())) * 5;
+                score += Regex.Matches(t.Description, @"'([^' ]+ [^']+)'").Cast<Match>().Count(m => low.Contains(m.Groups[1].Value.ToLowerInvariant())) * 5;
                 score += EnumValues(t.Schema).Count(e => e.Contains("_") && Words(e.Replace('_', ' ')).All(ws.Contains)) * 2;
                 return new { t, score };
             }).OrderByDescending(x => x.score).ToList();
-            // Below 3, a text naming cells goes to the best tool that takes a range (or the first that needs one).
-            bool cells = CellRx.IsMatch(ask ?? "");
+            // Below 3, a text naming cells goes to the best tool that takes a range (or, for a range, the first
+            // that needs one); a plain question ("what is ...") gets no tool.
+            var refs = CellRx.Matches(ask ?? "").Cast<Match>().Select(m => m.Value).ToList();
+            bool cells = refs.Count > 0, question = Regex.IsMatch(low.Trim(), @"^(what|who|why|explain|tell me about|how does)\b");
             Func<Tool, bool> ranged = t => (t.Schema?["properties"] as JObject)?.Properties().Any(p => Regex.IsMatch(p.Name, "address|range|cell")) == true;
-            var best = scored.FirstOrDefault(x => x.score >= 3) ?? (cells ? scored.FirstOrDefault(x => x.score >= 1 && ranged(x.t)) : scored.FirstOrDefault(x => x.score >= 1));
-            var pick = best?.t ?? (cells ? tools.FirstOrDefault(t => ranged(t) && (t.Schema["required"] as JArray ?? new JArray()).Any(r => Regex.IsMatch((string)r, "address|range|cell"))) : null);
+            var best = scored.FirstOrDefault(x => x.score >= 3) ?? (cells ? scored.FirstOrDefault(x => x.score >= 1 && ranged(x.t)) : null) ?? (question ? null : scored.FirstOrDefault(x => x.score >= 1));
+            var pick = best?.t ?? (refs.Any(r => Regex.IsMatch(r, "[:! ]")) ? tools.FirstOrDefault(t => ranged(t) && (t.Schema["required"] as JArray ?? new JArray()).Any(r => Regex.IsMatch((string)r, "address|range|cell"))) : null);
             return pick == null ? new List<Tool>() : new List<Tool> { pick };
         }
 
@@ -380,7 +385,7 @@ namespace Servers
             var required = new HashSet<string>((t.Schema?["required"] as JArray ?? new JArray()).Select(x => (string)x));
             var input = new JObject();
             if (jsonObj != null) foreach (var p in jsonObj.Properties()) if (props.Count == 0 || props[p.Name] != null) input[p.Name] = p.Value;
-            var cells = new Queue<string>(CellRx.Matches(ask).Cast<Match>().Select(m => m.Value.Contains(" ") ? m.Value.Split(' ')[1] + ":" + m.Value.Split(' ')[1] : m.Value));
+            var cells = new Queue<string>(CellRx.Matches(Regex.Replace(ask, @"(?<![\w])=\S+", " ")).Cast<Match>().Select(m => m.Value.Contains(" ") ? m.Value.Split(' ')[1] + ":" + m.Value.Split(' ')[1] : m.Value));
             var numbers = new Queue<string>(Regex.Matches(CellRx.Replace(ask, " "), @"(?<![\w.#$])-?\d+(?:\.\d+)?(?!\w)").Cast<Match>().Select(m => m.Value));
             var quoted = new Queue<string>(Quoted(ask));
             int numericProps = props.Properties().Count(p => (string)p.Value["type"] == "integer" || (string)p.Value["type"] == "number");
@@ -388,12 +393,12 @@ namespace Servers
             {
                 if (input[p.Name] != null) continue;
                 string name = p.Name.ToLowerInvariant(), type = (string)p.Value["type"], desc = ((string)p.Value["description"] ?? "").ToLowerInvariant();
-                bool req = required.Contains(p.Name);
+                bool req = required.Contains(p.Name) || Regex.Matches(desc, @"required for '(\w+)'").Cast<Match>().Any(m => input.Properties().Any(x => (string)x.Value == m.Groups[1].Value));
                 JToken v = null;
                 if (p.Value["enum"] is JArray en)
                 {
                     var ws = Words(ask);
-                    v = en.Select(e => (string)e).Select(e => new { e, s = Words(e.Replace('_', ' ')).Count(ws.Contains) + (ask.IndexOf(e, StringComparison.OrdinalIgnoreCase) >= 0 ? 2 : 0) })
+                    v = en.Select(e => (string)e).Select(e => new { e, s = Words(e.Replace('_', ' ')).Sum(w => ws.Contains(w) ? 2 : ws.Any(x => Like(x, w)) ? 1 : 0) + (ask.IndexOf(e, StringComparison.OrdinalIgnoreCase) >= 0 ? 2 : 0) })
                         .Where(x => x.s > 0 || req).OrderByDescending(x => x.s).Select(x => x.e).FirstOrDefault();
                 }
                 else if (type == "boolean")
@@ -408,16 +413,17 @@ namespace Servers
                     if (n == null && (req || numericProps == 1) && numbers.Count > 0) n = numbers.Dequeue();
                     if (n != null) v = type == "integer" ? (JToken)(long)double.Parse(n, Inv) : double.Parse(n, Inv);
                 }
-                else if (type == "array") v = Jsons(ask).OfType<JArray>().FirstOrDefault() ?? (req ? new JArray(new JArray(numbers.Count > 0 ? numbers.ToArray() : new[] { Quoted(ask).FirstOrDefault() ?? ask })) : null);
+                else if (type == "array") v = Jsons(ask).OfType<JArray>().FirstOrDefault() ?? (req ? new JArray { new JArray(numbers.Count > 0 ? numbers.ToArray() : new[] { Quoted(ask).FirstOrDefault() ?? ask }) } : null);
                 else if (type == "object") v = jsonObj ?? (req ? new JObject() : null);
                 else v = StringArg(name, desc, req, ask, cells, quoted);
-                if (v != null && v.Type != JTokenType.Null) input[p.Name] = v;
+                if (v != null && !(v is JValue jv && jv.Value == null)) input[p.Name] = v;
             }
             return input;
         }
 
         private static string StringArg(string name, string desc, bool req, string ask, Queue<string> cells, Queue<string> quoted)
         {
+            if (name.StartsWith("start") && cells.Count > 0 && cells.Peek().Contains(":")) return Regex.Replace(cells.Peek(), ":.*", "");
             if (Regex.IsMatch(name, "address|range|cell")) return cells.Count > 0 ? cells.Dequeue() : req ? (SheetName(ask) is string sh ? sh + "!" : "") + "A:Z" : null;
             if (name.StartsWith("new")) return Group(ask, @"\b(?:to|as|into)\s+(""[^""]+""|'[^']+'|[\w.-]+)");
             if (name.Contains("sheet") || desc.Contains("name of the sheet")) return SheetName(ask);
@@ -430,10 +436,10 @@ namespace Servers
             if (name == "formula") return Group(ask, @"(=\S+)");
             if (name == "code") return Group(ask, @"```(?:\w+)?\n(.*?)```") ?? (Group(ask, @"([\d.]+(?:\s*[-+*/%]\s*[\d.(][\d.()]*)+)") is string e ? "print(" + e + ")" : req ? "print(input_data)" : null);
             if (name == "script") return Group(ask, @"```(?:\w+)?\n(.*?)```") ?? Group(ask, @"(\bSELECT\b.*)$");
-            foreach (var part in name.Split('_').Where(x => x.Length > 2 && x != "name" || name == "name"))
+            foreach (var part in name.Split('_').Reverse().Where(x => x.Length > 2 && x != "name" || name == "name"))
             {
                 string after = Group(ask, @"\b" + Regex.Escape(part) + @"\w*\s+(?:(?:named|called|is|of|=|:)\s+)?(""[^""]+""|'[^']+'|[\w.&%#-]+)");
-                if (after != null && !Stop.Contains(after.ToLowerInvariant())) return after;
+                if (after != null && !Stop.Contains(after.ToLowerInvariant()) && after.Any(ch => char.IsUpper(ch) || char.IsDigit(ch))) return after;
             }
             if (!req) return null;
             if (quoted.Count > 0) return quoted.Dequeue();
@@ -501,12 +507,12 @@ namespace Servers
         // ---- Answers from the prompt itself ----
         private static string Plain(Conv c, string ask)
         {
-            string identity = Group(c.System, @"You are (?:an? )?([^.\n]+)") ?? "an assistant";
+            string identity = Group(c.System, @"You are ([^.\n]+)") ?? "an assistant";
             string trimmed = ask.Trim();
             if (trimmed.Length < 40 && Regex.IsMatch(trimmed, @"^(hi|hello|hey|thanks|thank you|good (morning|afternoon|evening)|bye|ok|okay)\b", RegexOptions.IgnoreCase))
             {
                 var names = c.Tools.Select(t => t.Name.Replace('_', ' ')).Take(6).ToList();
-                return $"{char.ToUpper(trimmed[0]) + trimmed.Substring(1).TrimEnd('!', '.', '?')}! I'm {identity}." + (names.Count > 0 ? $" I can {string.Join(", ", names)} and more — tell me what to look at." : " What would you like to look at?");
+                return (trimmed.StartsWith("thank", StringComparison.OrdinalIgnoreCase) ? "You're welcome" : char.ToUpper(trimmed[0]) + trimmed.Substring(1).TrimEnd('!', '.', '?')) + $"! I'm {identity}." + (names.Count > 0 ? $" I can {string.Join(", ", names)} and more — tell me what to look at." : " What would you like to look at?");
             }
             if (Regex.IsMatch(ask, @"\bGenerate\b.*\bcode\b", RegexOptions.IgnoreCase | RegexOptions.Singleline)) return Code(c, ask);
             // Data after a "...Data:" / "FILE CONTENT STARTS" line is what is to be analysed; a short question
@@ -573,7 +579,8 @@ namespace Servers
                 points.AddRange(obj.Properties().Take(8).Select(p => p.Value is JArray a ? $"{p.Name}: {Count(a.Count, "item")}" : p.Value is JObject o ? $"{p.Name}: {Count(o.Count, "field")}" : $"{p.Name}: {p.Value}"));
                 return points;
             }
-            char sep = new[] { '\t', '|', ',' }.FirstOrDefault(s => lines.Count(l => l.Split(s).Length > 1) >= Math.Max(2, lines.Count / 2));
+            // A table: most lines split into the same number (2 or more) of fields on one separator.
+            char sep = new[] { '\t', '|', ',' }.FirstOrDefault(s => lines.Count >= 2 && lines.GroupBy(l => l.Split(s).Length).OrderByDescending(g => g.Count()).First() is var g && g.Key > 1 && g.Count() * 10 >= lines.Count * 6);
             if (sep != '\0')
             {
                 var rows = lines.Where(l => l.Split(sep).Length > 1).Select(l => l.Split(sep).Select(x => x.Trim()).ToArray()).ToList();
@@ -596,7 +603,7 @@ namespace Servers
             points.Add($"{Count(lines.Count, "line")} holding {Count(allNums.Count, "figure")}" + (allNums.Count > 1 ? $", ranging from {Num(allNums.Min())} to {Num(allNums.Max())}" : "") + ".");
             foreach (var f in figures.OrderByDescending(f => Math.Abs(f.value)).Take(4)) points.Add($"{f.label}: {Num(f.value)}{f.unit}.");
             var issues = lines.Where(l => Regex.IsMatch(l, @"\b(error|fail(ed|ure)?|exception|warning|kickout|rejected)\b", RegexOptions.IgnoreCase)).ToList();
-            if (issues.Count > 0) points.Add($"{Count(issues.Count, "line")} mention errors or warnings; the first: \"{Clip(issues[0].Trim(), 140)}\".");
+            if (issues.Count > 0) points.Add($"{Count(issues.Count, "line")} {(issues.Count == 1 ? "mentions" : "mention")} errors or warnings; the first: \"{Clip(issues[0].Trim(), 140)}\".");
             return points;
         }
 
