@@ -357,6 +357,8 @@ namespace Servers
                 add(Words(t.Name.Replace('_', ' ')), w => tools.Count(o => Words(o.Name.Replace('_', ' ')).Contains(w)) > 1 ? 2 : 3);
                 int score = ws.Sum(w => weight.TryGetValue(w, out int v) ? v : 0);
                 score += Regex.Matches(t.Description, @"'([^' ]+ [^']+)'").Cast<Match>().Count(m => low.Contains(m.Groups[1].Value.ToLowerInvariant())) * 5;
+                // A code whose arguments are "Dim"="Mem" pairs or a JSON payload fits a text that holds them.
+                if (t.Code != null && (t.Code.Contains("=") && Regex.IsMatch(ask ?? "", @"\w\s*=\s*\w") || t.Code.Contains("Json") && Jsons(ask).Any())) score += 3;
                 score += EnumValues(t.Schema).Count(e => e.Contains("_") && Words(e.Replace('_', ' ')).All(ws.Contains)) * 2;
                 return new { t, score };
             }).OrderByDescending(x => x.score).ToList();
@@ -483,12 +485,13 @@ namespace Servers
             var quoted = new Queue<string>(Quoted(ask));
             var caps = Regex.Matches(ask, @"(?<=\s)[A-Z][\w]*\d*\b|\b\w*\d\w*\b").Cast<Match>().Select(m => m.Value).Where(w => !Stop.Contains(w.ToLowerInvariant()) && !Words(t.Name.Replace('_', ' ') + " " + t.Description).Contains(Stem(w.ToLowerInvariant()))).Distinct().ToList();
             var vals = new List<string>();
+            var dims = Regex.Matches(Balanced(system, Math.Max(0, system.IndexOf("<current_pov>") + 13)) ?? "", @"""(\w+)""\s*:").Cast<Match>().Select(m => m.Groups[1].Value.ToLowerInvariant()).ToList();
             foreach (var slot in slots)
             {
                 var parts = Regex.Matches(slot, "[A-Z][a-z]*").Cast<Match>().Select(m => m.Value.ToLowerInvariant()).ToList();
                 string v = quoted.Count > 0 ? quoted.Dequeue()
-                    : parts.Select(pt => Group(ask, @"\b" + pt + @"\w*\s+(?:(?:named|called|is|of)\s+)?([\w.-]+)")).FirstOrDefault(x => x != null && !Stop.Contains(x.ToLowerInvariant()))
-                    ?? caps.FirstOrDefault(w => parts.Any(pt => w.ToLowerInvariant().StartsWith(pt))) ?? caps.FirstOrDefault(w => !vals.Contains(w));
+                    : parts.Select(pt => Group(ask, @"\b" + pt + @"\w*\s+(?:(?:named|called|is|of)\s+)?([\w.-]+)")).FirstOrDefault(x => x != null && !Stop.Contains(x.ToLowerInvariant()) && x.Any(ch => char.IsUpper(ch) || char.IsDigit(ch)))
+                    ?? caps.FirstOrDefault(w => parts.Any(pt => w.ToLowerInvariant().StartsWith(pt)) || parts.Contains("dim") && dims.Contains(w.ToLowerInvariant())) ?? caps.FirstOrDefault(w => !vals.Contains(w));
                 if (v == null) break;
                 vals.Add(v); caps.Remove(v);
             }
@@ -610,7 +613,7 @@ namespace Servers
         // ---- Small helpers ----
         private static List<string> Lines(string s) => (s ?? "").Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
         private static string FirstLine(string s) => Lines(s).FirstOrDefault() ?? "";
-        private static string FirstSentence(string s) => Regex.Match(s ?? "", @"^[^.]*\.?").Value.Trim();
+        private static string FirstSentence(string s) => Regex.Match(s ?? "", @"^.*?(?:[.!?](?=\s+[A-Z]|\s*$)|$)").Value.Trim();
         private static string Clip(string s, int n) => s.Length > n ? s.Substring(0, n) + "…" : s;
         private static string Count(int n, string what) => n + " " + what + (n == 1 ? "" : "s");
         private static string Num(double d) => d == Math.Round(d) ? d.ToString("#,0", Inv) : d.ToString("#,0.##", Inv);
