@@ -436,8 +436,8 @@ namespace Servers
                 return Group(ask, @"(#[0-9A-Fa-f]{6})\b") ?? Colors.Where(k => Regex.IsMatch(ask, @"\b" + k.Key + @"\b", RegexOptions.IgnoreCase)).Select(k => k.Value).FirstOrDefault();
             }
             if (name == "formula") return Group(ask, @"(=\S+)");
-            if (name == "code") return Group(ask, @"```(?:\w+)?\n(.*?)```") ?? (Group(ask, @"([\d.]+(?:\s*[-+*/%]\s*[\d.(][\d.()]*)+)") is string e ? "print(" + e + ")" : req ? "print(input_data)" : null);
-            if (name == "script") return Group(ask, @"```(?:\w+)?\n(.*?)```") ?? Group(ask, @"(\bSELECT\b.*)$");
+            if (name == "code") return Group(ask, @"(?s)```(?:\w+)?\n(.*?)```") ?? (Group(ask, @"([\d.]+(?:\s*[-+*/%]\s*[\d.(][\d.()]*)+)") is string e ? "print(" + e + ")" : req ? "print(input_data)" : null);
+            if (name == "script") return Group(ask, @"(?s)```(?:\w+)?\n(.*?)```") ?? Group(ask, @"(?s)(\bSELECT\b.*)$");
             foreach (var part in name.Split('_').Reverse().Where(x => x.Length > 2 && x != "name" || name == "name"))
             {
                 string after = Group(ask, @"\b" + Regex.Escape(part) + @"\w*\s+(?:(?:named|called|is|of|=|:)\s+)?(""[^""]+""|'[^']+'|[\w.&%#-]+)");
@@ -525,15 +525,15 @@ namespace Servers
             int end = data.IndexOf("--- FILE CONTENT ENDS ---");
             if (end >= 0) data = data.Substring(0, end);
             string question = cut.Success && data.Length > 0 ? ask.Replace(data, "") : ask;
-            if (data.Trim().Length < 200) data = string.Join("\n", c.Msgs.Where(m => m.Role == "user").Select(m => m.Text)) + "\n" + c.System;
-            var points = Analyze(data);
+            if (data.Trim().Length < 200 && Lines(data).Count < 3) data = string.Join("\n", c.Msgs.Where(m => m.Role == "user").Select(m => m.Text)) + "\n" + c.System;
+            var points = Analyze(data, out string focus);
             var qw = Words(question).Distinct().ToList();
-            string quote = qw.Count == 0 ? null : Lines(data).Where(l => l.Trim().Length > 10 && l.Trim() != question.Trim()).Select(l => new { l, s = Words(l).Distinct().Count(qw.Contains) }).Where(x => x.s > 0).OrderByDescending(x => x.s).Select(x => x.l.Trim()).FirstOrDefault();
+            string quote = qw.Count == 0 ? null : Lines(data).Where(l => l.Trim().Length > 10 && !question.Contains(l.Trim())).Select(l => new { l, s = Words(l).Distinct().Count(qw.Contains) }).Where(x => x.s > 0).OrderByDescending(x => x.s).Select(x => x.l.Trim()).FirstOrDefault();
             if (quote != null) points.Add($"Most relevant to the question: \"{(quote.Length > 160 ? quote.Substring(0, 160) + "…" : quote)}\"");
-            string topic = FirstLine(question.Trim().Length > 0 ? question.Trim() : "the data");
+            string topic = question.Trim().Length == 0 || "[{".Contains(question.Trim()[0]) || !cut.Success && Lines(question).Count > 2 ? "the data provided" : FirstLine(question.Trim());
             if (c.System.Contains("HTML"))
             {
-                if (c.System.Contains("Suggested Action")) points.Add("Suggested Action: " + (points.Count > 1 ? "start with " + points[1].TrimEnd('.') : "review the source entries") + ", then re-run the process.");
+                if (c.System.Contains("Suggested Action")) points.Add("Suggested Action: " + (focus != null ? "start with " + focus : "review the source entries") + ", then re-run the process.");
                 return $"<p>Summary of {WebUtility.HtmlEncode(topic.Length > 80 ? topic.Substring(0, 80) + "…" : topic)}</p><ul>" + string.Concat(points.Select(p => "<li>" + WebUtility.HtmlEncode(p) + "</li>")) + "</ul>";
             }
             return $"## Summary\nRegarding \"{(topic.Length > 100 ? topic.Substring(0, 100) + "…" : topic)}\":\n" + string.Join("\n", points.Select(p => "- " + p));
@@ -557,8 +557,12 @@ namespace Servers
         }
 
         // Counts and figures found in a text: JSON records, a table (tabs, commas or pipes), or label/number lines.
-        private static List<string> Analyze(string text)
+        private static List<string> Analyze(string text) => Analyze(text, out _);
+
+        // focus: the item an answer should start with (the record, row or figure with the largest value, or the first error).
+        private static List<string> Analyze(string text, out string focus)
         {
+            focus = null;
             var points = new List<string>();
             var lines = Lines(text);
             JToken json = null;
@@ -572,8 +576,10 @@ namespace Servers
                     var vals = objs.Select(o => o[f]).Where(v => v is JValue).Select(v => v.ToString()).ToList();
                     var nums = vals.Select(ParseNum).Where(n => n.HasValue).Select(n => n.Value).ToList();
                     if (nums.Count > 0 && nums.Count == vals.Count) points.Add($"{f}: total {Num(nums.Sum())}, largest {Num(nums.Max())}.");
-                    else if (vals.Count > 0) { var top = vals.GroupBy(v => v).OrderByDescending(g => g.Count()).First(); points.Add($"{f}: {Count(vals.Distinct().Count(), "distinct value")}, most frequent \"{top.Key}\" ({top.Count()}×)."); }
+                    else if (vals.Count > 0) { var top = vals.GroupBy(v => v).OrderByDescending(g => g.Count()).First(); points.Add($"{f}: {Count(vals.Distinct().Count(), "distinct value")}" + (top.Count() > 1 ? $", most frequent \"{top.Key}\" ({top.Count()}×)." : $" ({string.Join(", ", vals.Distinct().Take(4))}).")); }
                 }
+                var lead = objs.Select(o => new { o, n = o.Properties().Select(p => ParseNum(p.Value.ToString())).Where(n => n.HasValue).Select(n => n.Value).DefaultIfEmpty(0).Max() }).OrderByDescending(x => x.n).FirstOrDefault();
+                if (lead != null) focus = string.Join(" / ", lead.o.Properties().Where(p => p.Value.Type == JTokenType.String).Select(p => (string)p.Value).Take(3)) + $" ({Num(lead.n)})";
                 return points;
             }
             if (json is JObject obj)
@@ -597,15 +603,17 @@ namespace Servers
                     if (nums.Count == 0) continue;
                     string label = header && rows[0].Length > ci && rows[0][ci].Length > 0 ? rows[0][ci] : "Column " + (ci + 1);
                     points.Add($"{label}: total {Num(nums.Sum())}, average {Num(nums.Average())}, min {Num(nums.Min())}, max {Num(nums.Max())} ({Count(nums.Count, "value")}).");
+                    if (focus == null) focus = body.Where(r => r.Length > ci && ParseNum(r[ci]).HasValue).OrderByDescending(r => ParseNum(r[ci])).Select(r => $"{r[0]} ({label} {r[ci]})").First();
                 }
                 return points;
             }
             var figures = lines.Select(l => Regex.Match(l, @"^\s*[-*•]?\s*([A-Za-z][^:=\d\n]{1,50}?)\s*[:=]\s*(-?[\d,]*\d(?:\.\d+)?)\s*(%|ms|s|MB|GB|KB)?")).Where(m => m.Success)
                 .Select(m => new { label = m.Groups[1].Value.Trim(), value = ParseNum(m.Groups[2].Value) ?? 0, unit = m.Groups[3].Value }).ToList();
-            var allNums = Regex.Matches(string.Join("\n", lines.Where(l => !Regex.IsMatch(l, @"^\s*\d+\.\s"))), @"(?<![\w.])-?\d{1,3}(?:,\d{3})+(?:\.\d+)?|(?<![\w.])-?\d+(?:\.\d+)?(?![\w])").Cast<Match>().Select(m => ParseNum(m.Value)).Where(n => n.HasValue).Select(n => n.Value).ToList();
+            var allNums = Regex.Matches(string.Join("\n", lines.Where(l => !Regex.IsMatch(l, @"^\s*\d+\.\s"))), @"(?<![\w.:-])-?\d{1,3}(?:,\d{3})+(?:\.\d+)?(?![\w:-])|(?<![\w.:-])-?\d+(?:\.\d+)?(?![\w:-])").Cast<Match>().Select(m => ParseNum(m.Value)).Where(n => n.HasValue).Select(n => n.Value).ToList();
             points.Add($"{Count(lines.Count, "line")} holding {Count(allNums.Count, "figure")}" + (allNums.Count > 1 ? $", ranging from {Num(allNums.Min())} to {Num(allNums.Max())}" : "") + ".");
             foreach (var f in figures.OrderByDescending(f => Math.Abs(f.value)).Take(4)) points.Add($"{f.label}: {Num(f.value)}{f.unit}.");
             var issues = lines.Where(l => Regex.IsMatch(l, @"\b(error|fail(ed|ure)?|exception|warning|kickout|rejected)\b", RegexOptions.IgnoreCase)).ToList();
+            focus = issues.Count > 0 ? $"\"{Clip(issues[0].Trim(), 100)}\"" : figures.OrderByDescending(f => Math.Abs(f.value)).Select(f => f.label).FirstOrDefault();
             if (issues.Count > 0) points.Add($"{Count(issues.Count, "line")} {(issues.Count == 1 ? "mentions" : "mention")} errors or warnings; the first: \"{Clip(issues[0].Trim(), 140)}\".");
             return points;
         }
@@ -619,7 +627,7 @@ namespace Servers
         private static string Num(double d) => d == Math.Round(d) ? d.ToString("#,0", Inv) : d.ToString("#,0.##", Inv);
         private static double? ParseNum(string s) => double.TryParse((s ?? "").Replace(",", "").Replace("$", "").Trim(), NumberStyles.Float, Inv, out double d) ? d : (double?)null;
         private static int Tokens(string s) => Math.Max(1, ((s ?? "").Length + 3) / 4);
-        private static string Group(string s, string pattern) { var m = Regex.Match(s ?? "", pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Multiline); return m.Success ? m.Groups.Cast<Group>().Skip(1).FirstOrDefault(g => g.Success)?.Value.Trim().Trim('"', '\'') : null; }
+        private static string Group(string s, string pattern) { var m = Regex.Match(s ?? "", pattern, RegexOptions.IgnoreCase | RegexOptions.Multiline); return m.Success ? m.Groups.Cast<Group>().Skip(1).FirstOrDefault(g => g.Success)?.Value.Trim().Trim('"', '\'') : null; }
         private static List<string> Quoted(string s) => Regex.Matches(s ?? "", @"""([^""\n]+)""|(?<!\w)'([^'\n]+)'(?!\w)|“([^”]+)”").Cast<Match>().Select(m => m.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value).ToList();
         private static string SystemText(JToken system) => system is JArray a ? string.Join("\n", a.Select(b => (string)b["text"])) : (string)system ?? "";
 
