@@ -209,7 +209,8 @@ namespace Servers
             try { j = JObject.Parse(body); } catch { WriteJson(ctx, 200, new { jsonrpc = "2.0", id = (object)null, error = new { code = -32700, message = "Parse error" } }); return; }
             string method = (string)j["method"];
             JToken id = j["id"], result;
-            if (method == "initialize") result = new JObject { ["protocolVersion"] = "2024-11-05", ["capabilities"] = new JObject { ["tools"] = new JObject() }, ["serverInfo"] = new JObject { ["name"] = "captain-epm-mcp", ["version"] = "1.0" } };
+            if (id == null) { WriteText(ctx, 202, ""); return; } // a notification (notifications/initialized) gets no answer
+            if (method == "initialize") result = new JObject { ["protocolVersion"] = j["params"]?["protocolVersion"] ?? "2025-03-26", ["capabilities"] = new JObject { ["tools"] = new JObject() }, ["serverInfo"] = new JObject { ["name"] = "captain-epm-mcp", ["version"] = "1.0" } };
             else if (method == "tools/list") result = new JObject { ["tools"] = new JArray(McpTools.Select(t => new JObject { ["name"] = t.Key, ["description"] = t.Value, ["inputSchema"] = new JObject { ["type"] = "object" } })) };
             else if (method == "tools/call")
             {
