@@ -34,6 +34,7 @@ namespace Servers
         {
             switch (name)
             {
+                case "backend": return new BackendServer();
                 default: return null;
             }
         }
