@@ -40,7 +40,7 @@ namespace Servers
             public List<object> History = new List<object>();
         }
         private class Change { public long Id; public string DatasetId, RowKey, ColKey, OldValue, NewValue, UserEmail; public DateTime ChangedAt; }
-        private class Note { public int Id; public string To, Title, Message, Type, Link; public bool IsRead; public DateTime CreatedAt; }
+        private class Note { public int Id; public string To, Title, Message, Type; public bool IsRead; public DateTime CreatedAt; }
 
         private class Call
         {
@@ -89,7 +89,7 @@ namespace Servers
             Add("GET", "analytics/{}/cellhistory", CellHistory);
             Add("POST", "scheduler/n8n/dataset", Scheduler);
             Add("GET", "approval/{}", Approval);
-            Add("GET", "notifications", c => Ok(NotesFor(c.Q("userEmail")).OrderByDescending(n => n.Id).Select(n => new { n.Id, n.Title, n.Message, n.Type, n.Link, n.IsRead, n.CreatedAt })));
+            Add("GET", "notifications", c => Ok(NotesFor(c.Q("userEmail")).Where(n => !n.IsRead).OrderByDescending(n => n.Id).Select(n => new { n.Id, n.Title, n.Message, n.Type, link = "", n.IsRead, n.CreatedAt })));
             Add("POST", "notifications/{}/read", c => { var n = _notes.FirstOrDefault(x => x.Id.ToString() == c.Args[0]); if (n == null) return Err(404, "Notification not found."); n.IsRead = true; return Ok(new { message = "Marked as read." }); });
             Add("POST", "notifications/read-all", c => { var l = NotesFor(c.Q("userEmail")).Where(n => !n.IsRead).ToList(); l.ForEach(n => n.IsRead = true); return Ok(new { message = l.Count + " marked as read." }); });
         }
@@ -279,7 +279,7 @@ namespace Servers
             string id = c.S("id");
             var e = string.IsNullOrEmpty(id) ? null : _entries.FirstOrDefault(x => x.IsDashboard && x.Id == id);
             if (!string.IsNullOrEmpty(id) && e == null) return Err(404, "Dashboard " + id + " not found.");
-            if (e == null) _entries.Add(e = new Entry { Id = Guid.NewGuid().ToString(), IsDashboard = true, StorageType = "dashboard", CreatorEmail = c.S("createdBy") ?? "" });
+            if (e == null) _entries.Add(e = new Entry { Id = Guid.NewGuid().ToString(), IsDashboard = true, CreatorEmail = c.S("createdBy") ?? "" });
             e.Title = c.S("title") ?? Str(F(config, "Title")) ?? "(Untitled)";
             e.Description = c.S("description") ?? "";
             e.IsPublic = F(c.Body, "isPublic")?.Type == JTokenType.Boolean && (bool)F(c.Body, "isPublic");
