@@ -19,6 +19,7 @@ namespace Servers
             Port = port;
             _listener = new HttpListener();
             _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Prefixes.Add("http://localhost:" + port + "/");
             _listener.Start();
             Task.Run(Loop);
         }
