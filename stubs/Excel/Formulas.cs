@@ -181,6 +181,8 @@ namespace ExcelStandIn
                         sb.Append(_s[_p]);
                     }
                 }
+                foreach (var e in new[] { CellError.Div0, CellError.Value, CellError.Ref, CellError.Name, CellError.Num, CellError.NA })
+                    if (Eat(e.Text)) throw new ErrorValue(e);
                 Match m;
                 if ((m = RefAt.Match(_s, _p)).Success)
                 {

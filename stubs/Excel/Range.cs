@@ -161,7 +161,10 @@ namespace ExcelStandIn
             string a = A1.Address(A, A1.IsMissing(RowAbsolute) || Convert.ToBoolean(RowAbsolute),
                 A1.IsMissing(ColumnAbsolute) || Convert.ToBoolean(ColumnAbsolute));
             if (!A1.IsMissing(External) && Convert.ToBoolean(External))
-                a = A1.Sheet("[" + Sheet.Book.Name + "]" + Sheet.Name) + "!" + a;
+            {
+                string book = "[" + Sheet.Book.Name + "]" + Sheet.Name;
+                a = (A1.Sheet(Sheet.Name) == Sheet.Name ? book : "'" + book.Replace("'", "''") + "'") + "!" + a;
+            }
             return a;
         }
 

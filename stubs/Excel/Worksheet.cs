@@ -255,6 +255,8 @@ namespace ExcelStandIn
             {
                 switch (conv.GetTypeCode())
                 {
+                    case TypeCode.Empty:
+                    case TypeCode.DBNull: return;
                     case TypeCode.Boolean: Value = conv.ToBoolean(null); return;
                     case TypeCode.DateTime:
                         var d = conv.ToDateTime(null);
@@ -315,8 +317,9 @@ namespace ExcelStandIn
         public Area Union(Area a) => new Area(Math.Min(R1, a.R1), Math.Min(C1, a.C1), Math.Max(R2, a.R2), Math.Max(C2, a.C2));
         public bool Intersect(Area a, out Area result)
         {
-            result = new Area(Math.Max(R1, a.R1), Math.Max(C1, a.C1), Math.Min(R2, a.R2), Math.Min(C2, a.C2));
-            return Math.Max(R1, a.R1) <= Math.Min(R2, a.R2) && Math.Max(C1, a.C1) <= Math.Min(C2, a.C2);
+            int r1 = Math.Max(R1, a.R1), c1 = Math.Max(C1, a.C1), r2 = Math.Min(R2, a.R2), c2 = Math.Min(C2, a.C2);
+            result = new Area(r1, c1, r2, c2);
+            return r1 <= r2 && c1 <= c2;
         }
     }
 
