@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using Captain_EPM_Addin.UI.ViewModels;
 
 namespace Captain_EPM_Addin.UI.Controls.Wpf
 {
@@ -284,7 +283,7 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // Subscribe to ViewModel's scroll and message events
-            if (this.DataContext is ViewModels.AgentChatViewModel vm)
+            if (this.DataContext is AgentChatViewModel vm)
             {
                 vm.ScrollToBottomRequested += () => 
                 {
@@ -421,7 +420,7 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
                 }
 
                 // Plain Enter -> Send message
-                if (this.DataContext is ViewModels.AgentChatViewModel vm && vm.SendCommand.CanExecute(null))
+                if (this.DataContext is AgentChatViewModel vm && vm.SendCommand.CanExecute(null))
                 {
                     vm.SendCommand.Execute(null);
                 }
@@ -452,7 +451,7 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
                                 encoder.Save(ms);
                                 
                                 string base64String = Convert.ToBase64String(ms.ToArray());
-                                var vm = this.DataContext as Captain_EPM_Addin.UI.ViewModels.AgentChatViewModel;
+                                var vm = this.DataContext as AgentChatViewModel;
                                 if (vm != null)
                                 {
                                     // Holds a single attachment; pasting again replaces the
