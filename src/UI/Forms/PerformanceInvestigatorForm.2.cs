@@ -280,7 +280,7 @@ namespace Captain_EPM_Addin.UI.Forms
             }
 
             // Fetch available models
-            var selectedProvider = Settings.Default.AiProvider ?? "OpenAI";
+            var selectedProvider = string.IsNullOrEmpty(Settings.Default.AiProvider) ? "OpenAI" : Settings.Default.AiProvider;
             var llmClientBtn = new LlmClient();
             var availableModels = await llmClientBtn.GetAvailableModelsAsync(selectedProvider);
 
