@@ -34,6 +34,8 @@ namespace Servers
         {
             switch (name)
             {
+                case "backend": return new BackendServer();
+                case "llm": return new LlmServer();
                 default: return null;
             }
         }
