@@ -34,6 +34,7 @@ namespace Servers
         {
             switch (name)
             {
+                case "epm": return new EpmServer();
                 default: return null;
             }
         }
