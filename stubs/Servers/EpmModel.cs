@@ -17,7 +17,7 @@ namespace Servers
     public class EpmModel
     {
         public class Cube { public string name, type; public int cubeType; public List<string> dimensions, dense; [JsonIgnore] public Dictionary<string, double> Data = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase); }
-        public class Mem { public string name, parent, alias, storage, op, formula, dataType; public bool twoPass; public List<string> planTypes; }
+        public class Mem { public string name, parent, alias, storage, op, formula, dataType, timeBalance; public bool twoPass; public List<string> planTypes; }
         public class Dim { public string name, type; public List<string> cubes; public List<Mem> members; }
         public class SubVar { public string name, value, planType; }
         public class Form { public string name, folder, planType, description; public Dictionary<string, List<string>> rows, columns; public Dictionary<string, string> pov; public List<string> rules, menus; }
@@ -130,6 +130,13 @@ namespace Servers
             {
                 var kids = Children(GetDim(c.dimensions[i]), coord[i], c);
                 if (kids.Count == 0) continue;
+                // Balance accounts (time balance First/Last/Average) do not add up over time periods.
+                string tb = GetDim(c.dimensions[i]).type == "Time" ? coord.Select(Find).FirstOrDefault(x => x?.timeBalance != null)?.timeBalance : null;
+                if (tb != null)
+                {
+                    var vals = kids.Select(k => { var cc = (string[])coord.Clone(); cc[i] = k.name; return Value(c, cc); }).Where(v => v.HasValue).Select(v => v.Value).ToList();
+                    return vals.Count == 0 ? (double?)null : tb == "First" ? vals.First() : tb == "Last" ? vals.Last() : vals.Average();
+                }
                 double? sum = null;
                 foreach (var k in kids)
                 {
@@ -445,18 +452,20 @@ namespace Servers
         }
 
         /// <summary>Loads a file in the export format into the cube; rows naming unknown members are returned as kickouts.</summary>
-        public (int loaded, List<Kickout> kickouts) ImportCsv(Cube c, string csv)
+        public (int loaded, List<Kickout> kickouts, string period) ImportCsv(Cube c, string csv)
         {
             var lines = csv.Replace("\r", "").Split('\n').Where(l => l.Trim().Length > 0).ToList();
             var head = SplitTop(lines[0]).Select(h => h.Trim('"')).ToList();
             int acc = head.IndexOf("Account"), povCol = head.IndexOf("Point-of-View");
             var povDims = c.dimensions.Where(d => d != "Account" && d != "Period").ToList();
             int loaded = 0; var kick = new List<Kickout>();
+            string year = lines.Count > 1 ? SplitTop(lines[1]).Select(x => x.Trim('"')).ElementAtOrDefault(povCol)?.Split(',').FirstOrDefault(x => DimOf(x.Trim())?.type == "Year") : null;
+            string period = head.FirstOrDefault(h => Months.Contains(h)) + "-" + (year == null ? DateTime.UtcNow.ToString("yy") : year.Trim().Substring(year.Trim().Length - 2));
             foreach (var line in lines.Skip(1))
             {
                 var f = SplitTop(line).Select(x => x.Trim('"')).ToList();
                 var pov = f[povCol].Split(',').Select(x => x.Trim()).ToList();
-                var bad = new[] { f[acc] }.Concat(pov).FirstOrDefault(x => !IsStored(DimOf(x) ?? new Dim { members = new List<Mem>() }, Find(x)));
+                var bad = new[] { f[acc] }.Concat(pov).FirstOrDefault(x => DimOf(x) == null || !IsStored(DimOf(x), Find(x)));
                 if (bad != null || pov.Count != povDims.Count)
                 {
                     for (int i = 0; i < head.Count; i++)
@@ -472,7 +481,7 @@ namespace Servers
                     c.Data[Key(coord)] = v; loaded++;
                 }
             }
-            return (loaded, kick);
+            return (loaded, kick, period);
         }
 
         /// <summary>Metadata export CSV of one dimension: member, parent, alias, storage, two pass, data type, formula, one column per plan type.</summary>

@@ -378,11 +378,11 @@ namespace Servers
         private string ImportDataJob(Job j, EpmModel.Cube c, string file)
         {
             var f = GetFile(file) ?? GetFile("inbox/" + file) ?? throw new InvalidOperationException("Invalid file : " + file);
-            (int loaded, List<EpmModel.Kickout> kick) res;
+            (int loaded, List<EpmModel.Kickout> kick, string period) res;
             lock (_lock) res = Model.ImportCsv(c, Encoding.UTF8.GetString(f.Content));
             // The run is logged as a Data Management process, so the data-load log readers see it.
-            var load = new EpmModel.DataLoad { processId = System.Threading.Interlocked.Increment(ref _nextPid), location = "LOC_" + c.name, rule = j.Name, period = "", category = "Actual",
-                target = Model.AppName, source = file, user = j.User, At = DateTime.UtcNow, seconds = 1, rowsLoaded = res.loaded, kickouts = res.kick, failed = res.loaded == 0 };
+            var load = new EpmModel.DataLoad { processId = System.Threading.Interlocked.Increment(ref _nextPid), location = "LOC_" + c.name, rule = j.Name, period = res.period, category = "Actual",
+                target = Model.AppName, source = file, user = j.User, At = j.Start, seconds = Math.Max(1, (int)(DateTime.UtcNow - j.Start).TotalSeconds), rowsLoaded = res.loaded, kickouts = res.kick, failed = res.loaded == 0 };
             lock (_lock) Model.dataLoads.Add(load);
             StoreLoadLogs(load);
             if (load.failed) throw new InvalidOperationException($"No rows loaded from {file}; {res.kick.Count} rows rejected. See outbox/logs/{Model.AppName}_{load.processId}.err");
