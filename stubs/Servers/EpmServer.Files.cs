@@ -24,6 +24,7 @@ namespace Servers
             foreach (var d in Model.dataLoads) StoreLoadLogs(d);
             Store("CaptainEPM", null, "LCM", today.AddDays(-1).AddHours(2), () => { lock (_lock) return Zip(SnapshotEntries()); });
             Store("Security", null, "LCM", today.AddDays(-1).AddHours(2), () => { lock (_lock) return Zip(SecurityEntries()); });
+            Store(Model.AppName + "_Baseline.zip", Zip(SnapshotEntries()), "LCM", today.AddDays(-3).AddHours(2));
             // Nightly activity reports for the last six days, computed from that day's events.
             for (int day = -6; day <= -1; day++)
             {
@@ -155,13 +156,13 @@ namespace Servers
             sb.AppendLine($"{ts(d.seconds * 0.9)},520 INFO  [AIF]: {d.rowsLoaded} were accepted for loading");
             if (rejected > 0) sb.AppendLine($"{ts(d.seconds * 0.9)},521 WARN  [AIF]: {rejected} were rejected");
             sb.AppendLine($"{ts(d.seconds * 0.9)},530 INFO  [AIF]: Rows Rejected : {rejected}");
-            if (d.failed) sb.AppendLine($"{ts(d.seconds)},900 ERROR [AIF]: Status : FAILED - load failed with error, see {Model.AppName}_{d.processId}.err");
+            if (d.failed) sb.AppendLine($"{ts(d.seconds)},900 ERROR [AIF]: Status : FAILED - load failed with error, see {d.processId}.err");
             else sb.AppendLine($"{ts(d.seconds)},900 INFO  [AIF]: Status : SUCCESS");
             sb.AppendLine($"{ts(d.seconds)},999 INFO  [AIF]: FDMEE Process End, Process ID: {d.processId}");
             string name = $"outbox/logs/{Model.AppName}_{d.processId}";
             Store(name + ".log", B(sb.ToString()), "EXTERNAL", t.AddSeconds(d.seconds));
             if (rejected > 0)
-                Store(name + ".err", B(string.Concat(d.kickouts.Select(k => $"Error: 3303 Member {k.member} Not Found In Database\nThe member {k.member} does not exist for the specified cube or you do not have access to it.\n\"Data record\",\"{k.account}\",\"{k.member}\",\"{k.amount}\"\n"))), "EXTERNAL", t.AddSeconds(d.seconds));
+                Store($"outbox/logs/{d.processId}.err", B(string.Concat(d.kickouts.Select(k => $"Error: 3303 Member {k.member} Not Found In Database\nThe member {k.member} does not exist for the specified cube or you do not have access to it.\n\"Data record\",\"{k.account}\",\"{k.member}\",\"{k.amount}\"\n"))), "EXTERNAL", t.AddSeconds(d.seconds));
         }
 
         // ---------------- activity reports ----------------

@@ -385,7 +385,7 @@ namespace Servers
                 target = Model.AppName, source = file, user = j.User, At = j.Start, seconds = Math.Max(1, (int)(DateTime.UtcNow - j.Start).TotalSeconds), rowsLoaded = res.loaded, kickouts = res.kick, failed = res.loaded == 0 };
             lock (_lock) Model.dataLoads.Add(load);
             StoreLoadLogs(load);
-            if (load.failed) throw new InvalidOperationException($"No rows loaded from {file}; {res.kick.Count} rows rejected. See outbox/logs/{Model.AppName}_{load.processId}.err");
+            if (load.failed) throw new InvalidOperationException($"No rows loaded from {file}; {res.kick.Count} rows rejected. See outbox/logs/{load.processId}.err");
             return $"Loaded {res.loaded} cells into {c.name} from {file}; {res.kick.Count} rows rejected (process {load.processId}).";
         }
 
