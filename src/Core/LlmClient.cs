@@ -1075,7 +1075,7 @@ namespace Captain_EPM_Addin.Core
         
         private static string GetModelCachePath()
         {
-            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptainEPM");
+            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaptainEPM");
             // CreateDirectory does nothing if the folder already exists, so calling it on every
             // lookup is harmless.
             System.IO.Directory.CreateDirectory(appData);
