@@ -111,8 +111,8 @@ namespace ExcelHost
             ShowSheets();
         }
 
-        public void Invalidate() => BeginInvoke((Action)BuildRibbon);
-        public void InvalidateControl(string ControlID) => BeginInvoke((Action)BuildRibbon);
+        void IRibbonUI.Invalidate() => BeginInvoke((Action)BuildRibbon);
+        void IRibbonUI.InvalidateControl(string ControlID) => BeginInvoke((Action)BuildRibbon);
 
         private sealed class RibbonControl : IRibbonControl
         {
