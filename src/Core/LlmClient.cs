@@ -24,7 +24,7 @@ namespace Captain_EPM_Addin.Core
 
         public LlmClient()
         {
-            _client = new HttpClient(new LlmUrlHandler { InnerHandler = new HttpClientHandler() });
+            _client = new HttpClient(new BaseUrlHandler());
             // Once this limit is passed, HttpClient raises TaskCanceledException, which the send
             // methods turn into the "Request timed out" message. For streams, the limit covers
             // reaching the response headers, not reading the body.
@@ -32,10 +32,10 @@ namespace Captain_EPM_Addin.Core
         }
 
         /// <summary>
-        /// When CAPTAIN_LLM_URL is set, every provider call goes to that base URL instead, keeping
-        /// the provider's path and query (for example {base}/v1/messages for Claude).
+        /// When CAPTAIN_LLM_URL is set (for example a stand-in on this machine), every provider request goes
+        /// to that scheme and host instead, keeping its path and query.
         /// </summary>
-        private class LlmUrlHandler : DelegatingHandler
+        private class BaseUrlHandler : HttpClientHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
             {
@@ -1075,7 +1075,7 @@ namespace Captain_EPM_Addin.Core
         
         private static string GetModelCachePath()
         {
-            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptainEPM");
+            string appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaptainEPM");
             // CreateDirectory does nothing if the folder already exists, so calling it on every
             // lookup is harmless.
             System.IO.Directory.CreateDirectory(appData);

@@ -35,6 +35,7 @@ namespace Servers
             switch (name)
             {
                 case "backend": return new BackendServer();
+                case "llm": return new LlmServer();
                 default: return null;
             }
         }
