@@ -34,6 +34,7 @@ namespace Servers
         {
             switch (name)
             {
+                case "epm": return new EpmServer();
                 case "backend": return new BackendServer();
                 case "llm": return new LlmServer();
                 default: return null;
