@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -7,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Captain_EPM_Addin.Core;
-using Captain_EPM_Addin.UI.Controls;
 using CaptainEPM.Licensing;
 using Microsoft.Office.Core;
 
@@ -129,15 +127,6 @@ namespace Captain_EPM_Addin
             if (CurrentSession == null)
                 throw new InvalidOperationException("Not connected to EPM. Use Captain EPM > Connect first.");
             return CurrentSession;
-        }
-
-        /// <summary>Shows a pane (a UserControl) inside a CaptainForm.</summary>
-        private static void ShowPane(Control pane, string title, Size size)
-        {
-            var form = new CaptainForm { Text = title, Size = size, StartPosition = FormStartPosition.CenterScreen };
-            pane.Dock = DockStyle.Fill;
-            form.AddBodyControl(pane);
-            form.Show();
         }
     }
 }
