@@ -3,6 +3,7 @@ namespace Captain_EPM_Addin.UI.Forms
     using System.Drawing;
     using System.Windows.Forms;
     using System.Windows.Forms.Integration;
+    using Captain_EPM_Addin.UI.Controls;
     using Captain_EPM_Addin.UI.Controls.Wpf;
 
     /// <summary>

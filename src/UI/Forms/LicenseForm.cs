@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using CaptainEPM.Licensing;
+using Captain_EPM_Addin.UI.Controls;
 
 namespace Captain_EPM_Addin.UI.Forms
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
+using Captain_EPM_Addin.UI.Controls;
 
 namespace Captain_EPM_Addin.UI.Forms
 {
@@ -124,7 +125,7 @@ namespace Captain_EPM_Addin.UI.Forms
             Panel pnlCreateGrid = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
             pnlCreateGrid.Controls.Add(_dgvNewGroups);
 
-            _btnCreateBulk = new Controls.ModernButton { Text = "Create Groups", Width = 200, Height = 36, Style = Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
+            _btnCreateBulk = new Controls.ModernButton { Text = "Create Groups", Width = 200, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
             _btnCreateBulk.Click += async (s, e) => await CreateGroupsAsync();
 
             Panel pnlCreateBtn = new Panel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10) };
@@ -155,16 +156,16 @@ namespace Captain_EPM_Addin.UI.Forms
             pnlManageGrid.Controls.Add(_dgvManageGroups);
 
             Panel pnlManageBtns = new Panel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10) };
-            _btnReloadGroups = new Controls.ModernButton { Text = "Reload Data", Width = 150, Height = 36, Style = Controls.ModernButton.ButtonStyle.Secondary, Left = 10, Top = 10 };
+            _btnReloadGroups = new Controls.ModernButton { Text = "Reload Data", Width = 150, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Secondary, Left = 10, Top = 10 };
             _btnReloadGroups.Click += async (s, e) => await LoadMasterDataAsync();
 
-            _btnUpdateDescriptions = new Controls.ModernButton { Text = "Save Associated Descriptions", Width = 280, Height = 36, Style = Controls.ModernButton.ButtonStyle.Primary, Left = 170, Top = 10 };
+            _btnUpdateDescriptions = new Controls.ModernButton { Text = "Save Associated Descriptions", Width = 280, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Primary, Left = 170, Top = 10 };
             _btnUpdateDescriptions.Click += async (s, e) => await UpdateDescriptionsAsync();
 
-            _btnDeleteGroup = new Controls.ModernButton { Text = "Delete Selected Groups", Width = 210, Height = 36, Style = Controls.ModernButton.ButtonStyle.Danger, Left = 460, Top = 10 };
+            _btnDeleteGroup = new Controls.ModernButton { Text = "Delete Selected Groups", Width = 210, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Danger, Left = 460, Top = 10 };
             _btnDeleteGroup.Click += async (s, e) => await DeleteSelectedGroupsAsync();
 
-            _btnExportReport = new Controls.ModernButton { Text = "Export Matrix", Width = 150, Height = 36, Style = Controls.ModernButton.ButtonStyle.Primary, Left = 680, Top = 10 };
+            _btnExportReport = new Controls.ModernButton { Text = "Export Matrix", Width = 150, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Primary, Left = 680, Top = 10 };
             _btnExportReport.Click += async (s, e) => await ExportReportAsync();
 
             pnlManageBtns.Controls.Add(_btnReloadGroups);
@@ -187,7 +188,7 @@ namespace Captain_EPM_Addin.UI.Forms
             _cmbTargetGroup = new ComboBox { Top = 35, Left = 10, Width = 350, BackColor = ThemeManager.Dark.Surface, ForeColor = ThemeManager.Dark.TextPrimary, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10F, FontStyle.Regular), DropDownStyle = ComboBoxStyle.DropDownList };
             _cmbTargetGroup.SelectedIndexChanged += (s, e) => RenderGroupUsersClb();
 
-            var btnRefreshG = new Controls.ModernButton { Text = "Refresh List", Width = 110, Height = 30, Style = Controls.ModernButton.ButtonStyle.Secondary, Left = 370, Top = 32 };
+            var btnRefreshG = new Controls.ModernButton { Text = "Refresh List", Width = 110, Height = 30, Style = UI.Controls.ModernButton.ButtonStyle.Secondary, Left = 370, Top = 32 };
             btnRefreshG.Click += async (s, e) => await LoadMasterDataAsync();
 
             _rbAddUsers = new RadioButton { Text = "Show Available Users (To Add)", Top = 68, Left = 10, Checked = true, AutoSize = true, ForeColor = ThemeManager.Dark.TextPrimary };
@@ -206,7 +207,7 @@ namespace Captain_EPM_Addin.UI.Forms
             Panel pnlUserClb = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
             pnlUserClb.Controls.Add(_clbGroupUsers);
 
-            _btnExecuteGroupUsers = new Controls.ModernButton { Text = "Update Groups", Width = 200, Height = 36, Style = Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
+            _btnExecuteGroupUsers = new Controls.ModernButton { Text = "Update Groups", Width = 200, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
             _btnExecuteGroupUsers.Click += async (s, e) => await ExecuteGroupUsersActionAsync();
 
             Panel pnlUserBot = new Panel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10) };
@@ -228,7 +229,7 @@ namespace Captain_EPM_Addin.UI.Forms
             _cmbTargetUser = new ComboBox { Top = 35, Left = 10, Width = 350, BackColor = ThemeManager.Dark.Surface, ForeColor = ThemeManager.Dark.TextPrimary, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10F, FontStyle.Regular), DropDownStyle = ComboBoxStyle.DropDownList };
             _cmbTargetUser.SelectedIndexChanged += (s, e) => RenderUserGroupsClb();
 
-            var btnRefreshU = new Controls.ModernButton { Text = "Refresh List", Width = 110, Height = 30, Style = Controls.ModernButton.ButtonStyle.Secondary, Left = 370, Top = 32 };
+            var btnRefreshU = new Controls.ModernButton { Text = "Refresh List", Width = 110, Height = 30, Style = UI.Controls.ModernButton.ButtonStyle.Secondary, Left = 370, Top = 32 };
             btnRefreshU.Click += async (s, e) => await LoadMasterDataAsync();
 
             Label lblInfo = new Label { Text = "Check groups to Add user. Uncheck groups to Remove user.\nDelta calculations are run on execution.", Top = 68, Left = 10, AutoSize = false, Width = 600, Height = 40, ForeColor = ThemeManager.Dark.TextSecondary };
@@ -245,7 +246,7 @@ namespace Captain_EPM_Addin.UI.Forms
             Panel pnlUserGClb = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
             pnlUserGClb.Controls.Add(_clbUserGroups);
 
-            _btnExecuteUserGroups = new Controls.ModernButton { Text = "Update Groups", Width = 250, Height = 36, Style = Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
+            _btnExecuteUserGroups = new Controls.ModernButton { Text = "Update Groups", Width = 250, Height = 36, Style = UI.Controls.ModernButton.ButtonStyle.Primary, Dock = DockStyle.Bottom };
             _btnExecuteUserGroups.Click += async (s, e) => await ExecuteUserGroupsActionAsync();
 
             Panel pnlUserGBot = new Panel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10) };
