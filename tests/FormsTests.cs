@@ -13,15 +13,6 @@ namespace Captain_EPM_Addin.Tests
 {
     public class FormsTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>
         /// The Performance Investigator button opens the form, which loads its data through
         /// PerformanceInvestigatorService on Shown and fills the event feed.
@@ -29,8 +20,7 @@ namespace Captain_EPM_Addin.Tests
         [Fact]
         public void PerformanceInvestigatorLoadsItsDataIntoTheEventFeed()
         {
-            var epm = Servers.Program.Create("epm");
-            epm.Start(FreePort());
+            var epm = Stand.Start("epm");
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try

@@ -10,15 +10,6 @@ namespace Captain_EPM_Addin.Tests
 {
     public class StartTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>
         /// The Connect button's callback opens ConnectForm; typed in like a user, it connects with
         /// Basic auth to the EPM stand-in, lists its application and OK makes both current.
@@ -26,8 +17,7 @@ namespace Captain_EPM_Addin.Tests
         [Fact]
         public void ConnectFromTheRibbonSetsSessionAndApplication()
         {
-            var epm = Servers.Program.Create("epm");
-            epm.Start(FreePort());
+            var epm = Stand.Start("epm");
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var timer = new System.Windows.Forms.Timer { Interval = 100 };

@@ -1,4 +1,44 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // The add-in keeps its session in static state (Ribbon, Globals), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Captain_EPM_Addin.Tests
+{
+    /// <summary>Starts the servers stand-in in-process on free loopback ports, and pumps the UI thread.</summary>
+    public static class Stand
+    {
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static Servers.StubServer Start(string name)
+        {
+            var server = Servers.Program.Create(name);
+            server.Start(FreePort());
+            return server;
+        }
+
+        /// <summary>Processes UI messages until the condition holds or the time runs out; returns the condition.</summary>
+        public static bool PumpUntil(Func<bool> done, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return done();
+        }
+    }
+}
