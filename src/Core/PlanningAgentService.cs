@@ -36,10 +36,10 @@ namespace Captain_EPM_Addin.Core
         /// <summary>
         /// Matches tool codes such as "[[GET_DATA]]" or "[[GET_MEMBERS: "Entity", "E1"]]". Group 1
         /// is the upper-case tool name and group 2 the optional text after the colon up to the
-        /// first ']'.
+        /// first "]]", so JSON arrays inside an MCP payload stay in the arguments.
         /// </summary>
         private static readonly Regex ToolPattern = new Regex(
-            @"\[\[([A-Z_]+)(?::\s*([^\]]+))?\]\]", 
+            @"\[\[([A-Z_]+)(?::\s*((?:[^\]]|\](?!\]))+))?\]\]", 
             RegexOptions.Compiled);
 
         public PlanningAgentService(EpmClient epmClient, LlmClient llmClient, LocalContextManager contextManager)

@@ -8,6 +8,6 @@ namespace Captain_EPM_Addin
     {
         [RibbonButton("AI", 2, "AI Assistant")]
         public void OnAiAssistant(IRibbonControl control) =>
-            Run("AI Assistant", () => ShowPane(new ChatControl(), "AI Assistant", new Size(520, 800)));
+            Run("AI Assistant", () => ShowPane(new ChatControl(), "AI Assistant", new Size(760, 800)));
     }
 }

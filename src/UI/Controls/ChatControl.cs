@@ -312,6 +312,7 @@ namespace Captain_EPM_Addin.UI.Controls
             // Plain-text data has no grid behind it. Clearing the raw grid stops the filter
             // handlers from rebuilding text from an older structured load.
             _stagedGridRaw = null; // Clear raw grid
+            _stagedData = data;
              StageExternalDataInternal(title, data);
         }
         
@@ -511,15 +512,18 @@ namespace Captain_EPM_Addin.UI.Controls
             btnAnalyzeSel.BackColor = Color.BlueViolet;
             
             // The selection handler is detached so this button now runs the staged analysis
-            // instead of restaging the current selection.
+            // instead of restaging the current selection; removing before adding keeps one
+            // analysis per click however often data is staged.
             btnAnalyzeSel.Click -= BtnAnalyzeSel_Click;
-            btnAnalyzeSel.Click += async (s, e) => await RunStagedAnalysis();
+            btnAnalyzeSel.Click -= BtnRunStaged_Click;
+            btnAnalyzeSel.Click += BtnRunStaged_Click;
             
             // Ensure careful enabling
             btnAnalyzeSel.Enabled = true;
         }
 
         private async void BtnAnalyzeSel_Click(object sender, EventArgs e) { await AnalyzeCurrentSelection(); }
+        private async void BtnRunStaged_Click(object sender, EventArgs e) { await RunStagedAnalysis(); }
         
 
         public async Task ForcePrompt(string text)
@@ -568,9 +572,9 @@ namespace Captain_EPM_Addin.UI.Controls
 
                 string filterContext = "";
                 SafeUpdate(() => {
-                    // The filter is stated in the prompt only when a real value is chosen, so the
-                    // model knows the rows are a subset.
-                    if (_cmbFilterCol.SelectedItem != null && _cmbFilterVal.SelectedItem != null && _cmbFilterVal.SelectedItem.ToString() != "-- All --")
+                    // The filter is stated in the prompt only when a real value is chosen for a
+                    // staged grid, so the model knows the rows are a subset.
+                    if (_stagedGridRaw != null && _cmbFilterCol.SelectedItem != null && _cmbFilterVal.SelectedItem != null && _cmbFilterVal.SelectedItem.ToString() != "-- All --")
                     {
                          filterContext = $"ACTIVE FILTER: {_cmbFilterCol.SelectedItem} = '{_cmbFilterVal.SelectedItem}'\n";
                     }
@@ -695,8 +699,8 @@ namespace Captain_EPM_Addin.UI.Controls
         private string GetMetadataContext()
         {
              try {
-                 // Reads the cached metadata only, so no EPM client is needed
-                 var service = new MetadataService(null);
+                 // Reads the cached metadata only; the client gives the host the sync wrote under
+                 var service = new MetadataService(Globals.ThisAddIn.GetEpmClient());
                  return service.GetCachedContext();
              } catch { return ""; }
         }

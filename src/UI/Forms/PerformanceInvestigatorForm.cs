@@ -301,7 +301,7 @@ namespace Captain_EPM_Addin.UI.Forms
                         if (meta.type === 'scatter') {
                             const item = chart.data.datasets[datasetIdx].data[dataIndex];
                             if (item && item.category && window.chrome && window.chrome.webview) {
-                                window.chrome.webview.postMessage('cmd:swimlane:' + allLabels[dataIndex] + ':' + item.category);
+                                window.chrome.webview.postMessage('cmd:swimlane:' + allLabels[item._raw.dateIndex] + ':' + item.category);
                                 return;
                             }
                         }
