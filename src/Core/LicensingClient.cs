@@ -172,6 +172,7 @@ namespace Captain_EPM_Addin.Core
         public async Task DeleteGroupAsync(int groupId)
         {
             var request = new HttpRequestMessage(HttpMethod.Delete, $"{_baseUrl}/TenantGroups/{groupId}");
+            request.Headers.Add("X-License-Key", CaptainSession.LicenseKey);
             AddAuthHeader(request);
             var response = await _client.SendAsync(request);
 

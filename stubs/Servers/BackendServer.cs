@@ -40,7 +40,7 @@ namespace Servers
             public List<object> History = new List<object>();
         }
         private class Change { public long Id; public string DatasetId, RowKey, ColKey, OldValue, NewValue, UserEmail; public DateTime ChangedAt; }
-        private class Note { public int Id; public string To, Title, Message, Type; public bool IsRead; public DateTime CreatedAt; }
+        private class Note { public int Id; public string To, Title, Message, Type, Link; public bool IsRead; public DateTime CreatedAt; }
 
         private class Call
         {
@@ -89,7 +89,7 @@ namespace Servers
             Add("GET", "analytics/{}/cellhistory", CellHistory);
             Add("POST", "scheduler/n8n/dataset", Scheduler);
             Add("GET", "approval/{}", Approval);
-            Add("GET", "notifications", c => Ok(NotesFor(c.Q("userEmail")).Where(n => !n.IsRead).OrderByDescending(n => n.Id).Select(n => new { n.Id, n.Title, n.Message, n.Type, link = "", n.IsRead, n.CreatedAt })));
+            Add("GET", "notifications", c => Ok(NotesFor(c.Q("userEmail")).Where(n => !n.IsRead).OrderByDescending(n => n.Id).Select(n => new { n.Id, n.Title, n.Message, n.Type, link = n.Link ?? "", n.IsRead, n.CreatedAt })));
             Add("POST", "notifications/{}/read", c => { var n = _notes.FirstOrDefault(x => x.Id.ToString() == c.Args[0]); if (n == null) return Err(404, "Notification not found."); n.IsRead = true; return Ok(new { message = "Marked as read." }); });
             Add("POST", "notifications/read-all", c => { var l = NotesFor(c.Q("userEmail")).Where(n => !n.IsRead).ToList(); l.ForEach(n => n.IsRead = true); return Ok(new { message = l.Count + " marked as read." }); });
         }
@@ -355,7 +355,7 @@ namespace Servers
             e.Groups = (F(c.Body, "sharedWithGroups") as JArray)?.Select(t => (int)t).ToList() ?? new List<int>();
             RecordStatus(e, old?.Description, e.CreatorEmail);
             foreach (var m in _groups.Where(g => e.Groups.Contains(g.Id)).SelectMany(g => g.Members).Select(m => _users.First(u => u.Id == m.UserId).Email).Distinct())
-                if (!Same(m, e.CreatorEmail)) Notify(m, "Data set shared: " + name, e.CreatorEmail + " shared the data set '" + name + "' with you.", "dataset");
+                if (!Same(m, e.CreatorEmail)) Notify(m, "Data set shared: " + name, e.CreatorEmail + " shared the data set '" + name + "' with you.", "dataset", BaseUrl + "/api/dashboard/" + e.Id);
             return Ok(new { datasetId = e.Id, points = e.Points.Count });
         }
 
@@ -458,9 +458,9 @@ namespace Servers
 
         // ---------------- notifications ----------------
 
-        private void Notify(string to, string title, string message, string type)
+        private void Notify(string to, string title, string message, string type, string link = null)
         {
-            if (!string.IsNullOrEmpty(to)) _notes.Add(new Note { Id = ++_seq, To = to, Title = title, Message = message, Type = type, CreatedAt = DateTime.UtcNow });
+            if (!string.IsNullOrEmpty(to)) _notes.Add(new Note { Id = ++_seq, To = to, Title = title, Message = message, Type = type, Link = link, CreatedAt = DateTime.UtcNow });
         }
 
         private IEnumerable<Note> NotesFor(string user) => string.IsNullOrEmpty(user) ? _notes : _notes.Where(n => Same(n.To, user));

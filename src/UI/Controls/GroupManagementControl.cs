@@ -404,9 +404,43 @@ namespace Captain_EPM_Addin.UI.Controls
             }
         }
 
+        private async void btnAddMember_Click(object sender, EventArgs e)
+        {
+            if (lstGroups.SelectedItems.Count == 0) return;
+            var group = (TenantGroupDto)lstGroups.SelectedItems[0].Tag;
+
+            using (var dlg = new Captain_EPM_Addin.UI.Forms.UserSelectionDialog(_cachedUsers, "Add to group '" + group.Name + "':"))
+            {
+                if (dlg.ShowDialog() != DialogResult.OK || dlg.SelectedEmail == null) return;
+                try
+                {
+                    await _client.AddMemberAsync(group.Id, dlg.SelectedEmail, "Viewer");
+                    await LoadMembers(group.Id);
+                    await LoadGroups(Captain_EPM_Addin.Ribbon.LicenseService.CurrentLicenseKey);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Failed to add member: " + ex.Message);
+                }
+            }
+        }
+
         private async void btnRemoveMember_Click(object sender, EventArgs e)
         {
             if (lstGroups.SelectedItems.Count == 0 || lstMembers.SelectedItems.Count == 0) return;
+            var group = (TenantGroupDto)lstGroups.SelectedItems[0].Tag;
+            var member = (GroupMemberDto)lstMembers.SelectedItems[0].Tag;
+
+            try
+            {
+                await _client.RemoveMemberAsync(group.Id, member.UserId);
+                await LoadMembers(group.Id);
+                await LoadGroups(Captain_EPM_Addin.Ribbon.LicenseService.CurrentLicenseKey);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to remove member: " + ex.Message);
+            }
         }
         #region Windows Form Designer generated code
 
@@ -640,6 +674,16 @@ namespace Captain_EPM_Addin.UI.Controls
 
             this.panelMembersActions.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.panelMembersActions.Height = 40;
+            this.panelMembersActions.Controls.Add(this.btnAddMember);
+            this.panelMembersActions.Controls.Add(this.btnRemoveMember);
+
+            this.btnAddMember.Text = "Add Member"; this.btnAddMember.Location = new System.Drawing.Point(5, 8); this.btnAddMember.Size = new System.Drawing.Size(100, 25);
+            this.btnAddMember.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnAddMember.Click += new System.EventHandler(this.btnAddMember_Click);
+
+            this.btnRemoveMember.Text = "Remove Member"; this.btnRemoveMember.Location = new System.Drawing.Point(115, 8); this.btnRemoveMember.Size = new System.Drawing.Size(100, 25);
+            this.btnRemoveMember.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnRemoveMember.Click += new System.EventHandler(this.btnRemoveMember_Click);
 
             // GroupManagementControl
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
