@@ -88,14 +88,13 @@ namespace Captain_EPM_Addin.Core
             if (_conversationHistory == null) return;
 
             // Replace or add the grid context.
-            // If the last message already had grid context, we update it.
-            if (_conversationHistory.Count > 0 && 
-                _conversationHistory.Last().Content != null && 
-                _conversationHistory.Last().Content.StartsWith("[BACKGROUND GRID CONTEXT]"))
+            // If a message already had grid context, we update it.
+            var existing = _conversationHistory.FirstOrDefault(m => m.Content != null && m.Content.StartsWith("[BACKGROUND GRID CONTEXT]"));
+            if (existing != null)
             {
-                // When the last message already holds grid context, its text is replaced in place.
-                // The assistant acknowledgement that came before it is not added again.
-                _conversationHistory.Last().Content = "[BACKGROUND GRID CONTEXT]\nProvide analysis exclusively based on this extracted data snapshot when requested by the user:\n" + context + "\n[END CONTEXT]";
+                // An earlier grid context has its text replaced in place, so its assistant
+                // acknowledgement is not added again.
+                existing.Content = "[BACKGROUND GRID CONTEXT]\nProvide analysis exclusively based on this extracted data snapshot when requested by the user:\n" + context + "\n[END CONTEXT]";
             }
             else
             {
@@ -531,7 +530,9 @@ namespace Captain_EPM_Addin.Core
                     _modelName,
                     _conversationHistory,
                     systemPrompt,
-                    RequiresTools(userMessage) ? toolDefs : null,
+                    // Tools also go with a short message when the history holds tool blocks,
+                    // which the API accepts only alongside tool definitions.
+                    RequiresTools(userMessage) || _conversationHistory.Any(m => m.ContentBlocks?.Any(b => b.Type == "tool_use") == true) ? toolDefs : null,
                     4096
                 );
 
@@ -918,8 +919,9 @@ namespace Captain_EPM_Addin.Core
             if (_conversationHistory.Count <= MAX_HISTORY_MESSAGES) return;
             
             var trimmed = new List<ChatMessage>();
-            // Keep first 2 messages (initial context/greeting)
-            var start = _conversationHistory.Take(2).ToList();
+            // Keep first 2 messages (initial context/greeting), less a tool call whose result
+            // is cut off, and below, less a tool result whose call is cut off.
+            var start = _conversationHistory.Take(2).TakeWhile(m => m.ContentBlocks?.Any(b => b.Type == "tool_use") != true).ToList();
             trimmed.AddRange(start);
             
             // Add placeholder
@@ -927,7 +929,7 @@ namespace Captain_EPM_Addin.Core
             trimmed.Add(new ChatMessage { Role = "system", Content = $"[{removedCount} earlier messages omitted for brevity]" });
             
             // Keep last ones
-            var end = _conversationHistory.Skip(_conversationHistory.Count - 37).ToList();
+            var end = _conversationHistory.Skip(_conversationHistory.Count - 37).SkipWhile(m => m.ContentBlocks?.Any(b => b.Type == "tool_result") == true).ToList();
             trimmed.AddRange(end);
             
             // Swaps in a new list, so references taken earlier from GetHistory keep pointing at

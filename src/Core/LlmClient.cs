@@ -511,8 +511,9 @@ namespace Captain_EPM_Addin.Core
                         if (roleToUse == lastRole && messages.Count > 0)
                         {
                             var lastMsg = messages.Last as JObject;
-                            // If the previous message holds plain string content rather than an
-                            // array, the new blocks are not appended and are dropped.
+                            // Plain string content becomes a text block first, so the new blocks
+                            // (an image, a tool result) are appended rather than dropped.
+                            if (lastMsg?["content"] is JValue text) lastMsg["content"] = new JArray(new JObject { ["type"] = "text", ["text"] = text });
                             if (lastMsg != null && lastMsg["content"] is JArray lastContent)
                             {
                                 foreach (var item in content) lastContent.Add(item);

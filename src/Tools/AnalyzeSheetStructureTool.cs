@@ -106,9 +106,9 @@ namespace Captain_EPM_Addin.Tools
                     {
                         // Releasing the COM references in reverse order of acquisition keeps Excel
                         // from staying alive through leftover references.
-                        if(used != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(used);
-                        if(ws != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ws);
-                        if(wb != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
+                        if(used != null) Marshal.ReleaseComObject(used);
+                        if(ws != null) Marshal.ReleaseComObject(ws);
+                        if(wb != null) Marshal.ReleaseComObject(wb);
                     }
                 });
                 return result;

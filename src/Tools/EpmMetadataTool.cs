@@ -29,8 +29,7 @@ namespace Captain_EPM_Addin.Tools
         private readonly Captain_EPM_Addin.Core.EpmClient _client;
 
         /// <summary>
-        /// The client is optional and only handed to MetadataService to find the cache path; online
-        /// calls use Ribbon.CurrentSession instead.
+        /// The client is optional and not used for calls; online calls use Ribbon.CurrentSession.
         /// </summary>
         public EpmMetadataTool(Captain_EPM_Addin.Core.EpmClient client = null)
         {
@@ -74,8 +73,8 @@ namespace Captain_EPM_Addin.Tools
             JObject metadata = null;
             if (!string.IsNullOrEmpty(appName))
             {
-                var metaService = new MetadataService(_client);
-                string cachePath = metaService.GetCachePath(appName);
+                // The file epm_sync_metadata writes.
+                string cachePath = AppPathManager.AppDataPath($"metadata_{appName}.json");
                 if (File.Exists(cachePath))
                 {
                     // A missing or unreadable cache leaves metadata null, which sends each action

@@ -242,10 +242,10 @@ namespace Captain_EPM_Addin.Tools
                 }
 
                 // --- 3. Save ---
-                var svc = new MetadataService(Ribbon.CurrentSession ?? _client);
-                // Uses the same MetadataService cache path as online sync, so either source
-                // overwrites the other's cache for that app.
-                string cachePath = svc.GetCachePath(appName);
+                // The same file as online sync (the one epm_metadata and the chat's EPM context
+                // read), so either source overwrites the other's cache for that app. MetadataService
+                // keeps its own format in a file of its own.
+                string cachePath = AppPathManager.AppDataPath($"metadata_{appName}.json");
                 
                 Directory.CreateDirectory(Path.GetDirectoryName(cachePath));
                 File.WriteAllText(cachePath, metadata.ToString(Newtonsoft.Json.Formatting.Indented));
@@ -459,9 +459,8 @@ namespace Captain_EPM_Addin.Tools
                 }
                 catch(Exception ex) { log.AppendLine($" Failed: {ex.Message}: {ex.Message}"); }
 
-                // 3. Save - use MetadataService for consistent location
-                var svc = new MetadataService(client);
-                string cachePath = svc.GetCachePath(appName);
+                // 3. Save - the same location as the snapshot sync
+                string cachePath = AppPathManager.AppDataPath($"metadata_{appName}.json");
                 Directory.CreateDirectory(Path.GetDirectoryName(cachePath));
                 File.WriteAllText(cachePath, metadata.ToString(Newtonsoft.Json.Formatting.Indented));
                 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -143,9 +144,11 @@ if __name__ == '__main__':
             bool writeToSheet = args.write_to_sheet != null ? (bool)args.write_to_sheet : true;
 
             var dataTool = new ReadGridDataTool();
-            var readArgs = new { range_address = rangeAddr, mode = "values" };
-            string dataJson = await dataTool.ExecuteAsync(JsonConvert.SerializeObject(readArgs));
-            dynamic data = JsonConvert.DeserializeObject(dataJson);
+            var readArgs = new { address = rangeAddr, read_mode = "values" };
+            string dataTsv = await dataTool.ExecuteAsync(JsonConvert.SerializeObject(readArgs));
+            // read_grid_data answers with TSV under a "# Data from" line; its rows become the
+            // 2-D array the script takes.
+            var data = dataTsv.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')).ToArray();
 
             var input = new { values = data, periods = periods };
 

@@ -149,8 +149,8 @@ namespace Captain_EPM_Addin.Tools
                     {
                         // Only the range and sheet are released. The Application object stays in
                         // use by the add-in.
-                        if (range != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(range);
-                        if (ws != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ws);
+                        if (range != null) Marshal.ReleaseComObject(range);
+                        if (ws != null) Marshal.ReleaseComObject(ws);
                     }
                 });
 

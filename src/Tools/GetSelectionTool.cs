@@ -100,8 +100,8 @@ namespace Captain_EPM_Addin.Tools
                     }
                     finally
                     {
-                        if (sheet != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(sheet);
-                        if (sel != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(sel);
+                        if (sheet != null) Marshal.ReleaseComObject(sheet);
+                        if (sel != null) Marshal.ReleaseComObject(sel);
                     }
                 });
                 // Stays null if the UI-thread work throws before assignment, since there is no

@@ -100,11 +100,14 @@ if __name__ == '__main__':
             var reader = new ReadGridDataTool();
             // Both ranges go through the same reader, one after the other, and only their values
             // are requested.
-            string srcJson = await reader.ExecuteAsync(JsonConvert.SerializeObject(new { range = sourceRange, include = "values" }));
-            string tgtJson = await reader.ExecuteAsync(JsonConvert.SerializeObject(new { range = targetRange, include = "values" }));
+            string srcTsv = await reader.ExecuteAsync(JsonConvert.SerializeObject(new { address = sourceRange, read_mode = "values" }));
+            string tgtTsv = await reader.ExecuteAsync(JsonConvert.SerializeObject(new { address = targetRange, read_mode = "values" }));
 
-            var srcData = JsonConvert.DeserializeObject<dynamic>(srcJson);
-            var tgtData = JsonConvert.DeserializeObject<dynamic>(tgtJson);
+            // read_grid_data answers with TSV under a "# Data from" line; its rows become the
+            // 2-D arrays the script takes.
+            Func<string, string[][]> rows = tsv => tsv.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')).ToArray();
+            var srcData = rows(srcTsv);
+            var tgtData = rows(tgtTsv);
 
             // These property names must match the keys that the script reads: source_values,
             // target_values and key_col.

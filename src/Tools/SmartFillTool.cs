@@ -75,10 +75,10 @@ namespace Captain_EPM_Addin.Tools
                     {
                         // COM references are released in reverse order of acquisition; each one is
                         // null-checked because an exception can stop the try part early.
-                        if (fillRange != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(fillRange);
-                        if (startRange != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(startRange);
-                        if (sheet != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(sheet);
-                        if (wb != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
+                        if (fillRange != null) Marshal.ReleaseComObject(fillRange);
+                        if (startRange != null) Marshal.ReleaseComObject(startRange);
+                        if (sheet != null) Marshal.ReleaseComObject(sheet);
+                        if (wb != null) Marshal.ReleaseComObject(wb);
                     }
                 });
 

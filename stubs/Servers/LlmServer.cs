@@ -4,8 +4,9 @@
 // JSON-RPC tools/call). There is no model here: each answer is computed from the request. A tool offered and
 // named in the user's latest text (or whose description fits it) is called with arguments taken from that
 // text; tool results are summarised back; ChatService's planning prompt gets a steps plan and
-// PlanningAgentService's prompt gets its [[TOOL: args]] codes; anything else gets a short analysis of the
-// figures in the prompt. Keys are only checked for presence, as each provider rejects a missing one.
+// PlanningAgentService's prompt gets its [[TOOL: args]] codes; an image in the user's latest turn is described
+// by its format and size; anything else gets a short analysis of the figures in the prompt. Keys are only
+// checked for presence, as each provider rejects a missing one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -67,7 +68,7 @@ namespace Servers
             }
             foreach (var t in j["tools"] as JArray ?? new JArray())
                 c.Tools.Add(new Tool { Name = (string)t["name"], Description = (string)t["description"] ?? "", Schema = t["input_schema"] as JObject ?? new JObject() });
-            string err = CheckToolPairs(c);
+            string err = CheckToolPairs(c) ?? CheckImages(c);
             if (err != null) { ClaudeError(ctx, 400, "invalid_request_error", err); return; }
             c.InTokens = Tokens(body);
             var blocks = Answer(c);
@@ -110,6 +111,27 @@ namespace Servers
                 if (stray.Count > 0) return $"messages.{i}.content.0: unexpected `tool_use_id` found in `tool_result` blocks: {stray[0]}. Each `tool_result` block must have a corresponding `tool_use` block in the previous message.";
             }
             return null;
+        }
+
+        // The Messages API decodes each base64 image and refuses data that is not of the declared media type.
+        private static string CheckImages(Conv c)
+        {
+            foreach (var b in c.Msgs.SelectMany(m => m.Blocks).Where(b => (string)b["type"] == "image"))
+                if (Picture(b, out _, out _) != (string)b["source"]?["media_type"]) return $"Image does not match the provided media type {b["source"]?["media_type"]}";
+            return null;
+        }
+
+        // The media type and pixel size an image block's data holds, read from its PNG or JPEG header; null for other data.
+        private static string Picture(JObject block, out int width, out int height)
+        {
+            width = height = 0;
+            byte[] d;
+            try { d = Convert.FromBase64String((string)block["source"]?["data"] ?? ""); } catch { return null; }
+            if (d.Length > 24 && d[0] == 0x89 && d[1] == 'P') { width = d[18] << 8 | d[19]; height = d[22] << 8 | d[23]; return "image/png"; }
+            if (d.Length < 4 || d[0] != 0xFF || d[1] != 0xD8) return null;
+            for (int i = 2; i + 9 < d.Length && d[i] == 0xFF; i += 2 + (d[i + 2] << 8 | d[i + 3]))
+                if (d[i + 1] >= 0xC0 && d[i + 1] <= 0xC3) { height = d[i + 5] << 8 | d[i + 6]; width = d[i + 7] << 8 | d[i + 8]; break; }
+            return "image/jpeg";
         }
 
         private static void ClaudeError(HttpListenerContext ctx, int status, string type, string message) =>
@@ -249,6 +271,8 @@ namespace Servers
             var results = ToolResults(c);
             if (results.Count > 0) return Text(Summary(results, c.System.Contains("Do NOT mention tools")));
             string ask = c.Msgs.LastOrDefault(m => m.Role == "user")?.Text ?? "";
+            var images = c.Msgs.LastOrDefault(m => m.Role == "user")?.Blocks.Where(b => (string)b["type"] == "image").ToList() ?? new List<JObject>();
+            if (images.Count > 0) return Text(string.Join("\n", images.Select(b => { string type = Picture(b, out int w, out int h); return $"The image you sent is a {w}×{h} pixel {type} picture."; })));
             bool plan = c.System.Contains("\"steps\"") && c.System.Contains("Schema:");
             var tools = c.Tools.Count > 0 ? c.Tools : plan ? PlanTools(c.System) : CodeTools(c.System);
             var picked = Pick(tools, ask);

@@ -373,7 +373,7 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
                 
                 // Update reset date
                 System.DateTime resetDate = Captain_EPM_Addin.Core.CaptainSession.TokenResetDate;
-                TxtResetDate.Text = "";
+                TxtResetDate.Text = $"Resets {resetDate:MMM d}";
             }
             catch
             {
