@@ -92,9 +92,9 @@ namespace Captain_EPM_Addin.Tests
             return values;
         }
 
-        private Dictionary<string, (string Description, List<string> Members)> Groups() =>
-            Task.Run(() => _client.GetGroupListAsync(true)).Result.ToDictionary(g => (string)g["groupname"],
-                g => ((string)g["description"], g["members"].Select(m => (string)m["userlogin"]).ToList()));
+        /// <summary>The stand-in's groups with their members, read as SecurityService reads them (E4).</summary>
+        private Dictionary<string, SecurityService.GroupCreationRequest> Groups() =>
+            Task.Run(() => new SecurityService(_client).GetGroupListAsync()).Result.ToDictionary(g => g.groupname);
 
         /// <summary>
         /// Sync Metadata brings the snapshot; the Security Agent lists the users, analyses jdoe from
@@ -141,12 +141,12 @@ namespace Captain_EPM_Addin.Tests
             create.Rows.Add("Forecasters", "Forecast team");
             create.Rows.Add("Auditors", "");
             Run(form, "CreateGroupsAsync");
-            Assert.Equal("API Create", Groups()["Auditors"].Description);
+            Assert.Equal("API Create", Groups()["Auditors"].description);
 
             var manage = Field<DataGridView>(form, "_dgvManageGroups");
             manage.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "Auditors").Cells[1].Value = "Internal audit";
             Run(form, "UpdateDescriptionsAsync");
-            Assert.Equal("Internal audit", Groups()["Auditors"].Description);
+            Assert.Equal("Internal audit", Groups()["Auditors"].description);
 
             Field<ComboBox>(form, "_cmbTargetGroup").SelectedItem = "Forecasters";
             var users = Field<CheckedListBox>(form, "_clbGroupUsers");
@@ -165,7 +165,7 @@ namespace Captain_EPM_Addin.Tests
 
             var groups = Groups();
             Assert.False(groups.ContainsKey("Auditors"));
-            Assert.Equal(new[] { "asmith" }, groups["Forecasters"].Members);
+            Assert.Equal(new[] { "asmith" }, groups["Forecasters"].userlogin);
             Assert.Contains("Forecasters", Column("Group User Matrix", 1));
             Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, _writers.Distinct());
         }
