@@ -73,78 +73,25 @@ namespace Captain_EPM_Addin.UI.Forms
             }
         }
 
-        private Label AddLabel(string text, int top)
-        {
-            var label = new Label { Text = text, AutoSize = true, ForeColor = Color.White, Font = new Font("Segoe UI", 9F), Location = new Point(30, top) };
-            this.Controls.Add(label);
-            return label;
-        }
-
         private void InitializeComponent()
         {
             this.SuspendLayout();
 
-            AddLabel("Provider", 33);
-            cmbProvider = new ComboBox
-            {
-                Name = "cmbProvider",
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                Location = new Point(130, 30),
-                Size = new Size(280, 25)
-            };
+            DialogLayout.AddLabel(this, "Provider", 33);
+            cmbProvider = DialogLayout.AddComboBox(this, "cmbProvider", ComboBoxStyle.DropDownList, 130, 30, 280);
             // The providers SecurityHelper keeps a key for.
             cmbProvider.Items.AddRange(new object[] { "Claude", "OpenAI", "Gemini" });
-            this.Controls.Add(cmbProvider);
 
-            AddLabel("Model", 68);
-            cmbModel = new ComboBox
-            {
-                Name = "cmbModel",
-                DropDownStyle = ComboBoxStyle.DropDown,
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                Location = new Point(130, 65),
-                Size = new Size(280, 25)
-            };
-            this.Controls.Add(cmbModel);
+            DialogLayout.AddLabel(this, "Model", 68);
+            cmbModel = DialogLayout.AddComboBox(this, "cmbModel", ComboBoxStyle.DropDown, 130, 65, 280);
 
-            AddLabel("API key", 103);
-            txtApiKey = new TextBox
-            {
-                Name = "txtApiKey",
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                BorderStyle = BorderStyle.FixedSingle,
-                Location = new Point(130, 100),
-                Size = new Size(280, 25),
-                UseSystemPasswordChar = true
-            };
-            this.Controls.Add(txtApiKey);
+            DialogLayout.AddLabel(this, "API key", 103);
+            txtApiKey = DialogLayout.AddTextBox(this, "txtApiKey", 130, 100, 280);
+            txtApiKey.UseSystemPasswordChar = true;
 
-            btnSave = new Button
-            {
-                Name = "btnSave",
-                Text = "Save",
-                BackColor = Color.FromArgb(94, 234, 212),
-                FlatStyle = FlatStyle.Flat,
-                ForeColor = Color.FromArgb(10, 24, 61),
-                Font = new Font("Segoe UI", 10F, FontStyle.Bold),
-                Location = new Point(130, 140),
-                Size = new Size(100, 35),
-                UseVisualStyleBackColor = false,
-                Cursor = Cursors.Hand
-            };
-            btnSave.FlatAppearance.BorderSize = 0;
-            btnSave.Click += btnSave_Click;
-            this.Controls.Add(btnSave);
+            btnSave = DialogLayout.AddButton(this, "btnSave", "Save", 130, 140, btnSave_Click);
 
-            lblStatus = new Label { Name = "lblStatus", AutoSize = true, ForeColor = Color.FromArgb(148, 163, 184), Location = new Point(30, 190), MaximumSize = new Size(400, 0) };
-            this.Controls.Add(lblStatus);
+            lblStatus = DialogLayout.AddStatus(this, 190, 400);
 
             this.ClientSize = new Size(450, 280);
             this.MaximizeBox = false;

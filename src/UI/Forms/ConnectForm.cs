@@ -120,89 +120,34 @@ namespace Captain_EPM_Addin.UI.Forms
             this.Close();
         }
 
-        private Label AddLabel(string text, int top)
-        {
-            var label = new Label { Text = text, AutoSize = true, ForeColor = Color.White, Font = new Font("Segoe UI", 9F), Location = new Point(30, top) };
-            this.Controls.Add(label);
-            return label;
-        }
-
-        private TextBox AddTextBox(string name, int top)
-        {
-            var box = new TextBox
-            {
-                Name = name,
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                BorderStyle = BorderStyle.FixedSingle,
-                Location = new Point(140, top),
-                Size = new Size(300, 25)
-            };
-            this.Controls.Add(box);
-            return box;
-        }
-
-        private Button AddButton(string name, string text, int left, int top, EventHandler click)
-        {
-            var button = new Button
-            {
-                Name = name,
-                Text = text,
-                BackColor = Color.FromArgb(94, 234, 212),
-                FlatStyle = FlatStyle.Flat,
-                ForeColor = Color.FromArgb(10, 24, 61),
-                Font = new Font("Segoe UI", 10F, FontStyle.Bold),
-                Location = new Point(left, top),
-                Size = new Size(100, 35),
-                UseVisualStyleBackColor = false,
-                Cursor = Cursors.Hand
-            };
-            button.FlatAppearance.BorderSize = 0;
-            button.Click += click;
-            this.Controls.Add(button);
-            return button;
-        }
-
         private void InitializeComponent()
         {
             this.SuspendLayout();
 
-            AddLabel("EPM URL", 33);
-            txtUrl = AddTextBox("txtUrl", 30);
-            AddLabel("User", 68);
-            txtUser = AddTextBox("txtUser", 65);
-            AddLabel("Password", 103);
-            txtPassword = AddTextBox("txtPassword", 100);
+            DialogLayout.AddLabel(this, "EPM URL", 33);
+            txtUrl = DialogLayout.AddTextBox(this, "txtUrl", 140, 30, 300);
+            DialogLayout.AddLabel(this, "User", 68);
+            txtUser = DialogLayout.AddTextBox(this, "txtUser", 140, 65, 300);
+            DialogLayout.AddLabel(this, "Password", 103);
+            txtPassword = DialogLayout.AddTextBox(this, "txtPassword", 140, 100, 300);
             txtPassword.UseSystemPasswordChar = true;
 
             chkOAuth = new CheckBox { Name = "chkOAuth", Text = "Sign in with an OAuth device code", AutoSize = true, ForeColor = Color.White, Location = new Point(140, 135) };
             this.Controls.Add(chkOAuth);
-            AddLabel("IDCS URL", 168);
-            txtIdcsUrl = AddTextBox("txtIdcsUrl", 165);
-            AddLabel("Client ID", 203);
-            txtClientId = AddTextBox("txtClientId", 200);
+            DialogLayout.AddLabel(this, "IDCS URL", 168);
+            txtIdcsUrl = DialogLayout.AddTextBox(this, "txtIdcsUrl", 140, 165, 300);
+            DialogLayout.AddLabel(this, "Client ID", 203);
+            txtClientId = DialogLayout.AddTextBox(this, "txtClientId", 140, 200, 300);
 
-            btnConnect = AddButton("btnConnect", "Connect", 140, 240, btnConnect_Click);
+            btnConnect = DialogLayout.AddButton(this, "btnConnect", "Connect", 140, 240, btnConnect_Click);
 
-            AddLabel("Application", 293);
-            cmbApplication = new ComboBox
-            {
-                Name = "cmbApplication",
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                Location = new Point(140, 290),
-                Size = new Size(300, 25)
-            };
-            this.Controls.Add(cmbApplication);
+            DialogLayout.AddLabel(this, "Application", 293);
+            cmbApplication = DialogLayout.AddComboBox(this, "cmbApplication", ComboBoxStyle.DropDownList, 140, 290, 300);
 
-            btnOk = AddButton("btnOk", "OK", 140, 330, btnOk_Click);
+            btnOk = DialogLayout.AddButton(this, "btnOk", "OK", 140, 330, btnOk_Click);
             btnOk.Enabled = false;
 
-            lblStatus = new Label { Name = "lblStatus", AutoSize = true, ForeColor = Color.FromArgb(148, 163, 184), Location = new Point(30, 380), MaximumSize = new Size(420, 0) };
-            this.Controls.Add(lblStatus);
+            lblStatus = DialogLayout.AddStatus(this, 380, 420);
 
             this.ClientSize = new Size(480, 460);
             this.MaximizeBox = false;

@@ -109,59 +109,21 @@ namespace Captain_EPM_Addin.UI.Forms
             }
         }
 
-        private Label AddLabel(string text, int top)
-        {
-            var label = new Label { Text = text, AutoSize = true, ForeColor = Color.White, Font = new Font("Segoe UI", 9F), Location = new Point(30, top) };
-            this.Controls.Add(label);
-            return label;
-        }
-
-        private TextBox AddTextBox(string name, int top)
-        {
-            var box = new TextBox
-            {
-                Name = name,
-                BackColor = Color.FromArgb(15, 23, 42),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10F),
-                BorderStyle = BorderStyle.FixedSingle,
-                Location = new Point(150, top),
-                Size = new Size(260, 25)
-            };
-            this.Controls.Add(box);
-            return box;
-        }
-
         private void InitializeComponent()
         {
             this.SuspendLayout();
 
-            AddLabel("Email", 33);
-            txtEmail = AddTextBox("txtEmail", 30);
-            AddLabel("Password", 68);
-            txtPassword = AddTextBox("txtPassword", 65);
+            DialogLayout.AddLabel(this, "Email", 33);
+            txtEmail = DialogLayout.AddTextBox(this, "txtEmail", 150, 30, 260);
+            DialogLayout.AddLabel(this, "Password", 68);
+            txtPassword = DialogLayout.AddTextBox(this, "txtPassword", 150, 65, 260);
             txtPassword.UseSystemPasswordChar = true;
-            lblNewPassword = AddLabel("New password", 103);
-            txtNewPassword = AddTextBox("txtNewPassword", 100);
+            lblNewPassword = DialogLayout.AddLabel(this, "New password", 103);
+            txtNewPassword = DialogLayout.AddTextBox(this, "txtNewPassword", 150, 100, 260);
             txtNewPassword.UseSystemPasswordChar = true;
             lblNewPassword.Visible = txtNewPassword.Visible = false;
 
-            btnSignIn = new Button
-            {
-                Name = "btnSignIn",
-                Text = "Sign In",
-                BackColor = Color.FromArgb(94, 234, 212),
-                FlatStyle = FlatStyle.Flat,
-                ForeColor = Color.FromArgb(10, 24, 61),
-                Font = new Font("Segoe UI", 10F, FontStyle.Bold),
-                Location = new Point(150, 140),
-                Size = new Size(100, 35),
-                UseVisualStyleBackColor = false,
-                Cursor = Cursors.Hand
-            };
-            btnSignIn.FlatAppearance.BorderSize = 0;
-            btnSignIn.Click += btnSignIn_Click;
-            this.Controls.Add(btnSignIn);
+            btnSignIn = DialogLayout.AddButton(this, "btnSignIn", "Sign In", 150, 140, btnSignIn_Click);
 
             btnForgot = new Button
             {
@@ -180,8 +142,7 @@ namespace Captain_EPM_Addin.UI.Forms
             btnForgot.Click += btnForgot_Click;
             this.Controls.Add(btnForgot);
 
-            lblStatus = new Label { Name = "lblStatus", AutoSize = true, ForeColor = Color.FromArgb(148, 163, 184), Location = new Point(30, 190), MaximumSize = new Size(400, 0) };
-            this.Controls.Add(lblStatus);
+            lblStatus = DialogLayout.AddStatus(this, 190, 400);
 
             this.ClientSize = new Size(450, 300);
             this.MaximizeBox = false;
