@@ -433,7 +433,11 @@ namespace Captain_EPM_Addin.Core
                 try
                 {
                     string text = File.ReadAllText(file);
-                    if (text.IndexOf(variable, StringComparison.OrdinalIgnoreCase) >= 0)
+                    // As for forms and dashboards, XML report definitions hold the ampersand
+                    // escaped.
+                    string escapedVariable = variable.Replace("&", "&amp;");
+                    if (text.IndexOf(variable, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        text.IndexOf(escapedVariable, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         result.Add(new UsageReference
                         {

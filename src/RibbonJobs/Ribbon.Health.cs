@@ -1,4 +1,3 @@
-using Captain_EPM_Addin.UI.Controls.Wpf;
 using Captain_EPM_Addin.UI.Forms;
 using Microsoft.Office.Core;
 
@@ -7,12 +6,6 @@ namespace Captain_EPM_Addin
     public partial class Ribbon
     {
         [RibbonButton("Admin", 6, "Health")]
-        public void OnHealth(IRibbonControl control) => Run("Health", () =>
-        {
-            var client = RequireSession();
-            var view = new HealthDashboardView();
-            view.Initialize(client);
-            new WpfHostForm(view, "EPM Health", 900, 650).Show();
-        });
+        public void OnHealth(IRibbonControl control) => Run("Health", () => new HealthForm(RequireSession()).Show());
     }
 }

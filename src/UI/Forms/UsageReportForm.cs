@@ -111,6 +111,9 @@ namespace Captain_EPM_Addin.UI.Forms
 
             this.AddBodyControl(header);
             this.AddBodyControl(container);
+            // Docking runs in reverse z-order: brought to front, the grid fills what the header
+            // leaves instead of lying under it (which hid the column headers and first row).
+            container.BringToFront();
         }
         
         private void LoadResults()

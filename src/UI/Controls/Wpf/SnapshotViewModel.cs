@@ -299,8 +299,22 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
         private async Task DeleteSnapshot()
         {
             if (SelectedSnapshot == null || _client == null) return;
-            StatusMessage = "Delete not fully implemented in ID L35";
-            await Task.Delay(500);
+            IsBusy = true;
+            StatusMessage = $"Deleting {SelectedSnapshot.Name}...";
+            try
+            {
+                await _client.DeleteFileAsync(SelectedSnapshot.Name);
+                StatusMessage = "Delete successful.";
+                await LoadSnapshots();
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = $"Delete failed: {ex.Message}";
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
         
         private async Task LoadOciBackups()
