@@ -66,7 +66,8 @@ namespace Captain_EPM_Addin.Core
                         // Parse workflow from description
                         string status, reviewer, extractedOwner, cleanDescription;
                         // Both parsers read the same raw description. Status, reviewer and owner
-                        // come from the workflow tags, and cleanDescription is what gets stored.
+                        // come from the workflow tags; the raw description is stored, so a later
+                        // save (properties, status change) parses the tags again and keeps them.
                         ParseWorkflowTags(rawDescription, out status, out reviewer, out extractedOwner, out cleanDescription);
                         
                         // Extract data type if embedded
@@ -87,7 +88,7 @@ namespace Captain_EPM_Addin.Core
                             CreatorEmail = Convert.ToString(item.creatorEmail ?? item.CreatorEmail ?? item.createdBy ?? item.CreatedBy) ?? "",
                             IsPublic = item.isPublic ?? item.IsPublic ?? false,
                             DataType = dataType,
-                            Description = cleanDescription,  // Use clean description
+                            Description = rawDescription,
                             DimensionList = dims,
                             DatasetId = Convert.ToString(item.datasetId ?? item.DatasetId),
                             DatasetName = Convert.ToString(item.datasetName ?? item.DatasetName),

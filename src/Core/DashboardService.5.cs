@@ -297,7 +297,7 @@ namespace Captain_EPM_Addin.Core
             
             var newStatus = status;
             var updatedReviewer = reviewer;
-            var user = Ribbon.CurrentSession?.Username ?? "Unknown";
+            var user = Ribbon.GetCurrentUserIdentity();
             
             string histLog = "";
             // The log entry is appended to the description text, so each commented action makes
@@ -335,9 +335,9 @@ namespace Captain_EPM_Addin.Core
         {
              using (var client = new HttpClient())
              {
-                 // Email precedence: _userEmail, then the session username, then
-                 // CaptainSession.Email.
-                 var emailToUse = !string.IsNullOrEmpty(_userEmail) ? _userEmail : Ribbon.CurrentSession?.Username;
+                 // Email precedence: _userEmail, then CaptainSession.Email, then the session
+                 // username (the identity the workflow tags hold).
+                 var emailToUse = !string.IsNullOrEmpty(_userEmail) ? _userEmail : Ribbon.GetCurrentUserIdentity();
                  if (string.IsNullOrEmpty(emailToUse) && CaptainSession.IsLoggedIn && !string.IsNullOrEmpty(CaptainSession.Email)) {
                      emailToUse = CaptainSession.Email;
                  }

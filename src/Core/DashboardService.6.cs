@@ -98,6 +98,9 @@ namespace Captain_EPM_Addin.Core
                 try
                 {
                     Excel.Worksheet ws = (Excel.Worksheet)Globals.ThisAddIn.Application.ActiveSheet;
+                    // A sheet an earlier import protected (no password) is unprotected first;
+                    // the formatting below protects it again.
+                    ws.Unprotect();
                     // Clears values and formats of the whole sheet, so anything already on the
                     // active sheet is lost before the new grid is written.
                     ws.Cells.Clear();

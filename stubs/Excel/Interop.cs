@@ -70,6 +70,7 @@ namespace Microsoft.Office.Interop.Excel
             object AllowFormattingRows = null, object AllowInsertingColumns = null, object AllowInsertingRows = null,
             object AllowInsertingHyperlinks = null, object AllowDeletingColumns = null, object AllowDeletingRows = null,
             object AllowSorting = null, object AllowFiltering = null, object AllowUsingPivotTables = null);
+        void Unprotect(object Password = null);
     }
 
     public interface Range : IEnumerable

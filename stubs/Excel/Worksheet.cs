@@ -18,6 +18,7 @@ namespace ExcelStandIn
         internal readonly Dictionary<int, double> Heights = new Dictionary<int, double>();
         internal readonly List<Area> Merges = new List<Area>();
         internal bool Protected, UserInterfaceOnly;
+        private string _password;
         internal Area Selected = new Area(1, 1, 1, 1);
         internal int ActiveRow = 1, ActiveColumn = 1;
         private readonly ExcelCustomProperties _properties = new ExcelCustomProperties();
@@ -81,6 +82,15 @@ namespace ExcelStandIn
         {
             Protected = A1.IsMissing(Contents) || Convert.ToBoolean(Contents);
             this.UserInterfaceOnly = !A1.IsMissing(UserInterfaceOnly) && Convert.ToBoolean(UserInterfaceOnly);
+            _password = A1.IsMissing(Password) ? "" : Convert.ToString(Password);
+        }
+
+        /// <summary>Lifts the protection; a sheet protected with a password needs the same one.</summary>
+        public void Unprotect(object Password = null)
+        {
+            if (Protected && (A1.IsMissing(Password) ? "" : Convert.ToString(Password)) != _password)
+                throw A1.Fail("The password you supplied is not correct.");
+            Protected = false;
         }
 
         /// <summary>For the host's grid: every cell holding something, with its value (as Value2 gives it) and its displayed text.</summary>

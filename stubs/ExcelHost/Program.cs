@@ -190,7 +190,9 @@ namespace ExcelHost
             object value = string.IsNullOrEmpty(text) ? null
                 : double.TryParse(text, out double d) ? (object)d : text;
             var ws = (Excel.Worksheet)_app.ActiveSheet;
-            ws.Cells[row + 1, col + 1].Value2 = value;
+            // Excel refuses a typed edit of a locked cell on a protected sheet with a message.
+            try { ws.Cells[row + 1, col + 1].Value2 = value; }
+            catch (System.Runtime.InteropServices.COMException ex) { MessageBox.Show(ex.Message, "Microsoft Excel"); }
         }
     }
 }

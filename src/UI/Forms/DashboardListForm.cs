@@ -722,9 +722,9 @@ namespace Captain_EPM_Addin.UI.Forms
             var item = grid.SelectedRows[0].DataBoundItem as DashboardDto;
             if (item == null) return;
 
-            // The identity here is the Ribbon session username only, unlike LoadData, which
-            // prefers the session email.
-            string currentUser = Ribbon.CurrentSession?.Username ?? "";
+            // The same identity as LoadData: the Captain email first, then the EPM username, as
+            // Owner, Creator and Reviewer hold Captain emails.
+            string currentUser = Ribbon.GetCurrentUserIdentity();
             // A missing status counts as Draft, so Submit can be offered.
             string status = item.Status ?? "Draft";
             string owner = item.Owner; // Maintainer

@@ -283,7 +283,7 @@ namespace Captain_EPM_Addin.UI.Forms
         /// </summary>
         private void PopulateData()
         {
-            txtEmail.Text = _dataset.NotificationEmail ?? CaptainSession.Email ?? "";
+            txtEmail.Text = string.IsNullOrEmpty(_dataset.NotificationEmail) ? CaptainSession.Email ?? "" : _dataset.NotificationEmail;
             
             // Restore the recurrence settings from the saved cron expression
             if (!string.IsNullOrEmpty(_dataset.ScheduleCron))
@@ -402,9 +402,10 @@ namespace Captain_EPM_Addin.UI.Forms
                     _dataset.NotificationEmail = txtEmail.Text.Trim();
 
                     // The local record is written only after the automation service accepted the
-                    // schedule. If this call throws, the error is shown even though the remote
+                    // schedule. If this call fails, the error is shown even though the remote
                     // schedule already exists.
-                    await _dashboardService.SetDatasetScheduleAsync(_dataset.Id, true, _dataset.ScheduleCron, _dataset.NotificationEmail);
+                    if (!await _dashboardService.SetDatasetScheduleAsync(_dataset.Id, true, _dataset.ScheduleCron, _dataset.NotificationEmail))
+                        throw new Exception("The schedule was not saved on the data set.");
                     MessageBox.Show("Schedule created successfully in n8n!", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     this.DialogResult = DialogResult.OK;
                     this.Close();
@@ -427,7 +428,7 @@ namespace Captain_EPM_Addin.UI.Forms
 
         /// <summary>
         /// Nothing happens unless the user confirms. The remote schedule is disabled first; the
-        /// local fields and record are cleared only after that call completes without throwing.
+        /// local fields and record are cleared only after that call succeeds.
         /// </summary>
         private async void BtnDisable_Click(object sender, EventArgs e)
         {
@@ -437,13 +438,15 @@ namespace Captain_EPM_Addin.UI.Forms
                 btnSave.Enabled = false;
                 try
                 {
-                    await _n8nService.DisableScheduleAsync(_dataset);
+                    if (!await _n8nService.DisableScheduleAsync(_dataset))
+                        throw new Exception("the scheduler did not accept the request.");
 
                     _dataset.IsScheduled = false;
                     _dataset.ScheduleWebhookUrl = "";
                     _dataset.ScheduleCron = "";
 
-                    await _dashboardService.SetDatasetScheduleAsync(_dataset.Id, false, "", "");
+                    if (!await _dashboardService.SetDatasetScheduleAsync(_dataset.Id, false, "", ""))
+                        throw new Exception("the data set's schedule was not cleared.");
                     MessageBox.Show("Schedule disabled.", "Info");
                     this.DialogResult = DialogResult.OK;
                     this.Close();

@@ -1,0 +1,194 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Captain_EPM_Addin.Core;
+using Captain_EPM_Addin.UI.Forms;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace Captain_EPM_Addin.Tests
+{
+    /// <summary>
+    /// The data set jobs of the Data Sets ribbon group, against the backend stand-in, signed in as
+    /// its demo account, on a workbook of the Excel stand-in holding a small fact block and a grid.
+    /// </summary>
+    public class DatasetTests : IDisposable
+    {
+        private readonly Servers.StubServer _backend = Stand.Start("backend");
+        private readonly Excel.Application _app = new ExcelStandIn.ExcelApplication();
+        private readonly string _savedUrl = AppConfig.ServerUrl;
+        private readonly DashboardService _service = new DashboardService();
+
+        public DatasetTests()
+        {
+            AppConfig.ServerUrl = _backend.BaseUrl;
+            Ribbon.CurrentSession = null;
+            Globals.ThisAddIn = new ThisAddIn { Application = _app };
+            var login = new LicensingClient(null).LoginAsync("demo@captain.local", "Welcome1").Result;
+            CaptainSession.Login(login.User);
+            Ribbon.CurrentTenantId = CaptainSession.TenantId;
+            var ws = (Excel.Worksheet)_app.ActiveSheet;
+            object[,] facts = { { "Account", "Entity", "Period", "Value" }, { "Sales", "East", "Jan", 100.0 }, { "Sales", "West", "Jan", 200.0 }, { "Sales", "East", "Feb", 150.0 } };
+            object[,] grid = { { "Product", "Q1", "Q2" }, { "Bikes", 10.0, 20.0 }, { "Cars", 30.0, 40.0 } };
+            ws.Range["A1:D4"].Value2 = facts;
+            ws.Range["F1:H3"].Value2 = grid;
+        }
+
+        public void Dispose()
+        {
+            CaptainSession.Logout();
+            Ribbon.CurrentTenantId = null;
+            Globals.ThisAddIn = null;
+            AppConfig.ServerUrl = _savedUrl;
+            _backend.Stop();
+        }
+
+        private Excel.Range Block(string address) => ((Excel.Worksheet)_app.ActiveSheet).Range[address];
+
+        private async Task<DashboardDto> PublishAsync(string name, string address, string type)
+        {
+            string id = await _service.PublishDatasetFromExcelAsync(Block(address), name, "test", CaptainSession.Email, type);
+            return (await _service.GetMyDashboardsAsync()).Single(d => d.Id == id);
+        }
+
+        [Fact]
+        public async Task PublishSelectionStoresFactsAndGrid()
+        {
+            var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
+
+            Assert.Equal(new[] { "fact", "grid" }, new[] { facts.StorageType, grid.StorageType });
+            Assert.Equal(new[] { "Account", "Entity", "Period" }, facts.DimensionList);
+            await Assert.ThrowsAsync<Exception>(() => _service.PublishDatasetFromExcelAsync(Block("B1:C4"), "Names", "", CaptainSession.Email, "EPM"));
+        }
+
+        [Fact]
+        public async Task MyDataSetsListShowsStatusOwnerAndSubmitForTheCreator()
+        {
+            await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            await PublishAsync("Product Grid", "F1:H3", "Excel");
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                new Ribbon().OnMyDatasets(null);
+                var form = Application.OpenForms.OfType<DashboardListForm>().Single();
+                var grid = FindGrid(form);
+                Assert.True(Stand.PumpUntil(() => grid.Rows.Count == 2));
+                var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "Sales Facts");
+                row.Selected = true;
+                var shown = new[] { row.Cells[4].Value, row.Cells[5].Value, FindButton(form, "Submit").Visible };
+                form.Close();
+
+                Assert.Equal(new object[] { "Draft", "demo@captain.local", true }, shown);
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        private static DataGridView FindGrid(Control c) => c as DataGridView ?? c.Controls.Cast<Control>().Select(FindGrid).FirstOrDefault(g => g != null);
+        private static Control FindButton(Control c, string text) => c.Text == text && c is UI.Controls.ModernButton ? c : c.Controls.Cast<Control>().Select(x => FindButton(x, text)).FirstOrDefault(b => b != null);
+
+        [Fact]
+        public async Task ImportWritesFactsPivotedThenReimportsTheGridIntoTheProtectedSheet()
+        {
+            var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
+
+            await _service.ImportDatasetToExcelAsync(facts);
+            var sheet = (Excel.Worksheet)_app.ActiveSheet;
+            Assert.StartsWith("Imported_", sheet.Name);
+            Assert.Equal(150.0, sheet.Range["D2"].Value2); // Sales, East: Jan 100, Feb 150
+            Assert.Equal(facts.Id, DrillStateManager.ReadState(sheet).DatasetId);
+
+            await _service.ImportDatasetToExcelAsync(grid);
+            Assert.Equal("Bikes", sheet.Range["A2"].Value2);
+            Assert.Equal(grid.Id, DrillStateManager.ReadState(sheet).DatasetId);
+        }
+
+        [Fact]
+        public async Task PropertiesKeepTheWorkflowTagsAndDeleteRemovesTheDataSet()
+        {
+            var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            await _service.ChangeStatusAsync(facts.Id, "Submit", facts.Description, "demo@captain.local", "please check");
+            facts = (await _service.GetMyDashboardsAsync()).Single();
+
+            await _service.UpdateMetadataAsync(facts.Id, facts.Description, "demo@captain.local", "demo@captain.local");
+            var saved = (await _service.GetMyDashboardsAsync()).Single();
+            Assert.Equal(new[] { "Submitted", "EPM", "demo@captain.local" }, new[] { saved.Status, saved.DataType, saved.Owner });
+
+            await _service.DeleteDatasetAsync(saved.DatasetId ?? saved.Id, saved.CreatorEmail);
+            Assert.Empty(await _service.GetMyDashboardsAsync());
+        }
+
+        [Fact]
+        public async Task SubmitRejectApproveAreRecordedForTheSignedInUser()
+        {
+            var item = await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            foreach (var action in new[] { "Submit", "Reject", "Submit", "Approve" })
+            {
+                await _service.ChangeStatusAsync(item.Id, action, item.Description, action == "Submit" ? "demo@captain.local" : null, action + " note");
+                item = (await _service.GetMyDashboardsAsync()).Single();
+            }
+
+            var approval = await new HttpClient().GetStringAsync($"{_backend.BaseUrl}/api/approval/{item.Id}");
+            Assert.Equal("Approved", item.Status);
+            Assert.Contains("\"actorEmail\":\"demo@captain.local\",\"action\":\"Rejected\"", approval);
+        }
+
+        [Fact]
+        public async Task ScheduleIsSetAndCancelledAndAFailedCallSaysSo()
+        {
+            var item = await PublishAsync("Sales Facts", "A1:D4", "EPM");
+            var n8n = new N8nIntegrationService();
+
+            Assert.True(await n8n.ScheduleDatasetAsync(item, "30 14 * * 3", "demo@captain.local"));
+            Assert.True(await _service.SetDatasetScheduleAsync(item.Id, true, "30 14 * * 3", "demo@captain.local"));
+            Assert.Equal("30 14 * * 3", (await _service.GetMyDashboardsAsync()).Single(d => d.IsScheduled).ScheduleCron);
+            Assert.True(await n8n.DisableScheduleAsync(item));
+            Assert.False((await _service.GetMyDashboardsAsync()).Single().IsScheduled);
+
+            await _service.DeleteDatasetAsync(item.Id, item.CreatorEmail);
+            Assert.False(await n8n.DisableScheduleAsync(item));
+            Assert.False(await _service.SetDatasetScheduleAsync(item.Id, false, "", ""));
+        }
+
+        [Fact]
+        public async Task ExportJobBecomesADataSet()
+        {
+            var epm = Stand.Start("epm");
+            try
+            {
+                var client = new EpmClient(epm.BaseUrl, "admin", "Welcome1");
+                var jobs = new JobService(client);
+                var export = (await jobs.GetJobDefinitionsAsync("Vision")).First(j => j.JobType == "EXPORT_DATA");
+
+                await new AnalyticsService(jobs, client, new MetadataService(client)).RunExportAndLoadAsync("Vision", export.JobName, "Plan Export", "", false);
+
+                var item = (await _service.GetMyDashboardsAsync()).Single();
+                Assert.Equal("Plan Export", item.Title);
+                Assert.NotEmpty(item.DimensionList);
+            }
+            finally { epm.Stop(); }
+        }
+
+        [Fact]
+        public async Task EditsOnAnImportedSheetAreSentAndReadBack()
+        {
+            var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
+            await _service.ImportDatasetToExcelAsync(grid);
+            Globals.ThisAddIn.Startup();
+            var sheet = (Excel.Worksheet)_app.ActiveSheet;
+
+            sheet.Range["B2"].Select();
+            sheet.Range["B2"].Value2 = 12.0;
+            await CellChangeTracker.FlushAsync();
+
+            var history = await CellChangeTracker.GetCellHistoryAsync(grid.Id, "Bikes", "Q1");
+            Assert.Equal("12", history.Single().Value);
+            Assert.Equal("demo@captain.local", history.Single().User);
+        }
+    }
+}
