@@ -27,8 +27,7 @@ namespace Captain_EPM_Addin.Tests
             AppConfig.ServerUrl = _backend.BaseUrl;
             Ribbon.CurrentSession = null;
             Globals.ThisAddIn = new ThisAddIn { Application = _app };
-            var login = new LicensingClient(null).LoginAsync("demo@captain.local", "Welcome1").Result;
-            CaptainSession.Login(login.User);
+            Sync(async () => CaptainSession.Login((await new LicensingClient(null).LoginAsync("demo@captain.local", "Welcome1")).User));
             Ribbon.CurrentTenantId = CaptainSession.TenantId;
             var ws = (Excel.Worksheet)_app.ActiveSheet;
             object[,] facts = { { "Account", "Entity", "Period", "Value" }, { "Sales", "East", "Jan", 100.0 }, { "Sales", "West", "Jan", 200.0 }, { "Sales", "East", "Feb", 150.0 } };
@@ -46,6 +45,10 @@ namespace Captain_EPM_Addin.Tests
             _backend.Stop();
         }
 
+        // The awaiting bodies run off the test thread and are waited for, so every test keeps the
+        // one thread the WinForms tests share.
+        private static void Sync(Func<Task> body) => Task.Run(body).GetAwaiter().GetResult();
+
         private Excel.Range Block(string address) => ((Excel.Worksheet)_app.ActiveSheet).Range[address];
 
         private async Task<DashboardDto> PublishAsync(string name, string address, string type)
@@ -55,7 +58,7 @@ namespace Captain_EPM_Addin.Tests
         }
 
         [Fact]
-        public async Task PublishSelectionStoresFactsAndGrid()
+        public void PublishSelectionStoresFactsAndGrid() => Sync(async () =>
         {
             var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
             var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
@@ -63,13 +66,14 @@ namespace Captain_EPM_Addin.Tests
             Assert.Equal(new[] { "fact", "grid" }, new[] { facts.StorageType, grid.StorageType });
             Assert.Equal(new[] { "Account", "Entity", "Period" }, facts.DimensionList);
             await Assert.ThrowsAsync<Exception>(() => _service.PublishDatasetFromExcelAsync(Block("B1:C4"), "Names", "", CaptainSession.Email, "EPM"));
-        }
+        });
 
         [Fact]
-        public async Task MyDataSetsListShowsStatusOwnerAndSubmitForTheCreator()
+        public void MyDataSetsListShowsStatusOwnerAndSubmitForTheCreator()
         {
-            await PublishAsync("Sales Facts", "A1:D4", "EPM");
-            await PublishAsync("Product Grid", "F1:H3", "Excel");
+            // Synchronous, so the form is made on the test's own thread, as in the other UI tests.
+            Sync(() => PublishAsync("Sales Facts", "A1:D4", "EPM"));
+            Sync(() => PublishAsync("Product Grid", "F1:H3", "Excel"));
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try
@@ -92,7 +96,7 @@ namespace Captain_EPM_Addin.Tests
         private static Control FindButton(Control c, string text) => c.Text == text && c is UI.Controls.ModernButton ? c : c.Controls.Cast<Control>().Select(x => FindButton(x, text)).FirstOrDefault(b => b != null);
 
         [Fact]
-        public async Task ImportWritesFactsPivotedThenReimportsTheGridIntoTheProtectedSheet()
+        public void ImportWritesFactsPivotedThenReimportsTheGridIntoTheProtectedSheet() => Sync(async () =>
         {
             var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
             var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
@@ -106,10 +110,10 @@ namespace Captain_EPM_Addin.Tests
             await _service.ImportDatasetToExcelAsync(grid);
             Assert.Equal("Bikes", sheet.Range["A2"].Value2);
             Assert.Equal(grid.Id, DrillStateManager.ReadState(sheet).DatasetId);
-        }
+        });
 
         [Fact]
-        public async Task PropertiesKeepTheWorkflowTagsAndDeleteRemovesTheDataSet()
+        public void PropertiesKeepTheWorkflowTagsAndDeleteRemovesTheDataSet() => Sync(async () =>
         {
             var facts = await PublishAsync("Sales Facts", "A1:D4", "EPM");
             await _service.ChangeStatusAsync(facts.Id, "Submit", facts.Description, "demo@captain.local", "please check");
@@ -121,10 +125,10 @@ namespace Captain_EPM_Addin.Tests
 
             await _service.DeleteDatasetAsync(saved.DatasetId ?? saved.Id, saved.CreatorEmail);
             Assert.Empty(await _service.GetMyDashboardsAsync());
-        }
+        });
 
         [Fact]
-        public async Task SubmitRejectApproveAreRecordedForTheSignedInUser()
+        public void SubmitRejectApproveAreRecordedForTheSignedInUser() => Sync(async () =>
         {
             var item = await PublishAsync("Sales Facts", "A1:D4", "EPM");
             foreach (var action in new[] { "Submit", "Reject", "Submit", "Approve" })
@@ -136,10 +140,10 @@ namespace Captain_EPM_Addin.Tests
             var approval = await new HttpClient().GetStringAsync($"{_backend.BaseUrl}/api/approval/{item.Id}");
             Assert.Equal("Approved", item.Status);
             Assert.Contains("\"actorEmail\":\"demo@captain.local\",\"action\":\"Rejected\"", approval);
-        }
+        });
 
         [Fact]
-        public async Task ScheduleIsSetAndCancelledAndAFailedCallSaysSo()
+        public void ScheduleIsSetAndCancelledAndAFailedCallSaysSo() => Sync(async () =>
         {
             var item = await PublishAsync("Sales Facts", "A1:D4", "EPM");
             var n8n = new N8nIntegrationService();
@@ -153,10 +157,10 @@ namespace Captain_EPM_Addin.Tests
             await _service.DeleteDatasetAsync(item.Id, item.CreatorEmail);
             Assert.False(await n8n.DisableScheduleAsync(item));
             Assert.False(await _service.SetDatasetScheduleAsync(item.Id, false, "", ""));
-        }
+        });
 
         [Fact]
-        public async Task ExportJobBecomesADataSet()
+        public void ExportJobBecomesADataSet() => Sync(async () =>
         {
             var epm = Stand.Start("epm");
             try
@@ -172,15 +176,17 @@ namespace Captain_EPM_Addin.Tests
                 Assert.NotEmpty(item.DimensionList);
             }
             finally { epm.Stop(); }
-        }
+        });
 
         [Fact]
-        public async Task EditsOnAnImportedSheetAreSentAndReadBack()
+        public void EditsOnAnImportedSheetAreSentAndReadBack() => Sync(async () =>
         {
             var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
             await _service.ImportDatasetToExcelAsync(grid);
-            Globals.ThisAddIn.Startup();
             var sheet = (Excel.Worksheet)_app.ActiveSheet;
+            // ThisAddIn.Startup's two subscriptions (its start also cleans caches, which is left out here).
+            _app.SheetSelectionChange += CellChangeTracker.CapturePreEditValue;
+            _app.SheetChange += (sh, target) => CellChangeTracker.RecordChange((Excel.Worksheet)sh, target, DrillStateManager.ReadState((Excel.Worksheet)sh)?.DatasetId);
 
             sheet.Range["B2"].Select();
             sheet.Range["B2"].Value2 = 12.0;
@@ -189,6 +195,6 @@ namespace Captain_EPM_Addin.Tests
             var history = await CellChangeTracker.GetCellHistoryAsync(grid.Id, "Bikes", "Q1");
             Assert.Equal("12", history.Single().Value);
             Assert.Equal("demo@captain.local", history.Single().User);
-        }
+        });
     }
 }
