@@ -718,7 +718,7 @@ namespace Captain_EPM_Addin.Core
                     id = def.Id,
                     title = def.Title,
                     description = def.Description,
-                    createdBy = "me@example.com",
+                    createdBy = Ribbon.GetCurrentUserIdentity(),
                     isPublic = isPublic,
                     sharedGroups = def.SharedWithGroups,
                     configuration = def

@@ -350,6 +350,7 @@ namespace Captain_EPM_Addin.UI.Forms
                     // Fetch available dashboards
                     var shared = await _service.GetAvailableDashboardsAsync();
                     _allItems = shared;
+                    _creationDates = _allItems.GroupBy(x => x.Title).ToDictionary(g => g.Key, g => g.Min(x => x.CreatedAt));
                     ApplyFilter(); // Use Filter
                 }
             }
@@ -614,8 +615,9 @@ namespace Captain_EPM_Addin.UI.Forms
         // Attach double-click
         private void Grid_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
-            // Header double-clicks have a row index of -1 and are ignored.
-            if (e.RowIndex >= 0) BtnOpen_Click(sender, EventArgs.Empty);
+            // Header double-clicks have a row index of -1 and are ignored; only library rows are
+            // dashboards to open.
+            if (e.RowIndex >= 0 && _mode == DashboardListMode.ManageDashboards) BtnOpen_Click(sender, EventArgs.Empty);
         }
 
         private async void BtnImport_Click(object sender, EventArgs e)

@@ -233,6 +233,8 @@ private async Task HandleDrillDown(string member)
             string foundDim = null;
             Member foundMember = null;
 
+            // The page's labels are aliases where the metadata has one (GetDataForDashboard), so a
+            // label matches a member's name or its alias.
             // 1. Prioritize the dimension that matches the first column of the grid (the "active" dimension)
             if (_def.Columns.Count > 0)
             {
@@ -241,7 +243,7 @@ private async Task HandleDrillDown(string member)
                 var activeDim = meta.Dimensions.FirstOrDefault(d => d.Name.Equals(_def.Columns[0], StringComparison.OrdinalIgnoreCase));
                 if (activeDim != null)
                 {
-                    foundMember = activeDim.Members.FirstOrDefault(m => m.Name.Equals(member, StringComparison.OrdinalIgnoreCase));
+                    foundMember = activeDim.Members.FirstOrDefault(m => m.Name.Equals(member, StringComparison.OrdinalIgnoreCase) || string.Equals(m.Alias, member, StringComparison.OrdinalIgnoreCase));
                     if (foundMember != null)
                     {
                         foundDim = activeDim.Name;
@@ -256,7 +258,7 @@ private async Task HandleDrillDown(string member)
                 // later dimensions with the same member name are never considered.
                 foreach (var dim in meta.Dimensions)
                 {
-                    var m = dim.Members.FirstOrDefault(x => x.Name.Equals(member, StringComparison.OrdinalIgnoreCase));
+                    var m = dim.Members.FirstOrDefault(x => x.Name.Equals(member, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Alias, member, StringComparison.OrdinalIgnoreCase));
                     if (m != null)
                     {
                         foundDim = dim.Name;

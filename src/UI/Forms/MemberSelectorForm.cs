@@ -320,8 +320,8 @@ namespace Captain_EPM_Addin.UI.Forms
 
         private void BtnOK_Click(object sender, EventArgs e)
         {
-            // DialogResult is not set here; closing depends on how btnOK is configured elsewhere.
             SelectedValues = listSelected.Items.Cast<string>().ToList();
+            DialogResult = DialogResult.OK;
         }
 
         private void LoadSelection()
