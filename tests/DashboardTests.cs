@@ -284,7 +284,7 @@ namespace Captain_EPM_Addin.Tests
         public void AnalyzeWithAiSummarisesTheDataSet()
         {
             var llm = Stand.Start("llm");
-            string previousUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL"), previousKey = SecurityHelper.LoadApiKey("Claude");
+            string previousUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
             Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", llm.BaseUrl);
             SecurityHelper.SaveApiKey("Claude", "test-key");
             try
@@ -297,7 +297,7 @@ namespace Captain_EPM_Addin.Tests
             }
             finally
             {
-                SecurityHelper.SaveApiKey("Claude", previousKey ?? "");
+                SecurityHelper.SaveApiKey("Claude", "");
                 Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", previousUrl);
                 llm.Stop();
             }
