@@ -35,6 +35,7 @@ namespace Captain_EPM_Addin.Core
                 catch { return "UnknownEnv"; }
             }
         }
+        public string BaseUrl => _baseUrl;
         public string Username { get; private set; }
         public CookieContainer SessionCookies { get; private set; }
         

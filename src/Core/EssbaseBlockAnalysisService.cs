@@ -20,9 +20,8 @@ namespace Captain_EPM_Addin.Core {
 
         public EssbaseBlockAnalysisService(EpmClient client) {
             _epmClient = client;
-            // The host name is used without a scheme, so any trailing slash is trimmed before
-            // building absolute URLs.
-            _baseUrl = "https://" + client.HostName.TrimEnd('/');
+            // The connected client's base URL (scheme, host and port), without a trailing slash.
+            _baseUrl = client.BaseUrl;
         }
 
         private HttpClient CreateClient() {

@@ -352,6 +352,7 @@ namespace Captain_EPM_Addin.UI.Forms
             }
             catch (Exception)
             {
+                _exportZipName = null;
                 SetStatus("Export Failed", ThemeManager.DangerColor);
                 ToggleButtons(true);
                 return false;

@@ -579,7 +579,7 @@ namespace Captain_EPM_Addin.UI.Forms
             });
             try
             {
-                string provider = Settings.Default.AiProvider;
+                string provider = string.IsNullOrEmpty(Settings.Default.AiProvider) ? "Claude" : Settings.Default.AiProvider;
                 string selectedModel = "";
                 // Runs synchronously because this method starts on the UI thread, so selectedModel
                 // is filled before it is passed on.
@@ -618,7 +618,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 // type.
                 string selectedPlan = cmbPlanType.SelectedItem?.ToString() ?? "Unknown";
                 string selectedType = cmbRuleType.SelectedItem?.ToString() ?? "Essbase Calc Script";
-                string provider = Settings.Default.AiProvider;
+                string provider = string.IsNullOrEmpty(Settings.Default.AiProvider) ? "Claude" : Settings.Default.AiProvider;
                 string selectedModel = "";
                 SafeInvoke(() => { selectedModel = this.cmbModel.SelectedValue?.ToString(); });
 
@@ -655,7 +655,7 @@ namespace Captain_EPM_Addin.UI.Forms
                     string plan = cmbPlanType.SelectedItem?.ToString() ?? "Plan1";
                     string type = cmbRuleType.SelectedItem?.ToString() ?? "Essbase Calc Script";
                     // The rule name is always "New_Rule", whatever file name is chosen.
-                    string xml = _ruleService.CreateImportXml("New_Rule", "GALMEREXPlan", plan, code, type);
+                    string xml = _ruleService.CreateImportXml("New_Rule", Ribbon.CurrentAppName, plan, code, type);
                     System.IO.File.WriteAllText(sfd.FileName, xml);
                     MessageBox.Show("Saved: " + sfd.FileName);
                 }
@@ -678,7 +678,7 @@ namespace Captain_EPM_Addin.UI.Forms
 
             try
             {
-                string provider = Settings.Default.AiProvider;
+                string provider = string.IsNullOrEmpty(Settings.Default.AiProvider) ? "Claude" : Settings.Default.AiProvider;
                 string selectedModel = "";
                 SafeInvoke(() => { selectedModel = this.cmbModel.SelectedValue?.ToString(); });
 
