@@ -7,14 +7,15 @@ namespace Captain_EPM_Addin
     public partial class Ribbon
     {
         /// <summary>
-        /// Downloads the connected environment's "CaptainEPM" snapshot to this machine, which the
-        /// rule, security and substitution variable jobs read.
+        /// Downloads and extracts the CaptainEPM migration snapshot (SnapshotManager), which the
+        /// Security Agent, Rule Agent and Substitution Variables forms ask for by this name.
         /// </summary>
-        [RibbonButton("Analysis", 0, "Sync Metadata")]
+        [RibbonButton("Admin", 9, "Sync Metadata")]
         public void OnSyncMetadata(IRibbonControl control) => RunAsync("Sync Metadata", async () =>
         {
-            string path = await SnapshotManager.SyncAsync(RequireSession(), "CaptainEPM");
-            MessageBox.Show("Snapshot synced to " + path, "Captain EPM - Sync Metadata", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            var client = RequireSession();
+            await SnapshotManager.SyncAsync(client);
+            MessageBox.Show("Snapshot synced: " + SnapshotManager.GetLastSyncTime(client.HostName), "Captain EPM - Sync Metadata");
         });
     }
 }
