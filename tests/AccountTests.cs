@@ -26,7 +26,7 @@ namespace Captain_EPM_Addin.Tests
         public AccountTests()
         {
             AppConfig.ServerUrl = _backend.BaseUrl;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             Console.SetOut(TextWriter.Synchronized(_log)); // the stand-in logs requests and its mail here
         }
 

@@ -48,7 +48,7 @@ namespace Captain_EPM_Addin.Tests
         {
             var epm = Stand.Start("epm");
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             try
             {
                 Ribbon.CurrentSession = new EpmClient(epm.BaseUrl, "admin", "Welcome1");

@@ -35,7 +35,7 @@ namespace Captain_EPM_Addin.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
             Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", _llm.BaseUrl);
             Environment.SetEnvironmentVariable("CAPTAIN_MCP_URL", _llm.BaseUrl + "/mcp");
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             SecurityHelper.SaveApiKey("Claude", "sk-test");
             Globals.ThisAddIn = new ThisAddIn { Application = _excel };
             Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");

@@ -60,7 +60,7 @@ namespace Captain_EPM_Addin.Tests
                 Page = { "Years" }, Rows = { "Scenario" }, Columns = { "Entity" },
                 MemberSelections = { ["Entity"] = new List<string> { "NorthAmerica", "Europe" }, ["Years"] = new List<string> { "FY24", "FY25" } },
             }, true).Wait();
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
         }
 
         public void Dispose()

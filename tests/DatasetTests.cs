@@ -75,7 +75,7 @@ namespace Captain_EPM_Addin.Tests
             Sync(() => PublishAsync("Sales Facts", "A1:D4", "EPM"));
             Sync(() => PublishAsync("Product Grid", "F1:H3", "Excel"));
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             try
             {
                 new Ribbon().OnMyDatasets(null);

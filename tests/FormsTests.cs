@@ -26,7 +26,7 @@ namespace Captain_EPM_Addin.Tests
             var llm = Stand.Start("llm");
             var previous = SynchronizationContext.Current;
             string llmUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             try
             {
                 Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", llm.BaseUrl);

@@ -42,7 +42,7 @@ namespace Captain_EPM_Addin.Tests
             Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", _llm.BaseUrl);
             SecurityHelper.SaveApiKey("Claude", "sk-test");
             Settings.Default.AiProvider = "";
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             Globals.ThisAddIn = new ThisAddIn { Application = _excel };
             Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");
             Ribbon.CurrentAppName = "Vision";

@@ -34,7 +34,7 @@ namespace Captain_EPM_Addin.Tests
             string data = Path.Combine(Path.GetTempPath(), "security_" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(data, "data"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(data, "config"));
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             CaptureUIContext();
             Globals.ThisAddIn = new ThisAddIn { Application = _excel };
             _excel.SheetChange += (sh, target) => _writers.Add(Thread.CurrentThread.ManagedThreadId);

@@ -19,7 +19,7 @@ namespace Captain_EPM_Addin.Tests
         {
             var epm = Stand.Start("epm");
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             try
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -27,6 +28,25 @@ namespace Captain_EPM_Addin.Tests
             var server = Servers.Program.Create(name);
             server.Start(FreePort());
             return server;
+        }
+
+        /// <summary>
+        /// A WindowsFormsSynchronizationContext that posts to this thread, for a test that pumps it.
+        /// Mono's posts through one static control, made on the first thread that used one (its
+        /// controls auto-install it); xunit may run a later test on another pool thread, whose pumping
+        /// would never see the posts, so a control made on this thread takes its place.
+        /// </summary>
+        public static SynchronizationContext UiContext()
+        {
+            var context = new WindowsFormsSynchronizationContext();
+            var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+            if (field != null && ((Control)field.GetValue(null)).InvokeRequired)
+            {
+                var control = new Control();
+                control.CreateControl();
+                field.SetValue(null, control);
+            }
+            return context;
         }
 
         /// <summary>Processes UI messages until the condition holds or the time runs out; returns the condition.</summary>

@@ -372,14 +372,17 @@ namespace Servers
                 .Where(x => x.at >= 0).OrderBy(x => x.at).Select(x => x.t).ToList();
             if (named.Count > 0) return named;
             var ws = new HashSet<string>(Words(ask));
+            // Each tool's words, taken once: counting them per word of every tool took half a second a request.
+            var allWords = tools.Select(o => new HashSet<string>(Words(o.Name.Replace('_', ' ') + " " + o.Description + " " + Enums(o.Schema)))).ToList();
+            var nameWords = tools.Select(o => new HashSet<string>(Words(o.Name.Replace('_', ' ')))).ToList();
             var scored = tools.Select(t =>
             {
                 var weight = new Dictionary<string, int>();
                 Action<IEnumerable<string>, Func<string, int>> add = (src, v) => { foreach (var w in src) weight[w] = Math.Max(weight.TryGetValue(w, out int o) ? o : 0, v(w)); };
-                Func<string, int> rare = w => tools.Count(o => Words(o.Name.Replace('_', ' ') + " " + o.Description + " " + Enums(o.Schema)).Contains(w)) > 1 ? 1 : 2;
+                Func<string, int> rare = w => allWords.Count(o => o.Contains(w)) > 1 ? 1 : 2;
                 add(Words(t.Description), rare);
                 add(Words(Enums(t.Schema)), rare);
-                add(Words(t.Name.Replace('_', ' ')), w => tools.Count(o => Words(o.Name.Replace('_', ' ')).Contains(w)) > 1 ? 2 : 3);
+                add(Words(t.Name.Replace('_', ' ')), w => nameWords.Count(o => o.Contains(w)) > 1 ? 2 : 3);
                 int score = ws.Sum(w => weight.TryGetValue(w, out int v) ? v : 0);
                 score += Regex.Matches(t.Description, @"'([^' ]+ [^']+)'").Cast<Match>().Count(m => low.Contains(m.Groups[1].Value.ToLowerInvariant())) * 5;
                 // A code whose arguments are "Dim"="Mem" pairs or a JSON payload fits a text that holds them.
