@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
@@ -18,26 +17,21 @@ namespace Captain_EPM_Addin.Tests
     public class AccountTests : IDisposable
     {
         private readonly Servers.StubServer _backend = Stand.Start("backend");
-        private readonly string _serverUrl = AppConfig.ServerUrl;
-        private readonly SynchronizationContext _context = SynchronizationContext.Current;
         private readonly TextWriter _stdout = Console.Out;
         private readonly StringWriter _log = new StringWriter();
+        private readonly TestEnvironment _env;
 
         public AccountTests()
         {
-            AppConfig.ServerUrl = _backend.BaseUrl;
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            _env = new TestEnvironment(backend: _backend, ui: true);
             Console.SetOut(TextWriter.Synchronized(_log)); // the stand-in logs requests and its mail here
         }
 
         public void Dispose()
         {
             Console.SetOut(_stdout);
-            CaptainSession.Logout();
-            Ribbon.CurrentTenantId = null;
             NotificationService.CurrentNotifications = new List<NotificationDto>();
-            SynchronizationContext.SetSynchronizationContext(_context);
-            AppConfig.ServerUrl = _serverUrl;
+            _env.Dispose();
             _backend.Stop();
         }
 

@@ -47,21 +47,14 @@ namespace Captain_EPM_Addin.Tests
         private static void WithSession(Action<Servers.StubServer, EpmClient> job)
         {
             var epm = Stand.Start("epm");
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            var env = new TestEnvironment(ui: true, excel: new ExcelStandIn.ExcelApplication(), epm: epm);
             try
             {
-                Ribbon.CurrentSession = new EpmClient(epm.BaseUrl, "admin", "Welcome1");
-                Ribbon.CurrentAppName = "Vision";
-                Globals.ThisAddIn = new ThisAddIn { Application = new ExcelStandIn.ExcelApplication() };
                 job(epm, Ribbon.CurrentSession);
             }
             finally
             {
-                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-                SynchronizationContext.SetSynchronizationContext(previous);
-                Ribbon.CurrentSession = null;
-                Globals.ThisAddIn = null;
+                env.Dispose();
                 epm.Stop();
             }
         }

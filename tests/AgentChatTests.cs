@@ -17,35 +17,20 @@ namespace Captain_EPM_Addin.Tests
     public class AgentChatTests : IDisposable
     {
         private readonly Servers.StubServer _llm = Stand.Start("llm"), _epm = Stand.Start("epm");
-        private readonly string _data = Path.Combine(Path.GetTempPath(), "agentchat_" + Guid.NewGuid().ToString("N"));
         private readonly ExcelStandIn.ExcelApplication _excel = new ExcelStandIn.ExcelApplication();
         private readonly ChatService _chat;
-
-        private readonly string[] _env = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "CAPTAIN_LLM_URL" };
-        private readonly string[] _envBefore;
+        private readonly TestEnvironment _env;
 
         public AgentChatTests()
         {
-            _envBefore = _env.Select(Environment.GetEnvironmentVariable).ToArray();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_data, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
-            Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", _llm.BaseUrl);
-            SecurityHelper.SaveApiKey("Claude", "sk-test");
-            SecurityHelper.SaveApiKey("OpenAI", "sk-test");
-            Globals.ThisAddIn = new ThisAddIn { Application = _excel };
-            Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");
-            Ribbon.CurrentAppName = "Vision";
+            _env = new TestEnvironment("agentchat", _llm, excel: _excel, epm: _epm, keys: new[] { "Claude", "OpenAI" });
             Cells("A1:C5").Value2 = new object[,] { { "Month", "Sales", "Cost" }, { "Jan", 100.0, 60.0 }, { "Feb", 120.0, 70.0 }, { "Mar", 140.0, 80.0 }, { "Apr", 160.0, 90.0 } };
             _chat = new ChatService();
         }
 
         public void Dispose()
         {
-            Ribbon.CurrentSession = null;
-            Ribbon.CurrentAppName = null;
-            Globals.ThisAddIn = null;
-            for (int i = 0; i < _env.Length; i++) Environment.SetEnvironmentVariable(_env[i], _envBefore[i]);
-            try { Directory.Delete(_data, true); } catch { }
+            _env.Dispose();
             _llm.Stop();
             _epm.Stop();
         }

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
 using Captain_EPM_Addin.UI.Controls;
-using Captain_EPM_Addin.UI.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -22,35 +19,15 @@ namespace Captain_EPM_Addin.Tests
     public class AssistantTests : IDisposable
     {
         private readonly Servers.StubServer _llm = Stand.Start("llm"), _epm = Stand.Start("epm");
-        private readonly string _data = Path.Combine(Path.GetTempPath(), "assistant_" + Guid.NewGuid().ToString("N"));
         private readonly ExcelStandIn.ExcelApplication _excel = new ExcelStandIn.ExcelApplication();
-        private readonly SynchronizationContext _previous = SynchronizationContext.Current;
-        private readonly string[] _env = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "CAPTAIN_LLM_URL", "CAPTAIN_MCP_URL" };
-        private readonly string[] _envBefore;
+        private readonly TestEnvironment _env;
 
-        public AssistantTests()
-        {
-            _envBefore = _env.Select(Environment.GetEnvironmentVariable).ToArray();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_data, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
-            Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", _llm.BaseUrl);
-            Environment.SetEnvironmentVariable("CAPTAIN_MCP_URL", _llm.BaseUrl + "/mcp");
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
-            SecurityHelper.SaveApiKey("Claude", "sk-test");
-            Globals.ThisAddIn = new ThisAddIn { Application = _excel };
-            Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");
-            Ribbon.CurrentAppName = "Vision";
-        }
+        public AssistantTests() =>
+            _env = new TestEnvironment("assistant", _llm, true, ui: true, excel: _excel, epm: _epm, keys: "Claude");
 
         public void Dispose()
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            Ribbon.CurrentSession = null;
-            Ribbon.CurrentAppName = null;
-            Globals.ThisAddIn = null;
-            SynchronizationContext.SetSynchronizationContext(_previous);
-            for (int i = 0; i < _env.Length; i++) Environment.SetEnvironmentVariable(_env[i], _envBefore[i]);
-            try { Directory.Delete(_data, true); } catch { }
+            _env.Dispose();
             _llm.Stop();
             _epm.Stop();
         }

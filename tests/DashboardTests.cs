@@ -26,16 +26,13 @@ namespace Captain_EPM_Addin.Tests
     public class DashboardTests : IDisposable
     {
         private readonly Servers.StubServer _backend = Stand.Start("backend");
-        private readonly SynchronizationContext _previous = SynchronizationContext.Current;
-        private readonly string _serverUrl = AppConfig.ServerUrl;
-        private readonly EpmClient _session = Ribbon.CurrentSession;
         private readonly List<System.Windows.Forms.Timer> _timers = new List<System.Windows.Forms.Timer>();
         private readonly string _datasetId;
+        private readonly TestEnvironment _env;
 
         public DashboardTests()
         {
-            Ribbon.CurrentSession = null;
-            AppConfig.ServerUrl = _backend.BaseUrl;
+            _env = new TestEnvironment(backend: _backend);
             var login = new LicensingClient(null).LoginAsync(Servers.BackendServer.SeedEmail, Servers.BackendServer.SeedPassword).Result;
             CaptainSession.Login(login.User);
 
@@ -66,11 +63,7 @@ namespace Captain_EPM_Addin.Tests
         public void Dispose()
         {
             _timers.ForEach(t => t.Dispose());
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
-            Ribbon.CurrentSession = _session;
-            CaptainSession.Logout();
-            AppConfig.ServerUrl = _serverUrl;
-            SynchronizationContext.SetSynchronizationContext(_previous);
+            _env.Dispose();
             _backend.Stop();
         }
 

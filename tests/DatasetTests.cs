@@ -19,14 +19,12 @@ namespace Captain_EPM_Addin.Tests
     {
         private readonly Servers.StubServer _backend = Stand.Start("backend");
         private readonly Excel.Application _app = new ExcelStandIn.ExcelApplication();
-        private readonly string _savedUrl = AppConfig.ServerUrl;
         private readonly DashboardService _service = new DashboardService();
+        private readonly TestEnvironment _env;
 
         public DatasetTests()
         {
-            AppConfig.ServerUrl = _backend.BaseUrl;
-            Ribbon.CurrentSession = null;
-            Globals.ThisAddIn = new ThisAddIn { Application = _app };
+            _env = new TestEnvironment(backend: _backend, excel: _app);
             Sync(async () => CaptainSession.Login((await new LicensingClient(null).LoginAsync("demo@captain.local", "Welcome1")).User));
             Ribbon.CurrentTenantId = CaptainSession.TenantId;
             var ws = (Excel.Worksheet)_app.ActiveSheet;
@@ -38,10 +36,7 @@ namespace Captain_EPM_Addin.Tests
 
         public void Dispose()
         {
-            CaptainSession.Logout();
-            Ribbon.CurrentTenantId = null;
-            Globals.ThisAddIn = null;
-            AppConfig.ServerUrl = _savedUrl;
+            _env.Dispose();
             _backend.Stop();
         }
 

@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
-using Captain_EPM_Addin.Core;
 using Captain_EPM_Addin.UI.Controls;
 using Captain_EPM_Addin.UI.Forms;
 using Xunit;
@@ -24,18 +20,10 @@ namespace Captain_EPM_Addin.Tests
         {
             var epm = Stand.Start("epm");
             var llm = Stand.Start("llm");
-            var previous = SynchronizationContext.Current;
-            string llmUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            var excel = new ExcelStandIn.ExcelApplication();
+            var env = new TestEnvironment(llm: llm, ui: true, excel: excel, epm: epm, keys: new[] { "OpenAI", "Claude" });
             try
             {
-                Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", llm.BaseUrl);
-                SecurityHelper.SaveApiKey("OpenAI", "sk-test");
-                SecurityHelper.SaveApiKey("Claude", "sk-test");
-                var excel = new ExcelStandIn.ExcelApplication();
-                Globals.ThisAddIn = new ThisAddIn { Application = excel };
-                Ribbon.CurrentSession = new EpmClient(epm.BaseUrl, "admin", "Welcome1");
-                Ribbon.CurrentAppName = "Vision";
                 new Ribbon().OnPerformanceInvestigator(null);
 
                 var form = Application.OpenForms.OfType<PerformanceInvestigatorForm>().Single();
@@ -61,10 +49,7 @@ namespace Captain_EPM_Addin.Tests
             }
             finally
             {
-                SynchronizationContext.SetSynchronizationContext(previous);
-                Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", llmUrl);
-                Globals.ThisAddIn = null;
-                Ribbon.CurrentSession = null;
+                env.Dispose();
                 epm.Stop();
                 llm.Stop();
             }

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
 using Captain_EPM_Addin.Properties;
 using Captain_EPM_Addin.UI.Controls;
 using Captain_EPM_Addin.UI.Forms;
-using Microsoft.Web.WebView2.Core;
 using Xunit;
 
 namespace Captain_EPM_Addin.Tests
@@ -25,27 +22,16 @@ namespace Captain_EPM_Addin.Tests
     {
         private readonly Servers.StubServer _epm = Stand.Start("epm");
         private readonly Servers.StubServer _llm = Stand.Start("llm");
-        private readonly string _data = Path.Combine(Path.GetTempPath(), "jobs_" + Guid.NewGuid().ToString("N"));
-        private readonly string[] _env = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "CAPTAIN_LLM_URL" };
-        private readonly string[] _envBefore;
         private readonly string _providerBefore = Settings.Default.AiProvider;
-        private readonly SynchronizationContext _contextBefore = SynchronizationContext.Current;
         private readonly System.Windows.Forms.Timer _answer = new System.Windows.Forms.Timer { Interval = 100 };
         private readonly List<string> _messages = new List<string>();
         private readonly ExcelStandIn.ExcelApplication _excel = new ExcelStandIn.ExcelApplication();
+        private readonly TestEnvironment _env;
 
         public JobsTests()
         {
-            _envBefore = _env.Select(Environment.GetEnvironmentVariable).ToArray();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_data, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
-            Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", _llm.BaseUrl);
-            SecurityHelper.SaveApiKey("Claude", "sk-test");
             Settings.Default.AiProvider = "";
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
-            Globals.ThisAddIn = new ThisAddIn { Application = _excel };
-            Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");
-            Ribbon.CurrentAppName = "Vision";
+            _env = new TestEnvironment("jobs", _llm, ui: true, excel: _excel, epm: _epm, keys: "Claude");
             _answer.Tick += (s, e) =>
             {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
@@ -67,14 +53,8 @@ namespace Captain_EPM_Addin.Tests
         public void Dispose()
         {
             _answer.Dispose();
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            Ribbon.CurrentSession = null;
-            Ribbon.CurrentAppName = null;
-            Globals.ThisAddIn = null;
+            _env.Dispose();
             Settings.Default.AiProvider = _providerBefore;
-            SynchronizationContext.SetSynchronizationContext(_contextBefore);
-            for (int i = 0; i < _env.Length; i++) Environment.SetEnvironmentVariable(_env[i], _envBefore[i]);
-            try { Directory.Delete(_data, true); } catch { }
             _llm.Stop();
             _epm.Stop();
         }

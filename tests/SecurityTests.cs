@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -23,23 +22,18 @@ namespace Captain_EPM_Addin.Tests
     {
         private readonly Servers.StubServer _epm = Stand.Start("epm");
         private readonly ExcelStandIn.ExcelApplication _excel = new ExcelStandIn.ExcelApplication();
-        private readonly SynchronizationContext _previous = SynchronizationContext.Current;
         private readonly List<int> _writers = new List<int>();
         private readonly System.Windows.Forms.Timer _answer = new System.Windows.Forms.Timer { Interval = 100 };
         private readonly List<string> _messages = new List<string>();
         private readonly EpmClient _client;
+        private readonly TestEnvironment _env;
 
         public SecurityTests()
         {
-            string data = Path.Combine(Path.GetTempPath(), "security_" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(data, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(data, "config"));
-            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            _env = new TestEnvironment("security", ui: true, excel: _excel, epm: _epm);
             CaptureUIContext();
-            Globals.ThisAddIn = new ThisAddIn { Application = _excel };
             _excel.SheetChange += (sh, target) => _writers.Add(Thread.CurrentThread.ManagedThreadId);
-            _client = Ribbon.CurrentSession = new EpmClient(_epm.BaseUrl, "admin", "Welcome1");
-            Ribbon.CurrentAppName = "Vision";
+            _client = Ribbon.CurrentSession;
             // Message boxes are answered as a user would: Yes to a question, else OK.
             _answer.Tick += (s, e) =>
             {
@@ -56,12 +50,9 @@ namespace Captain_EPM_Addin.Tests
         public void Dispose()
         {
             _answer.Dispose();
-            Ribbon.CurrentSession = null;
-            Ribbon.CurrentAppName = null;
-            Globals.ThisAddIn = null;
             SynchronizationContext.SetSynchronizationContext(null);
             CaptureUIContext();
-            SynchronizationContext.SetSynchronizationContext(_previous);
+            _env.Dispose();
             _epm.Stop();
         }
 

@@ -1,9 +1,12 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Captain_EPM_Addin.Core;
 using Xunit;
 
 // The add-in keeps its session in static state (Ribbon, Globals), so tests run one at a time.
@@ -59,6 +62,53 @@ namespace Captain_EPM_Addin.Tests
                 Thread.Sleep(20);
             }
             return done();
+        }
+    }
+
+    /// <summary>
+    /// Sets what a test gives (a data folder of its own for XDG_DATA_HOME/XDG_CONFIG_HOME, stand-in
+    /// URLs, test API keys, the UI context, the Excel host, an EPM session on Vision) and on Dispose
+    /// closes open forms, clears the Ribbon, Globals and Captain sign-in state and restores the rest.
+    /// </summary>
+    public sealed class TestEnvironment : IDisposable
+    {
+        private static readonly string[] Vars = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "CAPTAIN_LLM_URL", "CAPTAIN_MCP_URL" };
+        private readonly string[] _vars = Vars.Select(Environment.GetEnvironmentVariable).ToArray();
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+        private readonly string _serverUrl = AppConfig.ServerUrl;
+        private readonly string _data;
+
+        public TestEnvironment(string data = null, Servers.StubServer llm = null, bool mcp = false, Servers.StubServer backend = null,
+            bool ui = false, Microsoft.Office.Interop.Excel.Application excel = null, Servers.StubServer epm = null, params string[] keys)
+        {
+            if (data != null)
+            {
+                _data = Path.Combine(Path.GetTempPath(), data + "_" + Guid.NewGuid().ToString("N"));
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_data, "data"));
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
+            }
+            if (llm != null) Environment.SetEnvironmentVariable("CAPTAIN_LLM_URL", llm.BaseUrl);
+            if (mcp) Environment.SetEnvironmentVariable("CAPTAIN_MCP_URL", llm.BaseUrl + "/mcp");
+            if (backend != null) AppConfig.ServerUrl = backend.BaseUrl;
+            foreach (var provider in keys) SecurityHelper.SaveApiKey(provider, "sk-test");
+            if (ui) SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            Globals.ThisAddIn = excel == null ? null : new ThisAddIn { Application = excel };
+            Ribbon.CurrentSession = epm == null ? null : new EpmClient(epm.BaseUrl, "admin", "Welcome1");
+            Ribbon.CurrentAppName = epm == null ? null : "Vision";
+        }
+
+        public void Dispose()
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            Ribbon.CurrentSession = null;
+            Ribbon.CurrentAppName = null;
+            Ribbon.CurrentTenantId = null;
+            Globals.ThisAddIn = null;
+            CaptainSession.Logout();
+            AppConfig.ServerUrl = _serverUrl;
+            SynchronizationContext.SetSynchronizationContext(_context);
+            for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], _vars[i]);
+            if (_data != null) try { Directory.Delete(_data, true); } catch { }
         }
     }
 }
