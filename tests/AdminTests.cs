@@ -63,17 +63,24 @@ namespace Captain_EPM_Addin.Tests
         private static List<string> RepositoryNames(EpmClient client) =>
             JObject.Parse(Task.Run(() => client.ListFilesAsync()).Result)["items"].Select(i => (string)i["name"]).ToList();
 
+        /// <summary>Opens File Repository from the ribbon and waits until it lists what EPM holds.</summary>
+        private static (Form form, Label status, int count) OpenRepository(EpmClient client)
+        {
+            int before = RepositoryNames(client).Count;
+            new Ribbon().OnFileRepository(null);
+            var form = Open("File Repository");
+            var status = All(form).OfType<Label>().Last(l => l.Text.EndsWith("files found") || l.Text.StartsWith("Loading"));
+            Assert.True(Stand.PumpUntil(() => status.Text == before + " files found"));
+            return (form, status, before);
+        }
+
         /// <summary>File Repository lists the files with folders; deleting a selected file asks first, then reloads the list.</summary>
         [Fact]
         public void FileRepositoryDeletesTheSelectedFile()
         {
             WithSession((epm, client) =>
             {
-                int before = RepositoryNames(client).Count;
-                new Ribbon().OnFileRepository(null);
-                var form = Open("File Repository");
-                var status = All(form).OfType<Label>().Last(l => l.Text.EndsWith("files found") || l.Text.StartsWith("Loading"));
-                Assert.True(Stand.PumpUntil(() => status.Text == before + " files found"));
+                var (form, status, before) = OpenRepository(client);
                 Assert.Contains("outbox", All(form).OfType<TreeView>().Single().Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Name));
 
                 var list = All(form).OfType<ListView>().Single();
@@ -93,11 +100,7 @@ namespace Captain_EPM_Addin.Tests
         {
             WithSession((epm, client) =>
             {
-                int before = RepositoryNames(client).Count;
-                new Ribbon().OnFileRepository(null);
-                var form = Open("File Repository");
-                var status = All(form).OfType<Label>().Last(l => l.Text.EndsWith("files found") || l.Text.StartsWith("Loading"));
-                Assert.True(Stand.PumpUntil(() => status.Text == before + " files found"));
+                var (form, status, before) = OpenRepository(client);
 
                 ListView folders = null;
                 string scanned = null;
