@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -30,7 +31,6 @@ namespace Captain_EPM_Addin.Tests
         public void Dispose()
         {
             Console.SetOut(_stdout);
-            NotificationService.CurrentNotifications = new List<NotificationDto>();
             _env.Dispose();
             _backend.Stop();
         }
@@ -177,35 +177,53 @@ namespace Captain_EPM_Addin.Tests
             Assert.Matches(@"DELETE /api/TenantGroups/\d+ \(X-License-Key (empty|given)\)", _log.ToString());
         }
 
+        /// <summary>
+        /// The list is the signed-in user's: a card marked read leaves it, and after another user signs
+        /// in the form lists that user's notifications and Mark All Read marks only theirs.
+        /// </summary>
         [Fact]
-        public void NotificationsListMarkOneReadAndMarkAllRead()
+        public void NotificationsListMarkOneReadAndMarkAllReadForTheSignedInUser()
         {
             var client = new LicensingClient(null);
             CaptainSession.Login(Run(() => client.LoginAsync(Servers.BackendServer.SeedEmail, Servers.BackendServer.SeedPassword)).User);
+            Run(() => client.CreateUserAsync("bob@captain.local", "User"));
             foreach (var name in new[] { "Finance", "Sales" })
             {
                 var g = Run(() => client.CreateGroupByKeyAsync(name, ""));
                 Run(() => client.AddMemberAsync(g.Id, Servers.BackendServer.SeedEmail, "Viewer"));
+                Run(() => client.AddMemberAsync(g.Id, "bob@captain.local", "Viewer"));
             }
+            Func<List<Panel>> cards = null;
+            Func<NotificationForm> open = () =>
+            {
+                new Ribbon().OnNotifications(null);
+                var form = Application.OpenForms.OfType<NotificationForm>().Single();
+                var list = (Panel)typeof(NotificationForm).GetField("pnlContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                cards = () => list.Controls.OfType<Panel>().ToList();
+                return form;
+            };
+            Func<string, int> unread = email => Run(() => new HttpClient().GetStringAsync($"{_backend.BaseUrl}/api/notifications?userEmail={email}")).Split(new[] { "\"id\"" }, StringSplitOptions.None).Length - 1;
 
-            new Ribbon().OnNotifications(null);
-            var form = Application.OpenForms.OfType<NotificationForm>().Single();
-            var list = (Panel)typeof(NotificationForm).GetField("pnlContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            Func<List<Panel>> cards = () => list.Controls.OfType<Panel>().ToList();
-            Func<int> unread = () => Run(() => new NotificationService().FetchNotificationsAsync()).Count;
+            var demoForm = open();
             bool listed = Stand.PumpUntil(() => cards().Count == 2);
             var titles = cards().Select(c => c.Controls[0].Text).ToList();
-
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cards()[0], new object[] { EventArgs.Empty });
-            bool oneRead = Stand.PumpUntil(() => unread() == 1, 10);
-            ((Button)typeof(NotificationForm).GetField("btnClearAll", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
-            bool allRead = Stand.PumpUntil(() => cards().Count == 0 && unread() == 0, 10);
-            form.Close();
+            bool oneRead = Stand.PumpUntil(() => unread(Servers.BackendServer.SeedEmail) == 1 && NotificationService.CurrentNotifications.Count == 1, 10);
+            demoForm.Close();
+
+            CaptainSession.Login(new LoginResponseDto { Email = "bob@captain.local", TenantId = "demo" });
+            var bobForm = open();
+            bool bobListed = Stand.PumpUntil(() => cards().Count == 2 && unread("bob@captain.local") == 2);
+            ((Button)typeof(NotificationForm).GetField("btnClearAll", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bobForm)).PerformClick();
+            bool allRead = Stand.PumpUntil(() => cards().Count == 0 && unread("bob@captain.local") == 0, 10);
+            bobForm.Close();
 
             Assert.True(listed);
             Assert.Equal(new[] { "Added to group Sales", "Added to group Finance" }, titles);
             Assert.True(oneRead);
+            Assert.True(bobListed);
             Assert.True(allRead);
+            Assert.Equal(1, unread(Servers.BackendServer.SeedEmail));
         }
     }
 }

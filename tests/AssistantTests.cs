@@ -38,13 +38,15 @@ namespace Captain_EPM_Addin.Tests
             Application.OpenForms.Cast<Form>().SelectMany(All).OfType<T>().First(c => match == null || match(c));
 
         /// <summary>
-        /// Analyze stages the selection and, clicked again, analyses it once however often data was
+        /// Analyze refuses an empty range, stages the selection and, clicked again, analyses it once however often data was
         /// staged (G3); Sync Brain writes the metadata the analysis prompt reads back (epm.md §5.3);
         /// a chat question runs an MCP code whose JSON holds an array; a staged grid is analysed too.
         /// </summary>
         [Fact]
         public void AssistantAnalysesSelectionSyncsMetadataAndChats()
         {
+            _excel.get_Range("P20:Q22").Select();
+            Assert.Equal("No cells selected.", ExcelHelper.GetSelectionAsText()); // Analyze refuses an empty range
             _excel.get_Range("A1:C3").Value2 = new object[,] { { "Account", "Jan", "Feb" }, { "Sales", 100.0, 120.0 }, { "COGS", 60.0, 70.0 } };
             _excel.get_Range("A1:C3").Select();
             new Ribbon().OnAiAssistant(null);

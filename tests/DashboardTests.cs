@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
 using Captain_EPM_Addin.Core.Models;
+using Captain_EPM_Addin.UI.Controls;
 using Captain_EPM_Addin.UI.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
@@ -272,9 +273,12 @@ namespace Captain_EPM_Addin.Tests
             }
         }
 
-        /// <summary>Analyze With AI fetches the data set's grid and shows the LLM stand-in's summary of it.</summary>
+        /// <summary>
+        /// Analyze With AI stages the data set's grid in the assistant's chat; filtered to Europe, Analyze
+        /// Data sends only Europe's rows and shows the LLM stand-in's summary of them.
+        /// </summary>
         [Fact]
-        public void AnalyzeWithAiSummarisesTheDataSet()
+        public void AnalyzeWithAiStagesTheDataSetAndAnalysesTheFilteredRows()
         {
             var llm = Stand.Start("llm");
             string previousUrl = Environment.GetEnvironmentVariable("CAPTAIN_LLM_URL");
@@ -285,8 +289,14 @@ namespace Captain_EPM_Addin.Tests
                 var list = OpenList(r => r.OnMyDatasets(null));
                 Call(list, "BtnAnalyze_Click", null, EventArgs.Empty);
                 Assert.True(Stand.PumpUntil(() => Application.OpenForms.OfType<AiAnalysisForm>().Any()));
-                var answer = Field<RichTextBox>(Application.OpenForms.OfType<AiAnalysisForm>().Single(), "rtbAnalysis");
-                Assert.True(Stand.PumpUntil(() => answer.Text.Contains("Sales")), answer.Text);
+                var chat = All(Application.OpenForms.OfType<AiAnalysisForm>().Single()).OfType<ChatControl>().Single();
+                var history = Field<RichTextBox>(chat, "txtHistory");
+                Assert.True(Stand.PumpUntil(() => history.Text.Contains("Context Loaded:</b> Sales by Entity")), history.Text);
+
+                Field<ComboBox>(chat, "_cmbFilterVal").SelectedItem = "Europe";
+                ButtonOf(chat, "✨ Analyze Data").PerformClick();
+                Assert.True(Stand.PumpUntil(() => history.Text.Contains("Claude:")), history.Text);
+                Assert.Contains("ranging from 140 to 150", history.Text);
             }
             finally
             {

@@ -114,9 +114,16 @@ namespace Captain_EPM_Addin.Tests
             await _service.ChangeStatusAsync(facts.Id, "Submit", facts.Description, "demo@captain.local", "please check");
             facts = (await _service.GetMyDashboardsAsync()).Single();
 
-            await _service.UpdateMetadataAsync(facts.Id, facts.Description, "demo@captain.local", "demo@captain.local");
+            await _service.UpdateMetadataAsync(facts.Id, facts.Description, "[Group] Finance", "[Group] Finance");
             var saved = (await _service.GetMyDashboardsAsync()).Single();
-            Assert.Equal(new[] { "Submitted", "EPM", "demo@captain.local" }, new[] { saved.Status, saved.DataType, saved.Owner });
+            Assert.Equal(new[] { "Submitted", "EPM", "[Group] Finance" }, new[] { saved.Status, saved.DataType, saved.Owner });
+
+            // Saved again as the Properties dialog reopens it: the group tags read back whole.
+            await _service.UpdateMetadataAsync(facts.Id, saved.Description, saved.Owner, "[Group] Finance");
+            saved = (await _service.GetMyDashboardsAsync()).Single();
+            _service.ParseWorkflowTags(saved.Description, out _, out string reviewer, out string owner, out string clean);
+            Assert.Equal(new[] { "[Group] Finance", "[Group] Finance" }, new[] { reviewer, owner });
+            Assert.DoesNotContain("Finance", clean);
 
             await _service.DeleteDatasetAsync(saved.DatasetId ?? saved.Id, saved.CreatorEmail);
             Assert.Empty(await _service.GetMyDashboardsAsync());
@@ -173,23 +180,57 @@ namespace Captain_EPM_Addin.Tests
             finally { epm.Stop(); }
         });
 
+        /// <summary>Edits on an imported sheet are sent, and Cell History shows them for the active cell, newest first.</summary>
         [Fact]
-        public void EditsOnAnImportedSheetAreSentAndReadBack() => Sync(async () =>
+        public void EditsOnAnImportedSheetAreSentAndShownByCellHistory()
         {
-            var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
-            await _service.ImportDatasetToExcelAsync(grid);
             var sheet = (Excel.Worksheet)_app.ActiveSheet;
-            // ThisAddIn.Startup's two subscriptions (its start also cleans caches, which is left out here).
-            _app.SheetSelectionChange += CellChangeTracker.CapturePreEditValue;
-            _app.SheetChange += (sh, target) => CellChangeTracker.RecordChange((Excel.Worksheet)sh, target, DrillStateManager.ReadState((Excel.Worksheet)sh)?.DatasetId);
+            string plain = CellHistoryMessage(); // a sheet without a data set
+            Sync(async () =>
+            {
+                var grid = await PublishAsync("Product Grid", "F1:H3", "Excel");
+                await _service.ImportDatasetToExcelAsync(grid);
+                sheet = (Excel.Worksheet)_app.ActiveSheet;
+                // ThisAddIn.Startup's two subscriptions (its start also cleans caches, which is left out here).
+                _app.SheetSelectionChange += CellChangeTracker.CapturePreEditValue;
+                _app.SheetChange += (sh, target) => CellChangeTracker.RecordChange((Excel.Worksheet)sh, target, DrillStateManager.ReadState((Excel.Worksheet)sh)?.DatasetId);
+                foreach (var value in new[] { 12.0, 15.0 })
+                {
+                    sheet.Range["B2"].Select();
+                    sheet.Range["B2"].Value2 = value;
+                    await CellChangeTracker.FlushAsync();
+                }
+            });
 
             sheet.Range["B2"].Select();
-            sheet.Range["B2"].Value2 = 12.0;
-            await CellChangeTracker.FlushAsync();
+            string history = CellHistoryMessage();
+            sheet.Range["C3"].Select();
+            string none = CellHistoryMessage();
 
-            var history = await CellChangeTracker.GetCellHistoryAsync(grid.Id, "Bikes", "Q1");
-            Assert.Equal("12", history.Single().Value);
-            Assert.Equal("demo@captain.local", history.Single().User);
-        });
+            Assert.Equal("This sheet holds no data set. Import one from My Data Sets first.", plain);
+            Assert.Matches(@"^History of Bikes / Q1:\n.* demo@captain\.local  12 → 15\n.* demo@captain\.local  10 → 12$", history);
+            Assert.Equal("No history for Cars / Q2.", none);
+        }
+
+        /// <summary>Clicks Cell History on a pumped UI context and returns the message it shows.</summary>
+        private static string CellHistoryMessage()
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(Stand.UiContext());
+            string shown = null;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList().ForEach(f =>
+                {
+                    shown = (string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+                    f.Close();
+                });
+                timer.Start();
+                new Ribbon().OnCellHistory(null);
+                Stand.PumpUntil(() => shown != null, 10);
+            }
+            SynchronizationContext.SetSynchronizationContext(previous);
+            return shown;
+        }
     }
 }

@@ -160,8 +160,10 @@ namespace Captain_EPM_Addin.Tests
             page.CoreWebView2.PostMessageFromPage(Message("show_log_intelligence"));
             Assert.True(Stand.PumpUntil(() => page.CoreWebView2.ScriptsRun.Any(s => s.Contains("renderLogIntelligence(\"102\"")), 60));
             string script = page.CoreWebView2.ScriptsRun.Last(s => s.Contains("renderLogIntelligence"));
-            Assert.Contains("\"MemberName\":\"E09\"", script);
-            Assert.DoesNotContain("Error analyzing", Encoding.UTF8.GetString(Convert.FromBase64String(script.Split('\'')[1])));
+            Assert.Contains("[{\"Dimension\":\"Unknown\",\"MemberName\":\"E09\",\"RecordCount\":2,\"TotalAmount\":1950.0},{\"Dimension\":\"Unknown\",\"MemberName\":\"Travel\",\"RecordCount\":1,\"TotalAmount\":320.0}]", script);
+            string summary = Encoding.UTF8.GetString(Convert.FromBase64String(script.Split('\'')[1]));
+            Assert.Contains("(E09, Travel)", summary);
+            Assert.Contains("TotalAmount: total 2,270", summary);
 
             page.CoreWebView2.PostMessageFromPage(Message("export_kickouts", ",\"kickouts\":\"[{\\\"Dimension\\\":\\\"Unknown\\\",\\\"MemberName\\\":\\\"E09\\\",\\\"RecordCount\\\":2,\\\"TotalAmount\\\":1950.0}]\""));
             Assert.True(Stand.PumpUntil(() => _excel.ActiveSheet.Name == "Job 102 - Kickouts"));

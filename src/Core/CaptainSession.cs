@@ -93,6 +93,7 @@ namespace Captain_EPM_Addin.Core
         {
             if (user == null) return;
             IsLoggedIn = true;
+            NotificationService.CurrentNotifications.Clear();
             Email = user.Email;
             Role = user.Role;
             LicenseKey = user.LicenseKey;
@@ -108,6 +109,7 @@ namespace Captain_EPM_Addin.Core
         public static void Logout()
         {
             IsLoggedIn = false;
+            NotificationService.CurrentNotifications.Clear();
             Email = null;
             Role = null;
             LicenseKey = null;

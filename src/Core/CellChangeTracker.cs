@@ -182,7 +182,7 @@ namespace Captain_EPM_Addin.Core
             }
         }
 
-        private static string ResolveRowKey(Worksheet sheet, int row)
+        internal static string ResolveRowKey(Worksheet sheet, int row)
         {
             try
             {
@@ -191,7 +191,7 @@ namespace Captain_EPM_Addin.Core
             catch { return $"Row{row}"; }
         }
 
-        private static string ResolveColKey(Worksheet sheet, int col)
+        internal static string ResolveColKey(Worksheet sheet, int col)
         {
             try
             {

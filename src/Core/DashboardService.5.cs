@@ -254,10 +254,10 @@ namespace Captain_EPM_Addin.Core
             // each is read, but Replace removes every identical copy of that exact tag text.
             if (sMatch.Success) { status = sMatch.Groups[1].Value.Trim(); desc = desc.Replace(sMatch.Value, "").Trim(); }
 
-            var rMatch = System.Text.RegularExpressions.Regex.Match(desc, @"\[Reviewer:(.*?)\]");
+            var rMatch = System.Text.RegularExpressions.Regex.Match(desc, @"\[Reviewer:((?:\[Group\])?.*?)\]");
             if (rMatch.Success) { reviewer = rMatch.Groups[1].Value.Trim(); desc = desc.Replace(rMatch.Value, "").Trim(); }
 
-            var oMatch = System.Text.RegularExpressions.Regex.Match(desc, @"\[Owner:(.*?)\]");
+            var oMatch = System.Text.RegularExpressions.Regex.Match(desc, @"\[Owner:((?:\[Group\])?.*?)\]");
             if (oMatch.Success) { owner = oMatch.Groups[1].Value.Trim(); desc = desc.Replace(oMatch.Value, "").Trim(); }
 
             var tMatch = System.Text.RegularExpressions.Regex.Match(desc, @"\[Type:(.*?)\]");

@@ -41,7 +41,7 @@ namespace Captain_EPM_Addin.Core
         /// <summary>
         /// The selection as a "# Selection: Sheet!Address" line followed by one tab-separated line
         /// per row (tabs and line breaks inside values become spaces), or "No cells selected."
-        /// when the selection is not a range.
+        /// when the selection is not a range or none of its cells holds a value.
         /// </summary>
         public static string GetSelectionAsText()
         {
@@ -54,6 +54,8 @@ namespace Captain_EPM_Addin.Core
                 var sb = new StringBuilder();
                 sb.AppendLine($"# Selection: {sel.Worksheet.Name}!{sel.Address[Type.Missing, Type.Missing]}");
                 object value = sel.Value2;
+                var values = value is object[,] all ? all.Cast<object>() : new[] { value };
+                if (values.All(v => string.IsNullOrEmpty(v?.ToString()))) { text = "No cells selected."; return; }
                 if (value is object[,] grid)
                 {
                     for (int r = grid.GetLowerBound(0); r <= grid.GetUpperBound(0); r++)

@@ -10,7 +10,8 @@ namespace Captain_EPM_Addin.Core
     /// <summary>
     /// The signed-in user's unread notifications on the backend: GET /notifications lists them,
     /// POST /notifications/{id}/read and POST /notifications/read-all mark them read. The last list
-    /// fetched is kept in CurrentNotifications.
+    /// fetched is kept in CurrentNotifications, less the ones marked read since; CaptainSession
+    /// empties it at sign-in and sign-out.
     /// </summary>
     public class NotificationService
     {
@@ -26,6 +27,7 @@ namespace Captain_EPM_Addin.Core
         public async Task MarkAsReadAsync(int id)
         {
             await SendAsync(HttpMethod.Post, $"/notifications/{id}/read");
+            CurrentNotifications.RemoveAll(n => n.Id == id);
         }
 
         /// <summary>

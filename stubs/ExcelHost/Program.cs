@@ -30,7 +30,7 @@ namespace ExcelHost
         private readonly Excel.Application _app = new ExcelStandIn.ExcelApplication();
         private readonly ThisAddIn _addIn;
         private readonly IRibbonExtensibility _ribbon = new Ribbon();
-        private readonly FlowLayoutPanel _ribbonPanel = new FlowLayoutPanel { Dock = DockStyle.Top, WrapContents = true };
+        private readonly FlowLayoutPanel _ribbonPanel = new FlowLayoutPanel { Dock = DockStyle.Top, WrapContents = true, AutoSize = true };
         private readonly ComboBox _sheets = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly DataGridView _grid = new DataGridView
         {
@@ -79,7 +79,6 @@ namespace ExcelHost
             var root = XElement.Parse(_ribbon.GetCustomUI("Microsoft.Excel.Workbook"));
             XNamespace ns = root.Name.Namespace;
             _ribbonPanel.Controls.Clear();
-            int lines = 0;
             foreach (var group in root.Descendants(ns + "group"))
             {
                 var label = new Label { Text = (string)group.Attribute("label"), AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(3, 8, 3, 3) };
@@ -94,9 +93,7 @@ namespace ExcelHost
                     last = b;
                 }
                 _ribbonPanel.SetFlowBreak(last, true);
-                lines++;
             }
-            _ribbonPanel.Height = lines * 31 + 6;
             string onLoad = (string)root.Attribute("onLoad");
             if (onLoad != null && !_loaded) { _loaded = true; Callback(onLoad, this); }
         }

@@ -129,7 +129,10 @@ namespace Servers
 
         // ---------------- Data Management logs ----------------
 
-        /// <summary>A process log in the Data Management format, and for rejected rows an .err file of kickouts.</summary>
+        /// <summary>
+        /// A process log in the Data Management format, and for rejected rows an .err file of kickouts: per row an
+        /// error line and its data record (account, member, period, then the amount after a tab).
+        /// </summary>
         private void StoreLoadLogs(EpmModel.DataLoad d)
         {
             DateTime t = d.At;
@@ -162,7 +165,7 @@ namespace Servers
             string name = $"outbox/logs/{Model.AppName}_{d.processId}";
             Store(name + ".log", B(sb.ToString()), "EXTERNAL", t.AddSeconds(d.seconds));
             if (rejected > 0)
-                Store($"outbox/logs/{d.processId}.err", B(string.Concat(d.kickouts.Select(k => $"Error: 3303 Member {k.member} Not Found In Database\nThe member {k.member} does not exist for the specified cube or you do not have access to it.\n\"Data record\",\"{k.account}\",\"{k.member}\",\"{k.amount}\"\n"))), "EXTERNAL", t.AddSeconds(d.seconds));
+                Store($"outbox/logs/{d.processId}.err", B(string.Concat(d.kickouts.Select(k => $"Error: 3303 Member {k.member} Not Found In Database\n\"Data record\",\"{k.account}\",\"{k.member}\",\"{d.period}\"\t{k.amount}\n"))), "EXTERNAL", t.AddSeconds(d.seconds));
         }
 
         // ---------------- activity reports ----------------

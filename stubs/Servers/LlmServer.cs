@@ -553,7 +553,9 @@ namespace Servers
             int end = data.IndexOf("--- FILE CONTENT ENDS ---");
             if (end >= 0) data = data.Substring(0, end);
             string question = cut.Success && data.Length > 0 ? ask.Replace(data, "") : ask;
-            if (data.Trim().Length < 200 && Lines(data).Count < 3) data = string.Join("\n", c.Msgs.Where(m => m.Role == "user").Select(m => m.Text)) + "\n" + c.System;
+            // Short JSON or a small table is the data itself; other short text is answered from the whole conversation.
+            bool given = Balanced(data.Trim(), 0) == data.Trim() || Lines(data).Count == 2 && "\t|,".Any(sep => Lines(data).All(l => l.Contains(sep)));
+            if (data.Trim().Length < 200 && Lines(data).Count < 3 && !given) data = string.Join("\n", c.Msgs.Where(m => m.Role == "user").Select(m => m.Text)) + "\n" + c.System;
             var points = Analyze(data, out string focus);
             var qw = Words(question).Distinct().ToList();
             string quote = qw.Count == 0 ? null : Lines(data).Where(l => l.Trim().Length > 10 && !question.Contains(l.Trim())).Select(l => new { l, s = Words(l).Distinct().Count(qw.Contains) }).Where(x => x.s > 0).OrderByDescending(x => x.s).Select(x => x.l.Trim()).FirstOrDefault();

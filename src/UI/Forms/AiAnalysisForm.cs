@@ -1,72 +1,30 @@
-using System;
 using System.Drawing;
-using System.Linq;
-using System.Text;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Captain_EPM_Addin.Core;
-using Captain_EPM_Addin.Properties;
 using Captain_EPM_Addin.UI.Controls;
 
 namespace Captain_EPM_Addin.UI.Forms
 {
     /// <summary>
-    /// Shows the AI's analysis of a data set grid fetched by the dashboard list. The request is
-    /// sent when the form loads, with the provider and model from the saved settings.
+    /// Analyze With AI for a data set grid fetched by the dashboard list: the assistant's chat panel
+    /// with the grid staged under the data set's title, so the user picks a model, may filter a
+    /// column and clicks Analyze Data.
     /// </summary>
     public class AiAnalysisForm : CaptainForm
     {
-        private const int MaxRows = 500;
-        private readonly DashboardService.GridData _grid;
-        private RichTextBox rtbAnalysis;
+        private readonly ChatControl _chat = new ChatControl();
 
-        public AiAnalysisForm(DashboardService.GridData grid)
+        public AiAnalysisForm(string title, DashboardService.GridData grid)
         {
-            _grid = grid;
             this.Text = "AI Analysis";
-            this.Size = new Size(800, 600);
+            this.Size = new Size(760, 800);
             this.StartPosition = FormStartPosition.CenterParent;
 
-            rtbAnalysis = new RichTextBox
-            {
-                Dock = DockStyle.Fill,
-                ReadOnly = true,
-                BorderStyle = BorderStyle.None,
-                BackColor = ThemeManager.Dark.Surface,
-                ForeColor = ThemeManager.Dark.TextPrimary,
-                Font = ThemeManager.BodyRegular,
-                Text = "🤖 Analyzing data set..."
-            };
-            AddBodyControl(rtbAnalysis);
+            _chat.Dock = DockStyle.Fill;
+            AddBodyControl(_chat);
 
-            this.Load += async (s, e) => await RunAnalysisAsync();
-        }
-
-        private async Task RunAnalysisAsync()
-        {
-            string provider = Settings.Default.AiProvider;
-            string model = Settings.Default.AiModel;
-            if (string.IsNullOrEmpty(provider)) provider = "Claude";
-            if (string.IsNullOrEmpty(model)) model = "claude-sonnet-4-5-20250929";
-
-            // Pipe-separated lines, headers first; only the first MaxRows rows are sent.
-            var sb = new StringBuilder();
-            sb.AppendLine(string.Join(" | ", _grid.Headers));
-            foreach (var row in _grid.Rows.Take(MaxRows))
-                sb.AppendLine(string.Join(" | ", row.Select(v => v?.ToString() ?? "")));
-            if (_grid.Rows.Count > MaxRows)
-                sb.AppendLine($"... [{_grid.Rows.Count - MaxRows} more rows not shown]");
-
-            string prompt = "Analyze this EPM data set. Summarize the key figures, trends, outliers and anything that needs attention. Use short bullet points.\n\nData:\n" + sb;
-
-            try
-            {
-                rtbAnalysis.Text = await new LlmClient().SendMessageAsync(provider, model, prompt, Prompts.SystemPersona);
-            }
-            catch (Exception ex)
-            {
-                rtbAnalysis.Text = "Analysis Failed: " + ex.Message;
-            }
+            // Staged once the chat has its handle, since it drops UI updates made before that.
+            this.Load += (s, e) => _chat.StageStructuredData(title, grid);
         }
     }
 }

@@ -822,7 +822,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 }
 
                 // 2. Open AI Analysis Form (Internal)
-                var analysisForm = new AiAnalysisForm(data);
+                var analysisForm = new AiAnalysisForm(item.Title, data);
                 // Shown without blocking, with this form as owner, so the list stays usable while
                 // the analysis is open.
                 analysisForm.Show(this); // Show modelessly so user can interact

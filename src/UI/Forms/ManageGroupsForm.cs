@@ -313,6 +313,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 ForeColor = ThemeManager.Dark.TextPrimary,
                 SelectionBackColor = ThemeManager.PrimaryColor,
                 SelectionForeColor = Color.White,
+                Font = new Font("Segoe UI", 10F),
                 Padding = new Padding(5)
             };
 
