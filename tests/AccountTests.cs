@@ -202,7 +202,7 @@ namespace Captain_EPM_Addin.Tests
                 cards = () => list.Controls.OfType<Panel>().ToList();
                 return form;
             };
-            Func<string, int> unread = email => Run(() => new HttpClient().GetStringAsync($"{_backend.BaseUrl}/api/notifications?userEmail={email}")).Split(new[] { "\"id\"" }, StringSplitOptions.None).Length - 1;
+            Func<string, int> unread = email => Newtonsoft.Json.Linq.JArray.Parse(Run(() => new HttpClient().GetStringAsync($"{_backend.BaseUrl}/api/notifications?userEmail={email}"))).Count;
 
             var demoForm = open();
             bool listed = Stand.PumpUntil(() => cards().Count == 2);
