@@ -316,6 +316,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 Font = new Font("Segoe UI", 10F),
                 Padding = new Padding(5)
             };
+            dgv.RowTemplate.Height = dgv.DefaultCellStyle.Font.Height + dgv.DefaultCellStyle.Padding.Vertical + 6; // room for the padded text, as AllCells gives it
 
             dgv.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
             {
