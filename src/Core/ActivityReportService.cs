@@ -30,8 +30,9 @@ namespace Captain_EPM_Addin.Core
         }
 
         /// <summary>
-        /// Returns null when there are no cached files, when no file parses, or when any step
-        /// fails, including the server sync. Callers cannot tell these cases apart.
+        /// Returns null when there are no cached files, when no file parses, or when any other step
+        /// fails. A failed server sync is logged and the cached reports are used. Callers cannot
+        /// tell the null cases apart.
         /// </summary>
         public async Task<LocalPerformanceDashboardDto> GetLocalDashboardDataAsync(IProgress<string> progress = null)
         {
@@ -39,7 +40,12 @@ namespace Captain_EPM_Addin.Core
             {
                 // The sync runs first so the directory listing below already holds newly
                 // downloaded reports and no longer holds files past the 60-day window.
-                await SyncLocalReportsAsync(progress);
+                try { await SyncLocalReportsAsync(progress); }
+                catch (Exception syncEx)
+                {
+                    // A failed sync leaves the cache as it was, so cached reports are still charted.
+                    System.Diagnostics.Debug.WriteLine($"[ARChart Sync Error]: {syncEx.Message}");
+                }
 
                 var localFiles = Directory.GetFiles(_cacheBaseDir, "*.json");
                 if (localFiles.Length == 0)
