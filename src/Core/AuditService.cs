@@ -415,9 +415,8 @@ namespace Captain_EPM_Addin.Core
                     if (status == JOB_STATUS_SUCCESS)
                         break;
                     
-                    // Here any status of 2 or more counts as failure, unlike the audit job poll
-                    // where any positive status fails; status 1 keeps polling until the timeout.
-                    if (status == 2 || status > 2)
+                    // Here, as in the audit job poll, any positive status counts as failure.
+                    if (status > 0)
                     {
                         var errorDescription = statusJson["details"]?.ToString() ?? "Unknown error";
                         throw new Exception($"Security report job failed: {errorDescription}");
