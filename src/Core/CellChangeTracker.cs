@@ -225,8 +225,8 @@ namespace Captain_EPM_Addin.Core
             string apiUrl = AppConfig.GetAnalyticsUrl();
             string tenantId = System.Net.WebUtility.UrlEncode(Ribbon.CurrentTenantId ?? "");
 
-            // One POST per dataset; a failed request is dropped, not re-queued, so those edits are
-            // lost from the server.
+            // One POST per dataset; a request that fails to send is put back at the front of the
+            // queue for the next run.
             foreach (var kvp in byDataset)
             {
                 try
@@ -259,7 +259,13 @@ namespace Captain_EPM_Addin.Core
                         await client.SendAsync(request);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    lock (_lock)
+                    {
+                        _pendingChanges.InsertRange(0, kvp.Value);
+                    }
+                }
             }
         }
 
