@@ -271,7 +271,7 @@ namespace Captain_EPM_Addin.Core
         private string BuildDescription(string cleanDesc, string status, string reviewer, string owner, string originalDescForType, string historyLog = "")
         {
             var typePrefix = "";
-            var m = System.Text.RegularExpressions.Regex.Match(originalDescForType, @"\[Type:(.*?)\]");
+            var m = System.Text.RegularExpressions.Regex.Match(originalDescForType ?? "", @"\[Type:(.*?)\]");
             // The Type tag is copied verbatim from the original description so that changing
             // status or metadata never loses the dataset type.
             if (m.Success) typePrefix = m.Value + " ";
@@ -488,7 +488,7 @@ namespace Captain_EPM_Addin.Core
                      if (val is DateTime dt)
                      {
                          // EPM expects standard formatted string
-                         var s = dt.ToString("M/d/yyyy H:mm:ss").Replace(" 0:00:00", "");
+                         var s = dt.ToString("M/d/yyyy H:mm:ss", System.Globalization.CultureInfo.InvariantCulture).Replace(" 0:00:00", "");
                          rowVals.Add(s);
                          hasData = true;
                      }
