@@ -351,6 +351,7 @@ namespace Captain_EPM_Addin.Core
             // Continuations run asynchronously so the awaiting code does not resume inside the
             // WebView event callback on the UI thread.
             var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var requestId = Guid.NewGuid().ToString("N");
             
             // This adds an Authorization header to the fetch only when an SSO bearer token exists.
             // The cookie session from credentials: 'include' is sent either way.
@@ -363,22 +364,23 @@ namespace Captain_EPM_Addin.Core
     headers: {{ 'Accept': 'application/json'{authHeaderInjection} }}
   }}).then(function(r) {{
     return r.text().then(function(body) {{
-      window.chrome.webview.postMessage(JSON.stringify({{ status: r.status, body: body }}));
+      window.chrome.webview.postMessage(JSON.stringify({{ id: '{requestId}', status: r.status, body: body }}));
     }});
   }}).catch(function(e) {{
-    window.chrome.webview.postMessage(JSON.stringify({{ status: 0, body: 'fetch_error: ' + e.message }}));
+    window.chrome.webview.postMessage(JSON.stringify({{ id: '{requestId}', status: 0, body: 'fetch_error: ' + e.message }}));
   }});
 }})()";
 
             System.EventHandler<Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs> handler = null;
-            // The handler unsubscribes itself on the first message it receives and completes the
-            // task with that message.
+            // The handler unsubscribes itself on the first message carrying its request id and
+            // completes the task with that message.
             handler = (s, e) => 
             {
                 string json = null;
                 try
                 {
                     json = e.TryGetWebMessageAsString();
+                    if (json != null && !json.Contains("\"id\":\"" + requestId + "\"")) return;
                 }
                 catch (Exception ex)
                 {
@@ -441,6 +443,9 @@ namespace Captain_EPM_Addin.Core
                 url = _baseUrl + endpoint;
             }
 
+            // Under OAuth the body is buffered first, so a retry after a 401 can send a fresh copy.
+            var retryBody = _tokenManager != null && content != null ? await content.ReadAsByteArrayAsync() : null;
+            var retryHeaders = retryBody != null ? content.Headers.ToList() : null;
             var response = await _client.PostAsync(url, content);
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && _tokenManager != null)
             {
@@ -452,10 +457,18 @@ namespace Captain_EPM_Addin.Core
                 {
                     _client.DefaultRequestHeaders.Authorization =
                         new AuthenticationHeaderValue("Bearer", _tokenManager.AccessToken);
-                    response = await _client.PostAsync(url, content);
+                    response = await _client.PostAsync(url, CopyRetryContent(retryBody, retryHeaders));
                 }
             }
             return response;
+        }
+
+        private static HttpContent CopyRetryContent(byte[] body, List<KeyValuePair<string, IEnumerable<string>>> headers)
+        {
+            if (body == null) return null;
+            var copy = new ByteArrayContent(body);
+            foreach (var h in headers) copy.Headers.TryAddWithoutValidation(h.Key, h.Value);
+            return copy;
         }
 
         public async Task<HttpResponseMessage> PutAsync(string endpoint, HttpContent content)
@@ -466,6 +479,8 @@ namespace Captain_EPM_Addin.Core
                 if (!endpoint.StartsWith("/")) endpoint = "/" + endpoint;
                 url = _baseUrl + endpoint;
             }
+            var retryBody = _tokenManager != null && content != null ? await content.ReadAsByteArrayAsync() : null;
+            var retryHeaders = retryBody != null ? content.Headers.ToList() : null;
             var response = await _client.PutAsync(url, content);
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && _tokenManager != null)
             {
@@ -475,7 +490,7 @@ namespace Captain_EPM_Addin.Core
                 {
                     _client.DefaultRequestHeaders.Authorization =
                         new AuthenticationHeaderValue("Bearer", _tokenManager.AccessToken);
-                    response = await _client.PutAsync(url, content);
+                    response = await _client.PutAsync(url, CopyRetryContent(retryBody, retryHeaders));
                 }
             }
             return response;
@@ -1951,7 +1966,7 @@ namespace Captain_EPM_Addin.Core
         }
 
         /// <summary>
-        /// Polls every 2 s. Numeric status 0 or 1 returns, 2 throws, and any other value keeps
+        /// Polls every 2 s. Numeric status 0 returns, 1 or above 2 throws, and any other value keeps
         /// polling. A non-numeric status is matched on descriptiveStatus text. elapsed counts only
         /// the delays, so the wall time exceeds maxWaitSeconds by the request time. With 300 s
         /// there are at most 150 polls.
@@ -1967,10 +1982,10 @@ namespace Captain_EPM_Addin.Core
 
                 if (int.TryParse(statusCode, out int codeNum))
                 {
-                    if (codeNum == 0 || codeNum == 1)
+                    if (codeNum == 0)
                         return statusObj; // Success
                     
-                    if (codeNum == 2)
+                    if (codeNum == 1 || codeNum > 2)
                     {
                         var errMsg = statusObj["details"]?.ToString() 
                                   ?? statusObj["descriptiveStatus"]?.ToString() 

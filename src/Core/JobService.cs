@@ -56,7 +56,7 @@ namespace Captain_EPM_Addin.Core
 
         /// <summary>
         /// Waits until the job ends and returns its EPM status code: 0 for success, otherwise the
-        /// failure code (2 when EpmClient reports a failure); GetJobDetailsAsync gives the reason.
+        /// error code (1 when EpmClient reports a failure); GetJobDetailsAsync gives the reason.
         /// </summary>
         public async Task<int> WaitForJobCompletionAsync(string appName, string jobId)
         {
@@ -66,7 +66,7 @@ namespace Captain_EPM_Addin.Core
                 return int.TryParse(status["status"]?.ToString(), out int code) ? code : 0;
             }
             catch (TimeoutException) { throw; }
-            catch (Exception ex) when (ex.Message.StartsWith($"Job {jobId} failed")) { return 2; }
+            catch (Exception ex) when (ex.Message.StartsWith($"Job {jobId} failed")) { return 1; }
         }
 
         public async Task<JobStatus> GetJobDetailsAsync(string appName, string jobId)
