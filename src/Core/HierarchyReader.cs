@@ -136,6 +136,7 @@ namespace Captain_EPM_Addin.Core {
                     ParseDimensionCsv(file, dimName, newParentMap, newChildMap, newMemberOrder);
                 }
                 catch (Exception) {
+                    throw;
                 }
             }
 
