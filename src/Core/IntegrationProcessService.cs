@@ -66,6 +66,7 @@ namespace Captain_EPM_Addin.Core
                                 {
                                     var content = await _client.DownloadFileAsync(f.Name);
                                     File.WriteAllBytes(localPath, content);
+                                    if (f.LastModifiedTime.HasValue) File.SetLastWriteTime(localPath, f.LastModifiedTime.Value);
                                 }
 
                                 if (File.Exists(localPath))
@@ -120,7 +121,7 @@ namespace Captain_EPM_Addin.Core
                                 {
                                     string logText = File.ReadAllText(localFile);
                                     var model = ParseDataManagementLog(logText, fName, fi.LastWriteTime);
-                                    if (model != null)
+                                    if (model != null && model.StartTime.Date >= cutoffDate)
                                     {
                                         lock (results) { results.Add(model); }
                                     }
