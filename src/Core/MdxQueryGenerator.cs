@@ -144,16 +144,15 @@ namespace Captain_EPM_Addin.Core
                 if (i + 2 < words.Length)
                 {
                     string p3 = $"{words[i]} {words[i+1]} {words[i+2]}";
-                    // On a match, continue only moves past words[i]; the later words of the phrase
-                    // are still checked on their own.
-                    if (TryResolveMember(p3, components)) continue;
+                    // On a match, the later words of the phrase are skipped as well.
+                    if (TryResolveMember(p3, components)) { i += 2; continue; }
                 }
 
                 // Try 2-word phrase (e.g. "Net Income")
                 if (i + 1 < words.Length)
                 {
                     string p2 = $"{words[i]} {words[i+1]}";
-                    if (TryResolveMember(p2, components)) continue;
+                    if (TryResolveMember(p2, components)) { i += 1; continue; }
                 }
                 
                 // Try 1-word (e.g. "Moscow" or "Local")
