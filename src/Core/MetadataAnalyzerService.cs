@@ -216,10 +216,9 @@ Do not output anything besides the Markdown report. Make sure you are processing
                         if (!string.IsNullOrEmpty(xmlStr))
                         {
                             var innerDoc = System.Xml.Linq.XDocument.Parse(xmlStr);
-                            var cats = innerDoc.Descendants().Where(e => e.Name.LocalName == "category");
-                            // Descendants() also returns nested category elements, so a category
-                            // inside another category is written once under its parent and again
-                            // at depth 0.
+                            var cats = innerDoc.Descendants().Where(e => e.Name.LocalName == "category" && !e.Ancestors().Any(a => a.Name.LocalName == "category"));
+                            // Only categories with no category ancestor are taken here, so a
+                            // category inside another category is written once, under its parent.
                             foreach (var cat in cats) BuildNavigationFlowTree(cat, sb, 0);
                         }
                         else sb.AppendLine("  - *(No usageXML data found)*");
