@@ -262,9 +262,9 @@ namespace Captain_EPM_Addin.Core
                                     // the nearest date. At the start of the series it is clipped,
                                     // so an index of 1 shows positions 0 to 4.
                                     int ws = Math.Max(0, nearIdx - 3);
-                                    // The upper bound is clipped by this series' length, since a
-                                    // series may be shorter than the date list.
-                                    int we = Math.Min(series.Count - 1, nearIdx + 3);
+                                    // The upper bound is clipped by the shorter of this series and
+                                    // the date list, since their lengths may differ.
+                                    int we = Math.Min(Math.Min(series.Count, dataset.Dates.Count) - 1, nearIdx + 3);
                                     sb.Append($"    {kvp.Key}: ");
                                     for (int i = ws; i <= we; i++)
                                     {
@@ -464,7 +464,7 @@ namespace Captain_EPM_Addin.Core
                 if (lastBlocks <= 0 || lastPage <= 0) continue;
 
                 // If blocks dropped but page file didn't, possible fragmentation
-                if (blockKvp.Value.Count >= 3)
+                if (blockKvp.Value.Count >= 3 && pageKvp.Value.Count >= 2)
                 {
                     double prevBlocks = blockKvp.Value[blockKvp.Value.Count - 2];
                     double prevPage = pageKvp.Value[pageKvp.Value.Count - 2];
