@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using System.Xml.Linq;
 
 using System.Reflection;
+using System.Security;
 
 namespace Captain_EPM_Addin.Core
 {
@@ -860,22 +861,30 @@ Generate the Business Rule code.
                 ruleTypeProp = "groovy";
             }
 
+            string xRuleName = SecurityElement.Escape(ruleName);
+            string xRuleNameUpper = SecurityElement.Escape(ruleName.ToUpper());
+            string xAppName = SecurityElement.Escape(appName);
+            string xAppNameLower = SecurityElement.Escape(appName.ToLower());
+            string xPlanName = SecurityElement.Escape(planName);
+            string xPlanNameLower = SecurityElement.Escape(planName.ToLower());
+            string xScript = (scriptContent ?? "").Replace("]]>", "]]]]><![CDATA[>");
+
             // Basic HBR XML for Calc Manager
             return $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <HBRRepo version=""11.1.2.4"">
   <variables />
   <rulesets />
   <rules>
-    <rule id=""{id}"" name=""{ruleName}"" product=""Planning"">
-      <property name=""application"">{appName}</property>
-      <property name=""plantype"">{planName}</property>
+    <rule id=""{id}"" name=""{xRuleName}"" product=""Planning"">
+      <property name=""application"">{xAppName}</property>
+      <property name=""plantype"">{xPlanName}</property>
       <variable_references />
-      <script type=""{ruleTypeProp}""><![CDATA[{scriptContent}]]></script>
+      <script type=""{ruleTypeProp}""><![CDATA[{xScript}]]></script>
     </rule>
   </rules>
   <components />
   <deployobjects>
-    <deployobject product=""2"" application=""{appName.ToLower()}"" plantype=""{planName.ToLower()}"" obj_id=""{id}"" obj_type=""1"" name=""{ruleName.ToUpper()}""/>
+    <deployobject product=""2"" application=""{xAppNameLower}"" plantype=""{xPlanNameLower}"" obj_id=""{id}"" obj_type=""1"" name=""{xRuleNameUpper}""/>
   </deployobjects>
 </HBRRepo>";
         }
