@@ -75,12 +75,12 @@ namespace Captain_EPM_Addin.Core.Security
             {
                 Modulus = MODULUS,
                 Exponent = E,
-                D = D,
-                P = P,
-                Q = Q,
-                DP = DP,
-                DQ = DQ,
-                InverseQ = IQ
+                D = PadLeft(D, MODULUS.Length),
+                P = PadLeft(P, (MODULUS.Length + 1) / 2),
+                Q = PadLeft(Q, (MODULUS.Length + 1) / 2),
+                DP = PadLeft(DP, (MODULUS.Length + 1) / 2),
+                DQ = PadLeft(DQ, (MODULUS.Length + 1) / 2),
+                InverseQ = PadLeft(IQ, (MODULUS.Length + 1) / 2)
             };
         }
 
@@ -88,6 +88,14 @@ namespace Captain_EPM_Addin.Core.Security
         {
             int count = GetIntegerSize(binr);
             return binr.ReadBytes(count);
+        }
+
+        private static byte[] PadLeft(byte[] value, int length)
+        {
+            if (value.Length >= length) return value;
+            byte[] padded = new byte[length];
+            Buffer.BlockCopy(value, 0, padded, length - value.Length, value.Length);
+            return padded;
         }
 
         private static int GetIntegerSize(BinaryReader binr)
