@@ -120,11 +120,10 @@ namespace Captain_EPM_Addin.Core
                         // Determine artifact type
                         string type = "Unknown";
                         // The order of these tests sets the type, and the first match wins. Any
-                        // path containing "Form" anywhere counts as a data form, so a file under a
-                        // Rules folder whose path also contains Form is typed as a form.
-                        if (file.IndexOf("\\Form\\", StringComparison.OrdinalIgnoreCase) >= 0 || 
-                            file.IndexOf("\\Forms\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            file.IndexOf("Form", StringComparison.OrdinalIgnoreCase) >= 0) type = "Data Form";
+                        // path with a Form, Forms or Data Forms folder counts as a data form, so a
+                        // file under a Rules folder whose path also has such a folder is typed as
+                        // a form.
+                        if (System.Text.RegularExpressions.Regex.IsMatch(file, @"[\\/](Data )?Forms?[\\/]", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) type = "Data Form";
                         else if (file.IndexOf("Rules", StringComparison.OrdinalIgnoreCase) >= 0 || 
                                  file.IndexOf("Calculation Manager", StringComparison.OrdinalIgnoreCase) >= 0) type = "Business Rule";
                         else if (file.IndexOf("Dimensions", StringComparison.OrdinalIgnoreCase) >= 0) type = "Member Formula";
@@ -177,11 +176,9 @@ namespace Captain_EPM_Addin.Core
             
             foreach (var file in allFiles)
             {
-                // Only the *.xml files from the line above are tested, so the folder test adds
-                // nothing beyond the Form substring check.
-                if (file.IndexOf("\\Form\\", StringComparison.OrdinalIgnoreCase) >= 0 || 
-                    file.IndexOf("\\Forms\\", StringComparison.OrdinalIgnoreCase) >= 0 || 
-                    file.IndexOf("Form", StringComparison.OrdinalIgnoreCase) >= 0)
+                // Only the *.xml files from the line above are tested, and only those inside a
+                // Form, Forms or Data Forms folder.
+                if (System.Text.RegularExpressions.Regex.IsMatch(file, @"[\\/](Data )?Forms?[\\/]", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     string text = File.ReadAllText(file);
                     // EPM XML Exports sometimes escape ampersands inside the generated script bodies
@@ -227,9 +224,11 @@ namespace Captain_EPM_Addin.Core
                     file.IndexOf("Calculation Manager", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     string text = File.ReadAllText(file);
-                    // Unlike forms and dashboards, only the raw form with the ampersand is
-                    // searched here, and only the first match in each file is reported.
+                    // As with forms and dashboards, the raw form and the form with the ampersand
+                    // written as an XML entity are searched, and only the first match in each file
+                    // is reported.
                     int matchIndex = text.IndexOf(variable, StringComparison.OrdinalIgnoreCase);
+                    if (matchIndex < 0) matchIndex = text.IndexOf(variable.Replace("&", "&amp;"), StringComparison.OrdinalIgnoreCase);
                     if (matchIndex >= 0)
                     {
                         string ruleName = Path.GetFileNameWithoutExtension(file);
