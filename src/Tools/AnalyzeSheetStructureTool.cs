@@ -88,9 +88,10 @@ namespace Captain_EPM_Addin.Tools
 
                         if (bestHeaderRow != -1)
                         {
-                            summary["headers"] = $"{bestHeaderRow}:{bestHeaderRow}";
+                            int sheetHeaderRow = bestHeaderRow + used.Row - 1;
+                            summary["headers"] = $"{sheetHeaderRow}:{sheetHeaderRow}";
                             // Data starts after headers
-                            summary["data_start_row"] = (bestHeaderRow + 1).ToString(); 
+                            summary["data_start_row"] = (sheetHeaderRow + 1).ToString(); 
                         }
                         else
                         {
