@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -124,8 +125,8 @@ namespace Captain_EPM_Addin.Tools
                 // 3. Ingest using existing snapshot logic
                 string result = await SyncFromSnapshotAsync(extractPath);
                 
-                // The snapshot result is appended to even when it is an "Error:" string, so the
-                // success line follows a failed ingestion as well.
+                // An "Error:" result from ingestion is returned as is, without the success line.
+                if (result.StartsWith("Error")) return result;
                 return result + "\n✅ Metadata sync complete! The EPM metadata has been successfully downloaded and cached. You can now query dimensions, members, and forms.";
             }
             catch (Exception ex)
@@ -352,12 +353,31 @@ namespace Captain_EPM_Addin.Tools
         }
 
         /// <summary>
-        /// A plain comma split with no quote handling, so a quoted value containing a comma shifts
-        /// every later column, e.g. "a,\"b,c\",d" gives four fields.
+        /// A comma split that honours double-quoted values, so "a,\"b,c\",d" gives three fields.
         /// </summary>
         private string[] ParseCsvLine(string line)
         {
-            return line.Split(',').Select(s => s.Trim()).ToArray(); 
+            var fields = new List<string>();
+            var sb = new StringBuilder();
+            bool inQuotes = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                char c = line[i];
+                if (inQuotes)
+                {
+                    if (c == '"')
+                    {
+                        if (i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
+                        else inQuotes = false;
+                    }
+                    else sb.Append(c);
+                }
+                else if (c == '"') inQuotes = true;
+                else if (c == ',') { fields.Add(sb.ToString().Trim()); sb.Clear(); }
+                else sb.Append(c);
+            }
+            fields.Add(sb.ToString().Trim());
+            return fields.ToArray();
         }
 
         private JObject ParseFormXml(string file)
