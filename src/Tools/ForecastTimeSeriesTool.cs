@@ -40,7 +40,7 @@ namespace Captain_EPM_Addin.Tools
         /// <summary>
         /// Runs in the sandbox with input_data bound to the serialized values and periods. More
         /// than two columns means one fit per row, otherwise one fit over the last column. Prints
-        /// JSON on success, or returns a plain message when data is short.
+        /// JSON on success, or prints an Error message when data is short.
         /// </summary>
         private const string PythonLogic = @"
 import json
@@ -51,7 +51,7 @@ def forecast(data):
     values = data.get('values', [])
     periods = data.get('periods', 3)
 
-    if not values: return ""Insufficient data""
+    if not values: print(""Error: Insufficient data""); return
 
     # Determine Orientation
     num_rows = len(values)
@@ -109,7 +109,7 @@ def forecast(data):
                  continue
         
         n = len(ys)
-        if n < 2: return ""Not enough numeric data""
+        if n < 2: print(""Error: Not enough numeric data""); return
         xs = list(range(n))
         mean_x = statistics.mean(xs)
         mean_y = statistics.mean(ys)
