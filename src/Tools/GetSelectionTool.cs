@@ -50,7 +50,7 @@ namespace Captain_EPM_Addin.Tools
                         sb.AppendLine($"# Selection: {sheetName}!{address} ({rowCount}r x {colCount}c)");
 
                         // Extract values as TSV
-                        if (sel.Cells.Count == 1)
+                        if (Convert.ToInt64(sel.Cells.CountLarge) == 1)
                         {
                             // Single cell
                             sb.AppendLine(sel.Value2?.ToString() ?? "");

@@ -84,6 +84,7 @@ namespace Microsoft.Office.Interop.Excel
         Range EntireColumn { get; }
         Range CurrentRegion { get; }
         int Count { get; }
+        dynamic CountLarge { get; }
         int Row { get; }
         int Column { get; }
         dynamic Left { get; }

@@ -70,6 +70,7 @@ namespace ExcelStandIn
         public Range EntireColumn => At(new Area(1, A.C1, A1.MaxRows, A.C2), RangeKind.Columns);
         public Range CurrentRegion => At(Sheet.Region(A));
         public int Count => _kind == RangeKind.Rows ? A.Rows : _kind == RangeKind.Columns ? A.Cols : (int)Math.Min(A.CellCount, int.MaxValue);
+        public dynamic CountLarge => _kind == RangeKind.Rows ? A.Rows : _kind == RangeKind.Columns ? A.Cols : A.CellCount;
         public int Row => A.R1;
         public int Column => A.C1;
 
