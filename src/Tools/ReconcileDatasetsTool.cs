@@ -33,7 +33,9 @@ def reconcile(data):
 
     # Simple exact matching for MVP
     # Assume row 0 is header
-    if not src or not tgt: return ""Empty datasets""
+    if not src or not tgt:
+        print(""Empty datasets"")
+        return
     
     src_headers = [str(h).strip() for h in src[0]]
     tgt_headers = [str(h).strip() for h in tgt[0]]
@@ -42,7 +44,8 @@ def reconcile(data):
         k_idx_s = src_headers.index(key)
         k_idx_t = tgt_headers.index(key)
     except ValueError:
-        return f""Key column '{key}' not found in headers.""
+        print(f""Key column '{key}' not found in headers."")
+        return
 
     # Build Dicts
     src_map = {str(row[k_idx_s]): row for row in src[1:] if len(row) > k_idx_s}
