@@ -86,8 +86,14 @@ namespace Captain_EPM_Addin.Tools
                                     // Suppresses Excel's delete confirmation so the call does not
                                     // wait on a dialog.
                                     app.DisplayAlerts = false;
-                                    ws.Delete();
-                                    app.DisplayAlerts = true;
+                                    try
+                                    {
+                                        ws.Delete();
+                                    }
+                                    finally
+                                    {
+                                        app.DisplayAlerts = true;
+                                    }
                                     result = $"Deleted sheet.";
                                 }
                                 else
