@@ -381,10 +381,10 @@ namespace Captain_EPM_Addin.UI.Controls
             {
                 // The header row reports index -1 and is ignored; the upper bound covers a click
                 // that arrives after the list was replaced.
-                if (e.RowIndex >= 0 && e.RowIndex < _currentLogs.Count)
+                if (e.RowIndex >= 0 && e.RowIndex < grid.Rows.Count)
                 {
-                    var entry = _currentLogs[e.RowIndex];
-                    ShowLogDetails(entry);
+                    var entry = grid.Rows[e.RowIndex].Tag as AuditLogEntry;
+                    if (entry != null) ShowLogDetails(entry);
                 }
             };
 
@@ -548,7 +548,7 @@ namespace Captain_EPM_Addin.UI.Controls
                     {
                         // Nulls become empty strings so every cell holds a string and the export
                         // writes blanks rather than nulls.
-                        gridLogs.Rows.Add(
+                        int rowIndex = gridLogs.Rows.Add(
                             entry.Time.ToString("yyyy-MM-dd HH:mm:ss"),
                             entry.Category ?? "", // Display the backend category (e.g. Login, FormPublish)
                             entry.ArtifactName ?? "",
@@ -560,6 +560,7 @@ namespace Captain_EPM_Addin.UI.Controls
                             entry.OldValue ?? "",
                             entry.NewValue ?? ""
                         );
+                        gridLogs.Rows[rowIndex].Tag = entry;
                     }
 
                     lblStatus.Text = $"Report generated successfully at {DateTime.Now:HH:mm:ss}";
