@@ -397,6 +397,9 @@ namespace Captain_EPM_Addin.UI.Controls
 
             SafeUpdate(() => {
                 btnRunSequence.Enabled = false;
+                btnRemove.Enabled = false;
+                btnUp.Enabled = false;
+                btnDown.Enabled = false;
                 progressBar.Visible = true;
                 progressBar.Value = 0;
                 // Maximum equals the row count so that step i+1 maps straight to progress value
@@ -499,6 +502,9 @@ namespace Captain_EPM_Addin.UI.Controls
             {
                 SafeUpdate(() => {
                     btnRunSequence.Enabled = true;
+                    btnRemove.Enabled = true;
+                    btnUp.Enabled = true;
+                    btnDown.Enabled = true;
                     progressBar.Visible = false;
                 });
             }
