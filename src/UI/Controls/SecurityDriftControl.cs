@@ -27,6 +27,7 @@ namespace Captain_EPM_Addin.UI.Controls
         private RadioButton rbUsers;
         private RadioButton rbGroups;
         private Captain_EPM_Addin.Core.SecurityService.PermissionSnapshot _currentSnapshot;
+        private int _analysisVersion;
 
         public SecurityDriftControl(EpmClient client)
         {
@@ -263,6 +264,7 @@ namespace Captain_EPM_Addin.UI.Controls
             if (cmbIdentity.SelectedItem == null) return;
             string user = cmbIdentity.SelectedItem.ToString();
             bool isUserMode = rbUsers.Checked;
+            int analysisVersion = ++_analysisVersion;
             
             // STEP 1: Check if we have cached security data
             if (_cachedSecurityAcls == null || !_cachedSecurityAcls.Any())
@@ -331,6 +333,7 @@ namespace Captain_EPM_Addin.UI.Controls
 
                         SafeUpdateUI(() => 
                         { 
+                            if (analysisVersion != _analysisVersion) return;
                             // Add object-level access results
                             foreach (var item in objectAccess)
                             {
