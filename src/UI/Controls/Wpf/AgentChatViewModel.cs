@@ -240,6 +240,7 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
 
         private void StartNewChat()
         {
+            if (_chatService == null) return;
             _chatService.StartNewSession();
             RefreshSessions();
             LoadCurrentHistory();
