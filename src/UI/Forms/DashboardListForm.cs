@@ -500,14 +500,17 @@ namespace Captain_EPM_Addin.UI.Forms
             {
                 try
                 {
+                    var failures = new List<string>();
+                    bool itemDeleted = false;
+                    string itemError = null;
                     // 1. Delete Dashboards (Dependents first!)
                     if (_mode == DashboardListMode.ManageDatasets)
                     {
                         // Dependent dashboards are deleted before the data set. A failure on any
-                        // one of them is ignored, and the loop continues.
+                        // one of them is recorded, and the loop continues.
                         foreach(var da in dependentDashboards)
                         {
-                            try { await _service.DeleteDashboardAsync(da.Id); } catch { }
+                            try { await _service.DeleteDashboardAsync(da.Id); } catch (Exception depEx) { failures.Add($"{da.Title}: {depEx.Message}"); }
                         }
                     }
 
@@ -520,15 +523,20 @@ namespace Captain_EPM_Addin.UI.Forms
                             // through the row Id. The row Id is passed to DeleteDashboardAsync
                             // afterwards in every mode.
                             await _service.DeleteDatasetAsync(item.DatasetId, item.CreatorEmail);
+                            itemDeleted = true;
                         }
-                        catch (Exception) { /* Ignore delete dataset error, proceed to try delete dashboard just in case */ }
+                        catch (Exception dsEx) { itemError = dsEx.Message; /* Record delete dataset error, proceed to try delete dashboard just in case */ }
                     }
                     // Always try to delete the Dashboard entity itself
-                    try { await _service.DeleteDashboardAsync(item.Id); } catch (Exception) { }
+                    try { await _service.DeleteDashboardAsync(item.Id); itemDeleted = true; } catch (Exception dbEx) { itemError = itemError ?? dbEx.Message; }
+                    if (!itemDeleted) failures.Add(itemError);
 
-                    // Every step's errors are swallowed above, so this message appears even if
-                    // nothing was removed.
-                    MessageBox.Show("Deleted successfully.");
+                    // Failures from the steps above are collected, so the success message
+                    // appears only when nothing failed.
+                    if (failures.Count == 0)
+                        MessageBox.Show("Deleted successfully.");
+                    else
+                        MessageBox.Show("Delete failed:\n" + string.Join("\n", failures));
                 }
                 catch (Exception ex)
                 {
