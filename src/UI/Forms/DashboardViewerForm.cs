@@ -181,8 +181,9 @@ private Dictionary<string, string> _pageSelections = new Dictionary<string, stri
                 string json = await _service.GetDataForDashboard(_def, _pageSelections);
                 string base64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json));
                 // The JSON travels as Base64 so quotes, backslashes and newlines in it cannot
-                // break the script string literal; the page decodes it with atob before rendering.
-                await webView.ExecuteScriptAsync($"renderDashboard(atob('{base64}'))");
+                // break the script string literal; the page decodes it with atob and turns the
+                // bytes back into UTF-8 text with escape/decodeURIComponent before rendering.
+                await webView.ExecuteScriptAsync($"renderDashboard(decodeURIComponent(escape(atob('{base64}'))))");
             }
             catch (Exception ex)
             {
