@@ -180,12 +180,17 @@ namespace Captain_EPM_Addin.UI.Forms
                             if (!IsInsideDirectory(dir, localPath)) return;
                             
                             bool success = false;
+                            string invalidBody = null;
                             try {
                                 if (!File.Exists(localPath)) {
                                     byte[] data = await _client.DownloadFileAsync("outbox/logs/" + processId + ".err");
-                                    File.WriteAllBytes(localPath, data);
+                                    string preview = System.Text.Encoding.UTF8.GetString(data.Take(100).ToArray());
+                                    // The server's JSON "Invalid file" reply is kept in memory only,
+                                    // so it is never cached as the process's .err.
+                                    if (preview.TrimStart().StartsWith("{") && preview.Contains("Invalid file")) invalidBody = System.Text.Encoding.UTF8.GetString(data);
+                                    else File.WriteAllBytes(localPath, data);
                                 }
-                                success = File.Exists(localPath);
+                                success = invalidBody != null || File.Exists(localPath);
                             } catch {}
 
                             // The user may have closed the window during the download, and
@@ -195,7 +200,7 @@ namespace Captain_EPM_Addin.UI.Forms
                             this.BeginInvoke(new MethodInvoker(() =>
                             {
                                 if (success) {
-                                    string contents = File.ReadAllText(localPath);
+                                    string contents = invalidBody ?? File.ReadAllText(localPath);
                                     // The server answers a missing file with a JSON "Invalid file"
                                     // body instead of an error, so that body is reported as an
                                     // absent log rather than shown as rows.
