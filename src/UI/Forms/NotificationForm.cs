@@ -47,9 +47,13 @@ namespace Captain_EPM_Addin.UI.Forms
             btnClearAll.Click += async (s, e) =>
             {
                 btnClearAll.Enabled = false;
-                // A failure here is not caught inside this async handler, so LoadNotifications is
-                // skipped and the button stays disabled.
-                await new NotificationService().ClearAllAsync();
+                // A failure here is caught inside this async handler, so the list is still
+                // reloaded and the button state restored.
+                try
+                {
+                    await new NotificationService().ClearAllAsync();
+                }
+                catch { }
                 LoadNotifications();
             };
             _pnlHeader.Controls.Add(btnClearAll);
@@ -204,12 +208,21 @@ namespace Captain_EPM_Addin.UI.Forms
                 if (!item.IsRead)
                 {
                     // Shown as read straight away, before the server call; if that call fails the
-                    // card keeps showing read.
+                    // card is shown unread again.
                     item.IsRead = true;
                     lblTitle.ForeColor = ThemeManager.Dark.TextSecondary;
                     p.Invalidate(); // repaint to remove the indicator bar
 
-                    await new NotificationService().MarkAsReadAsync(item.Id);
+                    try
+                    {
+                        await new NotificationService().MarkAsReadAsync(item.Id);
+                    }
+                    catch
+                    {
+                        item.IsRead = false;
+                        lblTitle.ForeColor = ThemeManager.Dark.TextPrimary;
+                        p.Invalidate();
+                    }
                 }
 
                 if (!string.IsNullOrEmpty(item.Link))
