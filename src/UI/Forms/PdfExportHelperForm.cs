@@ -209,11 +209,11 @@ namespace Captain_EPM_Addin.UI.Forms
             string html = System.Net.WebUtility.HtmlEncode(markdown);
 
             // Handle headers
-            html = System.Text.RegularExpressions.Regex.Replace(html, @"###\s*(.*?)(?=\r?\n|$)", "<h3>$1</h3>", System.Text.RegularExpressions.RegexOptions.Multiline);
+            html = System.Text.RegularExpressions.Regex.Replace(html, @"^###\s*(.*?)(?=\r?\n|$)", "<h3>$1</h3>", System.Text.RegularExpressions.RegexOptions.Multiline);
             // Order matters: ### must be replaced before ##, and ## before #, or the shorter
             // pattern would consume the longer marker.
-            html = System.Text.RegularExpressions.Regex.Replace(html, @"##\s*(.*?)(?=\r?\n|$)", "<h2>$1</h2>", System.Text.RegularExpressions.RegexOptions.Multiline);
-            html = System.Text.RegularExpressions.Regex.Replace(html, @"#\s*(.*?)(?=\r?\n|$)", "<h2>$1</h2>", System.Text.RegularExpressions.RegexOptions.Multiline);
+            html = System.Text.RegularExpressions.Regex.Replace(html, @"^##\s*(.*?)(?=\r?\n|$)", "<h2>$1</h2>", System.Text.RegularExpressions.RegexOptions.Multiline);
+            html = System.Text.RegularExpressions.Regex.Replace(html, @"^#\s*(.*?)(?=\r?\n|$)", "<h2>$1</h2>", System.Text.RegularExpressions.RegexOptions.Multiline);
 
             // Bold text
             html = System.Text.RegularExpressions.Regex.Replace(html, @"\*\*(.*?)\*\*", "<strong>$1</strong>");
