@@ -253,11 +253,12 @@ namespace Captain_EPM_Addin.UI.Forms
                 string name = row.Cells["Name"].Value?.ToString();
                 string val = row.Cells["Value"].Value?.ToString();
 
+                string key = row.Cells["PlanType"].Value?.ToString() + "|" + name;
                 // Only rows with a baseline are recolored, so values edited before the first load
                 // finishes are ignored.
-                if (!string.IsNullOrEmpty(name) && _originalValues.ContainsKey(name))
+                if (!string.IsNullOrEmpty(name) && _originalValues.ContainsKey(key))
                 {
-                    if (val != _originalValues[name])
+                    if (val != _originalValues[key])
                     {
                         row.Cells["Value"].Style.ForeColor = ThemeManager.Dark.Accent;
                         row.Cells["Value"].Style.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
@@ -358,9 +359,8 @@ namespace Captain_EPM_Addin.UI.Forms
                              }
                         }
 
-                        // Keyed by name alone, so if the same name appears under two plan types,
-                        // the later row's value becomes the baseline for both.
-                        _originalValues[name] = val; 
+                        // Keyed by plan type and name, so each row keeps its own baseline.
+                        _originalValues[typ + "|" + name] = val; 
                         // Style is applied after the baseline is set, so the new row is compared
                         // against its own value and is not shown as modified.
                         ApplyRowStyle(dgvSubVars.Rows[rowIdx]);
@@ -386,9 +386,10 @@ namespace Captain_EPM_Addin.UI.Forms
             {
                 string name = row.Cells["Name"].Value?.ToString();
                 string val = row.Cells["Value"].Value?.ToString();
-                // Change detection uses the name-keyed baseline only; rows whose name is null or
-                // missing from the baseline are never counted as changed.
-                if (name != null && _originalValues.ContainsKey(name) && _originalValues[name] != val)
+                string key = row.Cells["PlanType"].Value?.ToString() + "|" + name;
+                // Change detection uses the baseline keyed by plan type and name; rows whose name
+                // is null or missing from the baseline are never counted as changed.
+                if (name != null && _originalValues.ContainsKey(key) && _originalValues[key] != val)
                 {
                     updates.Add(row);
                 }
@@ -592,6 +593,9 @@ namespace Captain_EPM_Addin.UI.Forms
                         
                         if (dr == DialogResult.Yes)
                         {
+                            // Clearing the text fires TextChanged, which shows every row, so it is
+                            // done before the unused-only filter is applied.
+                            txtSearch.Text = ""; // Clear simple search to avoid confusion
                             // Filter Grid to show ONLY unused
                             // Optimization: Prevent grid from trying to scroll/layout while hiding rows
                             dgvSubVars.CurrentCell = null; 
@@ -605,9 +609,6 @@ namespace Captain_EPM_Addin.UI.Forms
                             }
 
                             dgvSubVars.ResumeLayout();
-                            // Clearing the text fires TextChanged, which runs ApplySearchFilter
-                            // again with an empty term and makes every row visible.
-                            txtSearch.Text = ""; // Clear simple search to avoid confusion
                         }
                     }
                 });
@@ -630,6 +631,7 @@ namespace Captain_EPM_Addin.UI.Forms
         {
             string name = row.Cells["Name"].Value?.ToString();
             string val = row.Cells["Value"].Value?.ToString();
+            string key = row.Cells["PlanType"].Value?.ToString() + "|" + name;
             // The checkbox value can be null on a fresh row, so null is treated as untagged.
             bool isMonthly = (bool)(row.Cells["IsMonthly"].Value ?? false);
 
@@ -640,7 +642,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 // Teal tinted background for Monthly Variables
                 row.DefaultCellStyle.BackColor = Color.FromArgb(6, 78, 59); // Using a dark teal since Emerald is not in ThemeManager
             }
-            else if (!string.IsNullOrEmpty(name) && _originalValues.ContainsKey(name) && val != _originalValues[name])
+            else if (!string.IsNullOrEmpty(name) && _originalValues.ContainsKey(key) && val != _originalValues[key])
             {
                 row.DefaultCellStyle.BackColor = ThemeManager.PrimaryHover;
             }
