@@ -209,11 +209,11 @@ namespace Captain_EPM_Addin.UI.Forms
             this.Controls.Add(gridContainer);
             this.Controls.Add(_progressOverlay);
 
-            _progressOverlay.BringToFront();
             // The toolbar goes to the back of the z-order so it takes the top edge before the Fill
             // container lays out.
             toolbar.SendToBack();
             gridContainer.BringToFront();
+            _progressOverlay.BringToFront();
         }
 
         private ModernButton CreateButton(string text, ModernButton.ButtonStyle style)
@@ -395,6 +395,7 @@ namespace Captain_EPM_Addin.UI.Forms
                 }
 
                 // Marshal results back to UI Thread
+                if (this.IsDisposed) return;
                 this.Invoke(new Action(() => {
                     _allUsers.AddRange(tempAllUsers);
                     // With zero users the stats labels keep their previous counts, and only the
@@ -414,7 +415,7 @@ namespace Captain_EPM_Addin.UI.Forms
             }
             catch (Exception ex)
             {
-                this.Invoke(new Action(() => {
+                if (!this.IsDisposed) this.Invoke(new Action(() => {
                     MessageBox.Show("Error loading users:\n" + ex.Message, "Error");
                 }));
             }
@@ -422,7 +423,7 @@ namespace Captain_EPM_Addin.UI.Forms
             {
                 // Runs on success and failure alike, so Refresh is always re-enabled and the
                 // overlay hidden.
-                this.Invoke(new Action(() => {
+                if (!this.IsDisposed) this.Invoke(new Action(() => {
                     btnRefresh.Enabled = true;
                     _progressOverlay.Visible = false;
                 }));
