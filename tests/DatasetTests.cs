@@ -194,10 +194,13 @@ namespace Captain_EPM_Addin.Tests
                 // ThisAddIn.Startup's two subscriptions (its start also cleans caches, which is left out here).
                 _app.SheetSelectionChange += CellChangeTracker.CapturePreEditValue;
                 _app.SheetChange += (sh, target) => CellChangeTracker.RecordChange((Excel.Worksheet)sh, target, DrillStateManager.ReadState((Excel.Worksheet)sh)?.DatasetId);
+                // The first edit is flushed while the backend is unreachable: it stays queued and goes with the second.
+                string server = AppConfig.ServerUrl;
                 foreach (var value in new[] { 12.0, 15.0 })
                 {
                     sheet.Range["B2"].Select();
                     sheet.Range["B2"].Value2 = value;
+                    AppConfig.ServerUrl = value == 12.0 ? "http://localhost:9" : server;
                     await CellChangeTracker.FlushAsync();
                 }
             });
