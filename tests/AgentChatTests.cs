@@ -196,6 +196,7 @@ namespace Captain_EPM_Addin.Tests
             Assert.StartsWith("Forecast data written to $B$6:$B$7", Tool("Use forecast_time_series with {\"data_range\": \"B2:B5\", \"periods\": 2}"));
             Assert.Equal(180.0, Cells("B6").Value2);
             Assert.Equal(200.0, Cells("B7").Value2);
+            Assert.StartsWith("Error: Not enough numeric data", Tool("Use forecast_time_series with {\"data_range\": \"B2\"}"));
         }
 
         [Fact]
