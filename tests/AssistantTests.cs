@@ -39,7 +39,7 @@ namespace Captain_EPM_Addin.Tests
 
         /// <summary>
         /// Analyze refuses an empty range, stages the selection and, clicked again, analyses it once however often data was
-        /// staged (G3); Sync Brain writes the metadata the analysis prompt reads back (epm.md §5.3);
+        /// staged; Sync Brain writes the metadata the analysis prompt reads back;
         /// a chat question runs an MCP code whose JSON holds an array; a staged grid is analysed too.
         /// </summary>
         [Fact]

@@ -253,7 +253,7 @@ namespace Captain_EPM_Addin.Tests
             Assert.Equal(_datasetId, copy.DatasetId);
         }
 
-        /// <summary>The member picker lists a data set's members; OK returns the picks (G6).</summary>
+        /// <summary>The member picker lists a data set's members; OK returns the picks.</summary>
         [Fact]
         public void MemberPickerFromADataSetReturnsTheSelection()
         {

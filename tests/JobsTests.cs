@@ -171,7 +171,7 @@ namespace Captain_EPM_Addin.Tests
         }
 
         /// <summary>
-        /// Rule agent with no provider set (G4: Claude, as the model list): rules from the synced
+        /// Rule agent with no provider set (Claude, as the model list): rules from the synced
         /// CaptainEPM snapshot, an analysis, a follow-up question and a generated rule.
         /// </summary>
         [Fact]
@@ -199,8 +199,8 @@ namespace Captain_EPM_Addin.Tests
         }
 
         /// <summary>
-        /// Block analysis: an export of a cube that does not exist fails and leaves step 2 off
-        /// (G21); Plan1 is exported, analysed, its report shown and discussed in the chat.
+        /// Block analysis: an export of a cube that does not exist fails and leaves step 2 off;
+        /// Plan1 is exported, analysed, its report shown and discussed in the chat.
         /// </summary>
         [Fact]
         public void BlockAnalysisExportsAnalysesShowsTheReportAndChats()

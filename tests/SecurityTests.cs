@@ -83,14 +83,14 @@ namespace Captain_EPM_Addin.Tests
             return values;
         }
 
-        /// <summary>The stand-in's groups with their members, read as SecurityService reads them (E4).</summary>
+        /// <summary>The stand-in's groups with their members, read as SecurityService reads them.</summary>
         private Dictionary<string, SecurityService.GroupCreationRequest> Groups() =>
             Task.Run(() => new SecurityService(_client).GetGroupListAsync()).Result.ToDictionary(g => g.groupname);
 
         /// <summary>
         /// Sync Metadata brings the snapshot; the Security Agent lists the users, analyses jdoe from
         /// the snapshot's ACLs (grants through both of jdoe's groups), hands the result to the
-        /// embedded agent's view model and exports it to a sheet written on the UI thread (G14).
+        /// embedded agent's view model and exports it to a sheet written on the UI thread.
         /// </summary>
         [Fact]
         public void SecurityAgentAnalysesAUserAndExportsOnTheUiThread()
