@@ -131,13 +131,8 @@ namespace Captain_EPM_Addin.Core {
                                           .Where(f => f.IndexOf("Dimensions", StringComparison.OrdinalIgnoreCase) >= 0);
 
             foreach (var file in dimensionFiles) {
-                try {
-                    string dimName = Path.GetFileNameWithoutExtension(file);
-                    ParseDimensionCsv(file, dimName, newParentMap, newChildMap, newMemberOrder);
-                }
-                catch (Exception) {
-                    throw;
-                }
+                string dimName = Path.GetFileNameWithoutExtension(file);
+                ParseDimensionCsv(file, dimName, newParentMap, newChildMap, newMemberOrder);
             }
 
             // The maps are built fully before the fields are swapped, so readers never see a
