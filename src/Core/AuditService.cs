@@ -383,7 +383,7 @@ namespace Captain_EPM_Addin.Core
                 if (status == JOB_STATUS_SUCCESS)
                     return;
                 
-                if (status > 0)
+                if (status >= JOB_STATUS_ERROR)
                 {
                     var errorDescription = statusJson["details"]?.ToString() ?? "Unknown error";
                     throw new Exception($"Audit job failed: {errorDescription}");
@@ -416,7 +416,7 @@ namespace Captain_EPM_Addin.Core
                         break;
                     
                     // Here, as in the audit job poll, any positive status counts as failure.
-                    if (status > 0)
+                    if (status >= JOB_STATUS_ERROR)
                     {
                         var errorDescription = statusJson["details"]?.ToString() ?? "Unknown error";
                         throw new Exception($"Security report job failed: {errorDescription}");
