@@ -453,11 +453,8 @@ namespace Captain_EPM_Addin.UI.Controls
                     SafeUpdate(() => row.Cells[3].Value = "Polling...");
                     int result = await _jobService.WaitForJobCompletionAsync(_appName, jobExecutionId);
 
-                    // Capture loop var for UI closure
-                    int finalResult = result;
-
                     SafeUpdate(() => {
-                        if (finalResult == 0)
+                        if (result == 0)
                         {
                             row.Cells[3].Value = "Success";
                             row.Cells[3].Style.ForeColor = System.Drawing.Color.Green;
@@ -472,7 +469,7 @@ namespace Captain_EPM_Addin.UI.Controls
                             // directly or through Invoke the exception comes back to this method,
                             // ending the loop at the first non-zero result. Any code other than 0
                             // counts as failure.
-                            throw new Exception($"Job '{jobName}' failed with code {finalResult}");
+                            throw new Exception($"Job '{jobName}' failed with code {result}");
                         }
 
                         // Reached only on success, so a failed step leaves the bar at the previous
