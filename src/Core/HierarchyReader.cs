@@ -221,7 +221,7 @@ namespace Captain_EPM_Addin.Core {
         /// ends inside quotes keeps the rest as one field. Newlines inside quoted fields are not
         /// supported because the input is read line by line.
         /// </summary>
-        private static List<string> SplitCsvLine(string line) {
+        internal static List<string> SplitCsvLine(string line) {
             var result = new List<string>();
             var sb = new StringBuilder();
             bool inQuotes = false;

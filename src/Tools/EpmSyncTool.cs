@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -357,27 +356,7 @@ namespace Captain_EPM_Addin.Tools
         /// </summary>
         private string[] ParseCsvLine(string line)
         {
-            var fields = new List<string>();
-            var sb = new StringBuilder();
-            bool inQuotes = false;
-            for (int i = 0; i < line.Length; i++)
-            {
-                char c = line[i];
-                if (inQuotes)
-                {
-                    if (c == '"')
-                    {
-                        if (i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
-                        else inQuotes = false;
-                    }
-                    else sb.Append(c);
-                }
-                else if (c == '"') inQuotes = true;
-                else if (c == ',') { fields.Add(sb.ToString().Trim()); sb.Clear(); }
-                else sb.Append(c);
-            }
-            fields.Add(sb.ToString().Trim());
-            return fields.ToArray();
+            return HierarchyReader.SplitCsvLine(line).Select(s => s.Trim()).ToArray(); 
         }
 
         private JObject ParseFormXml(string file)
