@@ -10,8 +10,8 @@ namespace Captain_EPM_Addin.Core
     public class N8nService
     {
         // Adjust these to your actual VPS IP or Domain
-        private const string N8N_BASE_URL = "http://203.0.113.10:5678/webhook";
-        private const string LICENSING_BASE_URL = "http://203.0.113.10:5005/api";
+        private const string N8N_BASE_URL = "https://203.0.113.10:5678/webhook";
+        private const string LICENSING_BASE_URL = "https://203.0.113.10:5005/api";
         private static readonly HttpClient _client = new HttpClient();
 
         // --- Session Management ---
