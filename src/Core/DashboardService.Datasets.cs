@@ -766,8 +766,8 @@ namespace Captain_EPM_Addin.Core
              // Status line is written into the Description, which requires re-publishing the dataset
              var logLine = $"Status changed to {newStatus} by {user} on {DateTime.Now}";
              
-             // Only the type is kept from the old description; it is passed as dataType, not
-             // written back into the description.
+             // Only the type is kept from the old description; it is passed as dataType, which
+             // the publish writes back as the Type tag.
              var parsedType = ParseDataType(latestVersion.Description ?? "", out _);
              var newDesc = $"[Status:{newStatus}] {logLine}";
              
@@ -811,7 +811,7 @@ namespace Captain_EPM_Addin.Core
 
             var req = new UploadRequest {
                  DatasetName = name,
-                 Description = description,
+                 Description = $"[Type:{dataType}] {description}",
                  CreatorEmail = ownerEmail,
                  IsPublic = false,
                  TenantId = Ribbon.CurrentTenantId,

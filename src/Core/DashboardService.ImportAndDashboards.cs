@@ -68,10 +68,8 @@ namespace Captain_EPM_Addin.Core
                      // Auto-resolve DataType if missing (legacy/fallback support)
                      if (string.IsNullOrEmpty(dashboard.DataType)) 
                      {
-                         // This call runs for its side effect only; its out value is discarded.
-                         ParseDataType(dashboard.Description, out _);
+                         dashboard.DataType = ParseDataType(dashboard.Description, out _);
                      }
-                     // With no DataType set, the sheet is tagged with "EPM".
                      WriteGridToExcel(grid, dashboard.Id.ToString(), dashboard.Title, dashboard.DataType ?? "EPM", dashboard.DimensionList);
                  }
                  catch (System.Runtime.InteropServices.COMException ex)
