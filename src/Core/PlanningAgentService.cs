@@ -309,8 +309,11 @@ Available tools include:
                                 string mcpTool = mcpArgs[0];
                                 OnThinking?.Invoke($"Executing MCP Tool: {mcpTool}...");
                                 
-                                // The 2nd argument onwards is taken as the JSON payload string
-                                string jsonPayload = args.Substring(args.IndexOf(mcpArgs[1]));
+                                // The 2nd argument onwards is taken as the JSON payload string,
+                                // with its opening quote when it is quoted
+                                int payloadAt = args.IndexOf(mcpArgs[1]);
+                                if (payloadAt > 0 && args[payloadAt - 1] == '"') payloadAt--;
+                                string jsonPayload = args.Substring(payloadAt);
                                 // remove quotes if wrapped
                                 if (jsonPayload.StartsWith("\"") && jsonPayload.EndsWith("\"")) {
                                     // Strips one surrounding pair of quotes; a payload that isn't

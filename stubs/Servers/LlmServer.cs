@@ -344,7 +344,7 @@ namespace Servers
         }
 
         // PlanningAgentService lists codes as "N. [[CODE: "Arg", ...]] - description" and MCP tools as
-        // "- `name`: description (args: `{...}`)", called through [[MCP_CALL: "name", {...}]].
+        // "- `name`: description (args: `{...}`)", called through [[MCP_CALL: "name", "{...}"]] as the prompt asks.
         private static List<Tool> CodeTools(string system)
         {
             var tools = Regex.Matches(system, @"^\d+\. \[\[([A-Z_]+)(?::\s*(.*?))?\]\] - (.*)$", RegexOptions.Multiline).Cast<Match>()
@@ -495,7 +495,7 @@ namespace Servers
                         args[p.Name] = p.Value is JArray items ? (JToken)Points(ask, items.FirstOrDefault() as JObject)
                             : StringArg(p.Name, "", false, ask, new Queue<string>(), new Queue<string>()) ?? (p.Name == "app" ? AppFrom(ask) : (string)p.Value == "..." ? Quoted(ask).FirstOrDefault() ?? Clip(FirstLine(ask), 60) : p.Value);
                 }
-                return $"\"{t.Name}\", {args.ToString(Formatting.None)}";
+                return $"\"{t.Name}\", \"{args.ToString(Formatting.None)}\"";
             }
             var slots = Regex.Matches(t.Code, "\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             if (slots.Count == 0) return "";
