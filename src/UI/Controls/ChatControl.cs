@@ -833,12 +833,12 @@ namespace Captain_EPM_Addin.UI.Controls
             
             // Get Model from ComboBox
             string model = "";
-            // Only SelectedValue is read. While the box holds plain items (placeholder, error
-            // entry, or the first static list), the fallback below is used.
-            SafeUpdate(() => { model = cmbModel.SelectedValue?.ToString(); });
+            // SelectedValue is set only after the bound list is in place. Until then the item
+            // text is used (the first static list); with none, the provider's fallback below.
+            SafeUpdate(() => { model = cmbModel.SelectedValue?.ToString() ?? cmbModel.SelectedItem?.ToString(); });
             
             if (string.IsNullOrEmpty(model) || model.StartsWith("Loading")) {
-                model = provider == "OpenAI" ? "gpt-4o" : "claude-3-5-sonnet-20241022"; // Fallback
+                model = provider == "OpenAI" ? "gpt-4o" : provider == "Gemini" ? "gemini-1.5-flash" : "claude-3-5-sonnet-20241022"; // Fallback
             }
 
             // --- INITIALIZE AGENTIC CORTEX ---

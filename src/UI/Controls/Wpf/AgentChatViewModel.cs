@@ -365,9 +365,10 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
                      if (string.IsNullOrEmpty(currentProvider)) currentProvider = "Claude";
                      if (string.IsNullOrEmpty(currentModel)) currentModel = "claude-sonnet-4-5-20250929";
                      // Same defaults and claude-3 replacement as at startup, applied to the
-                     // freshly reloaded settings before every request, so a model picked here or
-                     // in saved settings takes effect on the next send.
-                     if (currentProvider == "Claude" && currentModel.StartsWith("claude-3")) currentModel = "claude-sonnet-4-5-20250929";
+                     // freshly reloaded settings before every request; a model picked here or
+                     // in saved settings takes effect on the next send, and a claude-3 model is
+                     // kept only when it is the one picked here.
+                     if (currentProvider == "Claude" && currentModel.StartsWith("claude-3") && currentModel != _selectedModel) currentModel = "claude-sonnet-4-5-20250929";
                      
                      _chatService.UpdateConfiguration(currentProvider, currentModel);
                      // Attached images are always declared as JPEG, whatever their real format.
