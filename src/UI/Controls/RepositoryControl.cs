@@ -317,8 +317,8 @@ namespace Captain_EPM_Addin.UI.Controls
                                 {
                                     try
                                     {
-                                        // EPM API returns milliseconds
-                                        modified = DateTimeOffset.FromUnixTimeMilliseconds(ts).LocalDateTime;
+                                        // EPM API returns milliseconds; ten digits or fewer are seconds
+                                        modified = (ts < 10000000000L ? DateTimeOffset.FromUnixTimeSeconds(ts) : DateTimeOffset.FromUnixTimeMilliseconds(ts)).LocalDateTime;
                                     }
                                     catch (ArgumentOutOfRangeException)
                                     {

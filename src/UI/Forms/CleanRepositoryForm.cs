@@ -244,12 +244,11 @@ namespace Captain_EPM_Addin.UI.Forms
                                     {
                                         try
                                         {
-                                            // Milliseconds are tried first, so a value in seconds
-                                            // is read as a time shortly after 1970 and counts as
-                                            // old. The seconds fallback runs only when the value
-                                            // is outside the millisecond range, and an error there
-                                            // leaves the time null.
-                                            modifiedTime = DateTimeOffset.FromUnixTimeMilliseconds(epoch).LocalDateTime;
+                                            // A value of ten digits or fewer is read as seconds,
+                                            // a longer one as milliseconds. The seconds fallback
+                                            // runs only when the value is outside the millisecond
+                                            // range, and an error there leaves the time null.
+                                            modifiedTime = (epoch < 10000000000L ? DateTimeOffset.FromUnixTimeSeconds(epoch) : DateTimeOffset.FromUnixTimeMilliseconds(epoch)).LocalDateTime;
                                         }
                                         catch (ArgumentOutOfRangeException)
                                         {

@@ -502,12 +502,12 @@ namespace Captain_EPM_Addin.UI.Forms
                     var dateStr = item["lastmodifiedtime"]?.ToString();
                     if (!string.IsNullOrEmpty(dateStr))
                     {
-                        // A numeric timestamp is read as Unix milliseconds first. Seconds are
-                        // tried only if the milliseconds conversion throws. If both fail, the date
-                        // stays null.
+                        // A numeric timestamp of ten digits or fewer is read as Unix seconds, a
+                        // longer one as milliseconds. Seconds are tried again only if that
+                        // conversion throws. If both fail, the date stays null.
                         if (long.TryParse(dateStr, out long timestamp))
                         {
-                            try { parsedDate = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).LocalDateTime; }
+                            try { parsedDate = (timestamp < 10000000000L ? DateTimeOffset.FromUnixTimeSeconds(timestamp) : DateTimeOffset.FromUnixTimeMilliseconds(timestamp)).LocalDateTime; }
                             catch (ArgumentOutOfRangeException) {
                                 try { parsedDate = DateTimeOffset.FromUnixTimeSeconds(timestamp).LocalDateTime; } catch { }
                             }

@@ -160,8 +160,8 @@ namespace Captain_EPM_Addin.UI.Controls.Wpf
                                 {
                                     try 
                                     {
-                                        // Try Milliseconds first
-                                        var date = DateTimeOffset.FromUnixTimeMilliseconds(epoch).LocalDateTime;
+                                        // Milliseconds, or seconds when the value has ten digits or fewer
+                                        var date = (epoch < 10000000000L ? DateTimeOffset.FromUnixTimeSeconds(epoch) : DateTimeOffset.FromUnixTimeMilliseconds(epoch)).LocalDateTime;
                                         lastModStr = date.ToString("g");
                                     }
                                     catch (ArgumentOutOfRangeException)
