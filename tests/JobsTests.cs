@@ -185,7 +185,12 @@ namespace Captain_EPM_Addin.Tests
 
             Await(form, "LoadRules");
             var tree = Field<TreeView>(form, "tvRules");
+            // Another rule selected while an analysis runs keeps none of it.
+            tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text != "IncreaseBudget");
+            var first = (Task)Call(form, "AnalyzeSelectedRule");
             tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "IncreaseBudget");
+            Assert.True(Stand.PumpUntil(() => first.IsCompleted, 120));
+            Assert.Equal("", Field<string>(form, "_lastAnalysis"));
             Await(form, "AnalyzeSelectedRule");
             Field<TextBox>(form, "txtFollowUpQuestion").Text = "Which entities can {Entity} take?";
             Await(form, "SendFollowUpQuestion");

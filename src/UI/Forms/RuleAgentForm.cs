@@ -585,11 +585,15 @@ namespace Captain_EPM_Addin.UI.Forms
                 // is filled before it is passed on.
                 SafeInvoke(() => { selectedModel = this.cmbModel.SelectedValue?.ToString(); });
 
+                // The analysis belongs to the rule selected now; if another rule is selected
+                // while it streams, it is neither shown nor kept for follow-ups.
+                var rule = _selectedRule;
                 string analysis = await Task.Run(async () =>
-                    await _ruleService.AnalyzeRuleAsync(_selectedRule, provider, selectedModel, chunk =>
+                    await _ruleService.AnalyzeRuleAsync(rule, provider, selectedModel, chunk =>
                     {
                         SafeInvoke(() =>
                         {
+                            if (_selectedRule != rule) return;
                             // The first chunk removes the "Thinking..." placeholder so streamed
                             // text does not follow it.
                             if (txtAnalysisOutput.Text == "Thinking...") txtAnalysisOutput.Clear();
@@ -599,9 +603,9 @@ namespace Captain_EPM_Addin.UI.Forms
                             txtAnalysisOutput.ScrollToCaret();
                         });
                     }));
-                _lastAnalysis = analysis;
+                if (_selectedRule == rule) _lastAnalysis = analysis;
                 // The streamed text is replaced with the complete returned analysis.
-                SafeInvoke(() => { txtAnalysisOutput.Text = analysis; lblStatus.Text = "Analysis complete."; });
+                SafeInvoke(() => { if (_selectedRule == rule) txtAnalysisOutput.Text = analysis; lblStatus.Text = "Analysis complete."; });
             }
             catch (Exception ex) { SafeInvoke(() => { txtAnalysisOutput.Text = $"Error: {ex.Message}"; }); }
             finally { SafeInvoke(() => { spinner.Visible = false; spinner.IsSpinning = false; btnAnalyze.Enabled = true; }); }
