@@ -176,7 +176,10 @@ namespace Captain_EPM_Addin.Tests
             Assert.True(Stand.PumpUntil(() => grid.Rows.Count > 0, 60));
             Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[3].Value == "Add Member");
 
+            Field<ComboBox>(control, "cboReportType").Text = "User Login Report";
+            Assert.False(Field<CheckBox>(control, "chkUseCustomDates").Enabled); // it takes the lookback only
             Field<ComboBox>(control, "cboReportType").Text = "Role Assignment Report";
+            Assert.True(Field<CheckBox>(control, "chkUseCustomDates").Enabled);
             Click(form, "Generate Report");
             Assert.True(Stand.PumpUntil(() => grid.Rows.Count > 0 && (string)grid.Rows[0].Cells[4].Value == "kpatel", 60));
             Click(form, "Export to Excel");

@@ -235,6 +235,7 @@ namespace Captain_EPM_Addin.UI.Controls
             chkUseCustomDates = new CheckBox
             {
                 Text = "Custom Date Range",
+                Enabled = false, // "All Audit Logs", selected first, takes no date range
                 AutoSize = true,
                 Location = new Point(360, top + 25),
                 ForeColor = ThemeManager.Dark.TextSecondary,
@@ -441,13 +442,13 @@ namespace Captain_EPM_Addin.UI.Controls
         }
 
         /// <summary>
-        /// "Active Users / Sessions" takes no date range, so the checkbox is disabled and unticked
-        /// for it, which also re-enables the lookback box through the CheckedChanged handler.
+        /// Only the invalid login and role assignment reports take a date range; for the others
+        /// the checkbox is disabled and unticked, which also re-enables the lookback box through
+        /// the CheckedChanged handler.
         /// </summary>
         private void CboReportType_SelectedIndexChanged(object sender, EventArgs e)
         {
-             // Every report type except active sessions supports a date range.
-             bool isUserSecurityLog = cboReportType.Text != "Active Users / Sessions";
+             bool isUserSecurityLog = cboReportType.Text == "Invalid Login Report" || cboReportType.Text == "Role Assignment Report";
              chkUseCustomDates.Enabled = isUserSecurityLog;
              if (!isUserSecurityLog) chkUseCustomDates.Checked = false;
         }
