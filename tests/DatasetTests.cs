@@ -213,6 +213,12 @@ namespace Captain_EPM_Addin.Tests
             Assert.Equal("This sheet holds no data set. Import one from My Data Sets first.", plain);
             Assert.Matches(@"^History of Bikes / Q1:\n.* demo@captain\.local  12 → 15\n.* demo@captain\.local  10 → 12$", history);
             Assert.Equal("No history for Cars / Q2.", none);
+
+            // A paste over a selected range records each cell's old value.
+            sheet.Range["B3:C3"].Select();
+            sheet.Range["B3:C3"].Value2 = new object[,] { { 31.0, 41.0 } };
+            sheet.Range["B3"].Select();
+            Assert.Matches(@"^History of Cars / Q1:\n.* demo@captain\.local  30 → 31$", CellHistoryMessage());
         }
 
         /// <summary>Clicks Cell History on a pumped UI context and returns the message it shows.</summary>

@@ -41,8 +41,10 @@ namespace Captain_EPM_Addin.Core
             public DateTime ChangedAt { get; set; }
         }
 
-        private static string _lastSelectedAddress = null;
-        private static string _lastSelectedValue = null;
+        /// <summary>
+        /// Each cell of the last selection on a data-connected sheet, by address, with its value.
+        /// </summary>
+        private static readonly Dictionary<string, string> _lastSelectedValues = new Dictionary<string, string>();
         private static string _lastSelectedSheetName = null;
 
         private static System.Timers.Timer _flushTimer;
@@ -62,8 +64,8 @@ namespace Captain_EPM_Addin.Core
         }
 
         /// <summary>
-        /// Remembers the value of a single selected cell on a data-connected sheet so the following
-        /// edit can report what it replaced.
+        /// Remembers the values of the selected cells on a data-connected sheet so the following
+        /// edit, a paste or a clear can report what it replaced.
         /// </summary>
         public static void CapturePreEditValue(object Sh, Range Target)
         {
@@ -71,8 +73,8 @@ namespace Captain_EPM_Addin.Core
             {
                 if (ThisAddIn.IsImporting) return;
                 if (Target == null) return;
-                // Multi-cell selections are ignored, so edits to them record an empty old value.
-                if (Target.Cells.Count != 1) return;
+                // Selections over the 1000 cells RecordChange takes are ignored.
+                if (Target.Cells.Count > 1000) return;
 
                 var sheet = Sh as Worksheet;
                 if (sheet == null) return;
@@ -93,8 +95,8 @@ namespace Captain_EPM_Addin.Core
                 if (!isDataConnected) return;
 
                 _lastSelectedSheetName = sheet.Name;
-                _lastSelectedAddress = Target.get_Address();
-                _lastSelectedValue = Target.Value2?.ToString() ?? "";
+                _lastSelectedValues.Clear();
+                foreach (Range cell in Target.Cells) _lastSelectedValues[cell.get_Address()] = cell.Value2?.ToString() ?? "";
             }
             catch { }
         }
@@ -119,12 +121,11 @@ namespace Captain_EPM_Addin.Core
                     string newVal = cell.Value2?.ToString() ?? "";
                     string oldVal = "";
 
-                    // Only the cell captured on selection gets a real old value; others in the
-                    // range are compared against an empty string, so clearing them records
-                    // nothing.
-                    if (_lastSelectedSheetName == sheet.Name && _lastSelectedAddress == addr)
+                    // Cells captured on selection get their real old value; others in the range
+                    // are compared against an empty string.
+                    if (_lastSelectedSheetName == sheet.Name && _lastSelectedValues.TryGetValue(addr, out var captured))
                     {
-                        oldVal = _lastSelectedValue ?? "";
+                        oldVal = captured;
                     }
 
                     // Cells whose value is unchanged are not recorded, so re-entering the same
