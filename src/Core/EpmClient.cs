@@ -1948,16 +1948,15 @@ namespace Captain_EPM_Addin.Core
             return JObject.Parse(content);
         }
 
-        public async Task<string> DownloadJobOutputAsync(int jobId)
+        public async Task<string> DownloadJobOutputAsync(int jobId, string appName)
         {
             var statusJson = await GetJobStatusAsync(jobId);
             var outputFile = statusJson["outputFile"]?.ToString();
             if (string.IsNullOrEmpty(outputFile)) throw new Exception("Job has no output file");
 
             // The doubled braces leave a literal "{appName}" in the string, which is then replaced
-            // with "Planning".
+            // with the job's application.
             var endpoint = $"{_baseUrl}/HyperionPlanning/rest/v3/applications/{{appName}}/downloadfile/{Uri.EscapeDataString(outputFile)}";
-            var appName = "Planning"; 
             endpoint = endpoint.Replace("{appName}", appName);
 
             var response = await _client.GetAsync(endpoint);
